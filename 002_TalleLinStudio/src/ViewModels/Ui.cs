@@ -1,0 +1,10 @@
+using Avalonia.Threading;
+
+namespace TalleLin.Studio.ViewModels;
+
+/// <summary>UI-thread dispatch used by view models that work on background threads.</summary>
+public static class Ui
+{
+    /// <summary>Runs an action on the UI thread.</summary>
+    public static Action<Action> Post { get; set; } = action => Dispatcher.UIThread.Post(action);
+}

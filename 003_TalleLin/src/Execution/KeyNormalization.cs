@@ -1,0 +1,10 @@
+/*
+ * Byte-sized choice between Exact and Double normalization of a key.
+ */
+namespace TalleLin.Execution;
+
+internal enum KeyNormalization : byte
+{
+    Exact = 0,
+    Double = 1
+}

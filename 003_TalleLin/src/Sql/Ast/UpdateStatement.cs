@@ -1,0 +1,25 @@
+#nullable enable
+
+namespace TalleLin.Sql.Ast;
+
+/// <summary><c>UPDATE [schema.]table [[AS] alias] SET column = expression, ... [WHERE expr]</c>.</summary>
+internal sealed class UpdateStatement(SourcePosition position) : SqlStatement(position)
+{
+    /// <summary>The target table.</summary>
+    public required ObjectName Table { get; init; }
+
+    /// <summary>The alias the target table may be referenced by, or <c>null</c>.</summary>
+    public string? Alias { get; init; }
+
+    /// <summary>The column assignments, in statement order.</summary>
+    public required IReadOnlyList<Assignment> Assignments { get; init; }
+
+    /// <summary>The row filter, or <c>null</c> to update every row.</summary>
+    public SqlExpression? Where { get; init; }
+
+    /// <summary>
+    /// The projection evaluated against each row as it is updated, after the assignments are applied
+    /// — rows, not a set: one per matching row — or empty when the statement has no <c>RETURNING</c>.
+    /// </summary>
+    public IReadOnlyList<SelectItem> Returning { get; init; } = Array.Empty<SelectItem>();
+}
