@@ -9,6 +9,7 @@
 namespace TalleLin.BTree;
 
 using System.Buffers.Binary;
+using TalleLin.Engine;
 using TalleLin.Resources;
 
 /// <summary>

@@ -50,7 +50,7 @@ internal sealed class FileHeader
     /// </summary>
     private const int ChecksumOffset = 124;
 
-    private static ReadOnlySpan<byte> Magic => "TALLELIN\0"u8;
+    private static ReadOnlySpan<byte> Magic => "TALLELIN"u8;
 
     public ushort FormatVersion { get; set; } = CurrentFormatVersion;
     /// <summary>

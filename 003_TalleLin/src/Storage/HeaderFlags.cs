@@ -10,5 +10,6 @@ internal enum HeaderFlags : uint
     Encrypted = 1 << 0,
     Compressed = 1 << 1,
     ChangeTracking = 1 << 2,
-    ForeignKeysOnByDefault = 1 << 3
+    ForeignKeysOnByDefault = 1 << 3,
+    AutoVacuum = 1 << 4
 }

@@ -16,5 +16,5 @@ internal interface IStorageBackend :
     ValueTask WriteAsync(long offset, ReadOnlyMemory<byte> data, CancellationToken cancellationToken);
 
     void SetLength(long length);
-    void Flush(bool flushToDisk);
+    void Flush(bool durable);
 }
