@@ -92,10 +92,10 @@ public static class DataViewer
                 return new DataPage(columns, types, Array.Empty<string[]>(), false);
             }
         }
-        var rows = new List<string[]>(pageSize);
+        var rows = new List<string?[]>(pageSize);
         while (rows.Count < pageSize && reader.Read())
         {
-            var row = new string[columns.Length];
+            var row = new string?[columns.Length];
             for (int i = 0; i < row.Length; i++)
             {
                 row[i] = ValueText.Plain(reader.GetValue(i));

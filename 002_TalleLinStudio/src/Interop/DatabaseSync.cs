@@ -150,11 +150,11 @@ public static class DatabaseSync
                 var dravonixSql = ServerTransfer.DravonixTableSql(table.Name);
                 var columns = ServerTransfer.MapToServer(dialect,
                     ServerTransfer.DescribeDravonix(dravonix, dravonixSql, table.Name));
-                // Ddl and Truncate are both false because the table was just created above and is
+                // CreateTable and Truncate are both false because the table was just created above and is
                 // empty; the callback forwards running row counts to progress.
                 var transferred = await ServerTransfer.DravonixToServerAsync(dravonix, dravonixSql,
                     dialect, connectionString, target, columns,
-                    new TransferOptions(Ddl: false, Truncate: false), rows =>
+                    new TransferOptions(CreateTable: false, Truncate: false), rows =>
                     progress?.Report(new ExportProgress(table.Name, t + 1, tables.Count, rows)),
                     cancellationToken).ConfigureAwait(false);
                 results.Add(new TableSyncResult(table.Name, transferred, 0, 0, 0, true,

@@ -30,7 +30,7 @@ public static class ServerDatabase
     public static bool IsMissing(System.Exception exception) => exception switch
     {
         SqlException sql => sql.HasNumber(4060),
-        MySqlConnector.MySqlException mysql => mysql.ErrorCode == 1049,
+        MySqlConnector.MySqlException mysql => mysql.Number == 1049,
         _ => false
     };
 
@@ -78,7 +78,7 @@ public static class ServerDatabase
         // master instead, and its pools are cleared so later connections are opened fresh.
         builder.Remove("Initial Catalog");
         builder.Remove("Database");
-        if (dialect.Engine == DatabaseEngine.SqlServer)
+        if (dialect.Engine == ServerEngine.SqlServer)
         {
             builder["Database"] = "master";
             SqlConnection.ClearAllPools();
@@ -86,7 +86,7 @@ public static class ServerDatabase
         await using DbConnection server = dialect.CreateConnection(builder.ConnectionString);
         await server.OpenAsync(cancellationToken).ConfigureAwait(false);
         await DatabaseExport.ExecuteAsync(server, CreateSql(dialect, name), cancellationToken).ConfigureAwait(false);
-        if (dialect.Engine == DatabaseEngine.SqlServer)
+        if (dialect.Engine == ServerEngine.SqlServer)
             SqlConnection.ClearAllPools();
         else
             MySqlConnector.MySqlConnection.ClearAllPools();

@@ -126,7 +126,7 @@ public static class ServerTransfer
     {
         var result = new List<ColumnMap>(columns.Count);
         foreach (var column in columns)
-            result.Add(new ColumnMap(column, dialect.SuggestName(column.Name), dialect.FromDravonix(column.DataType)));
+            result.Add(new ColumnMap(column, dialect.SuggestName(column.Name), dialect.FromDravonix(column.DataType), null));
         return result;
     }
 

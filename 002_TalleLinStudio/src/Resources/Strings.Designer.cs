@@ -3084,6 +3084,12 @@ namespace TalleLin.Studio.Resources {
             }
         }
         
+        public static string ProjectOpenedSkipped {
+            get {
+                return ResourceManager.GetString("ProjectOpenedSkipped", resourceCulture);
+            }
+        }
+        
         public static string ProjectOpenTitle {
             get {
                 return ResourceManager.GetString("ProjectOpenTitle", resourceCulture);
@@ -3333,6 +3339,12 @@ namespace TalleLin.Studio.Resources {
         public static string ServerSaveTitle {
             get {
                 return ResourceManager.GetString("ServerSaveTitle", resourceCulture);
+            }
+        }
+        
+        public static string ServerTransferTitle {
+            get {
+                return ResourceManager.GetString("ServerTransferTitle", resourceCulture);
             }
         }
         

@@ -16,6 +16,12 @@ using TalleLin.Studio.Resources;
 
 namespace TalleLin.Studio.Services;
 
+/// <summary>How the series are drawn.</summary>
+public enum ChartKind { Bar, Line, Scatter, Pie }
+
+/// <summary>What the x axis holds: category positions, numbers, or dates.</summary>
+public enum ChartAxisKind { Category, Number, Date }
+
 /// <summary>One plottable series; <see cref="Values"/> is parallel to
 /// <see cref="ChartData.Labels"/> so drawing code never re-reads the result.</summary>
 public sealed record ChartSeries(string Name, double[] Values);
@@ -233,6 +239,24 @@ public sealed class ChartData
             any = true;
         }
         return any;
+    }
+
+    /// <summary>
+    /// Number when every non-null x value is numeric, Date when every one reads as a date, and
+    /// Category otherwise, including a column that holds only nulls.
+    /// </summary>
+    static ChartAxisKind AxisKindOf(ResultSet result, IReadOnlyList<int> rows, int column)
+    {
+        if (IsNumericColumn(result, rows, column)) return ChartAxisKind.Number;
+        bool any = false;
+        foreach (int row in rows)
+        {
+            object? value = result.Rows[row][column];
+            if (value is null) continue;
+            if (ToDate(value) is null) return ChartAxisKind.Category;
+            any = true;
+        }
+        return any ? ChartAxisKind.Date : ChartAxisKind.Category;
     }
 
     /// <summary>

@@ -12,6 +12,9 @@ using System.Text;
 
 namespace TalleLin.Studio.Services;
 
+/// <summary>The three standard fonts; <c>(int)font + 1</c> names /F1 to /F3 in the file.</summary>
+public enum PdfFont { Regular = 0, Bold = 1, Mono = 2 }
+
 /// <summary>Small self-written PDF/WinAnsi document builder used by exports and reports.</summary>
 public sealed class PdfDocument
 {

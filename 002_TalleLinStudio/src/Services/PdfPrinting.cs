@@ -58,7 +58,7 @@ public static class PdfPrinting
     public static Task PrintAsync(
         PdfiumDocument document,
         PdfPrintRequest request,
-        CancellationToken cancellationToken
+        CancellationToken cancellationToken = default
     )
     {
         ArgumentNullException.ThrowIfNull(document);

@@ -35,7 +35,7 @@ public sealed class PdfReport
     private const double FooterHeight = 24;
     private const double CellPadding = 3;
 
-    public PdfReport(string title, bool landscape)
+    public PdfReport(string title, bool landscape = false)
     {
         // A4 in points, with width and height swapped for landscape.
         _pdf = landscape
@@ -216,9 +216,10 @@ public sealed class PdfReport
 
     /// <summary>
     /// Sizes each column to its longest cell (header included), capped so long text is
-    /// clipped rather than allowed to take over the page.
+    /// clipped rather than allowed to take over the page. Without an available width the natural
+    /// widths are returned, so a caller can tell whether they fit.
     /// </summary>
-    public static double[] ColumnWidths(IReadOnlyList<string> headers, IReadOnlyList<string[]> rows, double size, double available)
+    public static double[] ColumnWidths(IReadOnlyList<string> headers, IReadOnlyList<string[]> rows, double size, double available = double.PositiveInfinity)
     {
         var widths = new double[headers.Count];
         for (int i = 0; i < widths.Length; i++)

@@ -13,6 +13,9 @@ using TalleLin.Studio.Resources;
 
 namespace TalleLin.Studio.Services;
 
+/// <summary>Whether a message informs or reports an error.</summary>
+public enum QueryMessageKind { Info, Error }
+
 /// <param name="Kind">Whether the message is informational or an error.</param>
 /// <param name="Line">1-based within the whole submission, 0 when the server gave none.</param>
 public sealed record QueryMessage(QueryMessageKind Kind, string Text, int Line = 0, int Column = 0)

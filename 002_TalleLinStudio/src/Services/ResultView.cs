@@ -8,6 +8,7 @@
  */
 using System.Globalization;
 using System.Text;
+using TalleLin.Tools;
 
 namespace TalleLin.Studio.Services;
 

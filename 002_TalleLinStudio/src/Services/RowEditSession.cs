@@ -7,7 +7,7 @@
  * stays in place with only a mark.
  */
 using System.Globalization;
-using Resources = TalleLin.Studio.Resources.Strings;
+using TalleLin.Studio.Resources;
 
 namespace TalleLin.Studio.Services;
 
@@ -112,7 +112,7 @@ public sealed class RowEditSession
     {
         var definition = ColumnOf(column);
         if (definition is null || !CanEdit(column))
-            return Resources.EditNotAllowed;
+            return Strings.EditNotAllowed;
 
         object? value = null;
         if (text is not null)
@@ -121,7 +121,7 @@ public sealed class RowEditSession
             // untouched.
             value = TalleLin.Tools.ValueParser.Parse(text, definition.Type);
             if (value is null)
-                return string.Format(CultureInfo.CurrentCulture, Resources.EditInvalidValue,
+                return string.Format(CultureInfo.CurrentCulture, Strings.EditInvalidValue,
                     text, definition.Name, definition.Type);
         }
 
@@ -147,7 +147,7 @@ public sealed class RowEditSession
             return SetText(row, column, (string?)value);
 
         if (ColumnOf(column) is null || !CanEdit(column))
-            return Resources.EditNotAllowed;
+            return Strings.EditNotAllowed;
 
         if (!_changes.TryGetValue(row, out var changes))
             _changes[row] = changes = new Dictionary<int, object?>();

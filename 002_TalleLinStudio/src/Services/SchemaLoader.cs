@@ -1,5 +1,4 @@
 using TalleLin.Data;
-using Resources = TalleLin.Studio.Resources.Strings;
 
 namespace TalleLin.Studio.Services;
 

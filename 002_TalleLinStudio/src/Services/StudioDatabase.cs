@@ -270,7 +270,7 @@ public sealed class StudioDatabase : IDisposable
     /// Attach another database file under <paramref name="alias"/>. The KEY
     /// clause is included only when a password is supplied.
     /// </summary>
-    public void Attach(string path, string alias, string? password)
+    public void Attach(string path, string alias, string? password = null)
     {
         using TalleLinCommand command = Connection.CreateCommand();
         // The alias is spliced in through ValueText.Identifier because a name in the statement's

@@ -50,6 +50,9 @@ public sealed partial class ColumnDesign : ObservableObject
     /// <summary>Column this one was taken from; null for new ones.</summary>
     public SchemaColumn? Original { get; init; }
 
+    /// <summary>True for a loaded column, whose type and default the designer leaves as they are.</summary>
+    public bool IsExisting => Original is not null;
+
     /// <summary>True when the original column is a generated one.</summary>
     public bool IsGenerated => Original?.Generated is not null;
 }

@@ -6,7 +6,6 @@
  * SqlWords, a small scanner that matches whole identifiers while skipping quoted strings and line
  * comments.
  */
-using TalleLin.Studio.ViewModels;
 using TalleLin.Tools;
 
 namespace TalleLin.Studio.Services;
@@ -174,7 +173,7 @@ internal static class TableRename
     /// <summary>The select of a view's own definition.</summary>
     public static string ViewBody(string sql)
     {
-        return ViewDesignerViewModel.SelectOf(sql);
+        return ViewDesign.SelectOf(sql);
     }
 
     /// <summary>From the trigger's action to the end; what may mention the table.</summary>

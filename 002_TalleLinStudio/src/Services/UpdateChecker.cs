@@ -28,7 +28,7 @@ public static class UpdateChecker
     /// <summary>Returns the published version only when it is strictly newer.</summary>
     public static async Task<VersionInfo?> CheckAsync(
         string currentVersion,
-        CancellationToken cancellationToken,
+        CancellationToken cancellationToken = default,
         HttpClient? client = null)
     {
         // Any fetch failure already arrives here as null, so an unreachable service reads the same

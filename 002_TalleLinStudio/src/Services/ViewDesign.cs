@@ -433,6 +433,32 @@ public sealed class ViewDesign
             ? name
             : ValueText.Identifier(name);
 
+    /// <summary>SELECT of a CREATE VIEW statement: the text after its top-level AS</summary>
+    public static string SelectOf(string createView)
+    {
+        // Tracks parenthesis depth, so an AS inside a subquery or column list is not taken for the
+        // view's AS.
+        var depth = 0;
+        // The bound i + 2 <= Length keeps createView[i + 1] in range when the first letter is
+        // checked.
+        for (var i = 0; i + 2 <= createView.Length; i++)
+        {
+            var ch = createView[i];
+            // A double-quoted identifier is skipped by jumping to its closing quote, so the name
+            // in CREATE VIEW "a as b" AS SELECT 1 is passed over and "SELECT 1" is returned. An
+            // unclosed quote ends the scan.
+            if (ch == '(') depth++;
+            else if (ch == ')') depth--;
+            else if (ch == '"') { i = createView.IndexOf('"', i + 1); if (i < 0) break; }
+            else if (depth == 0 && (ch == 'A' || ch == 'a') && (createView[i + 1] == 'S' || createView[i + 1] == 's')
+                     && (i == 0 || char.IsWhiteSpace(createView[i - 1]))
+                     && (i + 2 == createView.Length || char.IsWhiteSpace(createView[i + 2])))
+                return createView[(i + 2)..].Trim().TrimEnd(';');
+        }
+        // Without a top-level AS, the text is returned unchanged.
+        return createView;
+    }
+
     /// <summary>
     /// Tells whether a filter already carries its comparison. It reads filter[0], so callers pass
     /// only trimmed, non-empty text; the first word, up to a space, is compared with LIKE, IN, IS,
@@ -725,7 +751,7 @@ public sealed class ViewDesign
                 if (_at >= _tokens.Count || !long.TryParse(
                         _tokens[_at].Text, NumberStyles.None, CultureInfo.InvariantCulture, out var count)
                     || count <= 0)
-                    Fail();
+                    throw Fail();
                 _design.Limit = count;
                 _at++;
             }

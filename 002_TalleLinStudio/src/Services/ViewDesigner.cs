@@ -86,6 +86,9 @@ public sealed partial class DesignColumn : ObservableObject
     public string Reference => ViewDesign.Name(Table.Alias) + "." + ViewDesign.Name(Name);
 }
 
+/// <summary>How a join keeps unmatched rows: none, those of the left table, or those of the right.</summary>
+public enum DesignJoinType { Inner, Left, Right }
+
 /// <summary>
 /// A line on the canvas joining two columns. The condition it contributes to
 /// the statement is built from those columns.

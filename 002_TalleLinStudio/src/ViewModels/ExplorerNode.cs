@@ -5,7 +5,6 @@
  * alone, so a bound view needs no other state.
  */
 using System.Collections.ObjectModel;
-using TalleLin.Studio.Data;
 using TalleLin.Studio.Resources;
 using TalleLin.Studio.Services;
 

@@ -10,7 +10,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TalleLin.Data;
-using TalleLin.Studio.Data;
 using TalleLin.Studio.Resources;
 using TalleLin.Studio.Services;
 

@@ -71,7 +71,7 @@ public sealed partial class ViewDesignerViewModel : ObservableObject
         {
             // SELECT de la definición existente — con su FROM, WHERE o GROUP BY
             // intactos
-            var select = SelectOf(existing.Sql);
+            var select = ViewDesign.SelectOf(existing.Sql);
             // Suppresses Regenerate and the hand-edit flag during loading, so the original SELECT
             // text is kept as written instead of being replaced by the model's output.
             _generating = true;
@@ -104,32 +104,6 @@ public sealed partial class ViewDesignerViewModel : ObservableObject
         var create = "CREATE VIEW " + ValueText.Identifier(ViewName.Trim()) + " AS\n"
                    + Sql.Trim().TrimEnd(';');
         return _existing == null ? create + ";" : "DROP VIEW " + _existing.QualifiedName + ";\n" + create + ";";
-    }
-
-    /// <summary>SELECT of a CREATE VIEW statement: the text after its top-level AS</summary>
-    public static string SelectOf(string createView)
-    {
-        // Tracks parenthesis depth, so an AS inside a subquery or column list is not taken for the
-        // view's AS.
-        var depth = 0;
-        // The bound i + 2 <= Length keeps createView[i + 1] in range when the first letter is
-        // checked.
-        for (var i = 0; i + 2 <= createView.Length; i++)
-        {
-            var ch = createView[i];
-            // A double-quoted identifier is skipped by jumping to its closing quote, so the name
-            // in CREATE VIEW "a as b" AS SELECT 1 is passed over and "SELECT 1" is returned. An
-            // unclosed quote ends the scan.
-            if (ch == '(') depth++;
-            else if (ch == ')') depth--;
-            else if (ch == '"') { i = createView.IndexOf('"', i + 1); if (i < 0) break; }
-            else if (depth == 0 && (ch == 'A' || ch == 'a') && (createView[i + 1] == 'S' || createView[i + 1] == 's')
-                     && (i == 0 || char.IsWhiteSpace(createView[i - 1]))
-                     && (i + 2 == createView.Length || char.IsWhiteSpace(createView[i + 2])))
-                return createView[(i + 2)..].Trim().TrimEnd(';');
-        }
-        // Without a top-level AS, the text is returned unchanged.
-        return createView;
     }
 
     public ViewDesign Design { get; }

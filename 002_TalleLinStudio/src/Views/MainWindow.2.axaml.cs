@@ -60,20 +60,20 @@ public sealed partial class MainWindow : Window
 		{
 			new Image
 			{
-				// The image source comes from the item's Kind through Converters.Icon, while Name
-				// and Description are plain path bindings.
-				[!Image.SourceProperty] = new Binding("Kind") { Converter = Converters.Icon },
+				// The image source comes from the item's Glyph through Converters.Icon, while Text
+				// and Detail are plain path bindings.
+				[!Image.SourceProperty] = new Binding("Glyph") { Converter = Converters.Icon },
 				Width = 16,
 				Height = 16,
 				VerticalAlignment = VerticalAlignment.Center
 			},
 			new TextBlock
 			{
-				[!TextBlock.TextProperty] = new Binding("Name")
+				[!TextBlock.TextProperty] = new Binding("Text")
 			},
 			new TextBlock
 			{
-				[!TextBlock.TextProperty] = new Binding("Description"),
+				[!TextBlock.TextProperty] = new Binding("Detail"),
 				Classes = { "hint" },
 				FontSize = 11,
 				VerticalAlignment = VerticalAlignment.Center
@@ -93,14 +93,14 @@ public sealed partial class MainWindow : Window
 			new ContentControl
 			{
 				// The close button sends the tab item itself as the parameter to
-				// Owner.CloseQueryCommand, so closing works only when the item exposes an Owner
+				// Owner.CloseTabCommand, so closing works only when the item exposes an Owner
 				// that carries that command.
 				Content = new IconExtension("QueryTab").ProvideValue(null!),
 				VerticalAlignment = VerticalAlignment.Center
 			},
 			new TextBlock
 			{
-				[!TextBlock.TextProperty] = new Binding("Title"),
+				[!TextBlock.TextProperty] = new Binding("Header"),
 				VerticalAlignment = VerticalAlignment.Center,
 				FontSize = 14
 			},
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
 				Content = new IconExtension("Close") { Size = 11 }.ProvideValue(null!),
 				Padding = new Thickness(4, 2),
 				Background = Brushes.Transparent,
-				[!Button.CommandProperty] = new Binding("Owner.CloseQueryCommand"),
+				[!Button.CommandProperty] = new Binding("Owner.CloseTabCommand"),
 				[!Button.CommandParameterProperty] = new Binding()
 			}
 		}

@@ -19,6 +19,11 @@ namespace TalleLin.Studio.Views;
 /// </summary>
 public sealed partial class NewDatabaseWindow : Window
 {
+	public NewDatabaseWindow()
+	{
+		InitializeComponent();
+	}
+
 	private void OnCancel(object? sender, RoutedEventArgs e) => Close();
 
 	private void OnKeyDown(object? sender, KeyEventArgs e)

@@ -121,6 +121,35 @@ namespace TalleLin.Studio.Views
         private readonly TextBlock _error;
 
         /// <summary>
+        /// Lays out the body over the hidden error line and the buttons, right-aligned at the
+        /// bottom; the factories fill the body and add the buttons.
+        /// </summary>
+        private PromptWindow(string title)
+        {
+            Title = title;
+            Width = 440;
+            SizeToContent = SizeToContent.Height;
+            CanResize = false;
+            ShowInTaskbar = false;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            _body = new StackPanel { Spacing = 8 };
+            _error = new TextBlock { Classes = { "error" }, TextWrapping = TextWrapping.Wrap, IsVisible = false };
+            _buttons = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 8,
+                HorizontalAlignment = HorizontalAlignment.Right
+            };
+            // The first bottom-docked child sits lowest, so the error line shows above the buttons.
+            Content = new DockPanel
+            {
+                Margin = new Thickness(20),
+                Children = { Dock(_buttons, Avalonia.Controls.Dock.Bottom), Dock(_error, Avalonia.Controls.Dock.Bottom), _body }
+            };
+            KeyDown += OnKeyDown;
+        }
+
+        /// <summary>
         /// Sets the docking side, and a bottom-docked control gets a 12 top margin to separate it
         /// from the content above.
         /// </summary>

@@ -6,7 +6,6 @@ using System;
 using TalleLin.Studio.Resources;
 using Avalonia.Controls;
 using TalleLin.Studio.ViewModels;
-using TalleLin.Studio.Helpers;
 
 namespace TalleLin.Studio.Views;
 

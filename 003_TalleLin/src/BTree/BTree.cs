@@ -80,8 +80,8 @@ internal sealed class BTree
         }
     }
 
-    /// <returns><see langword="true"/> si la llave no existía; <see langword="false"/> si existía y <paramref name="replace"/> es falso.</returns>
-    public bool Insert(ReadOnlySpan<byte> key, ReadOnlySpan<byte> value, bool replace = false)
+    /// <returns><see langword="true"/> si la llave no existía; <see langword="false"/> si existía y <paramref name="overwrite"/> es falso.</returns>
+    public bool Insert(ReadOnlySpan<byte> key, ReadOnlySpan<byte> value, bool overwrite = false)
     {
         ValidateKey(key);
         // One entry per interior level, holding the page and the child index followed, because
@@ -96,7 +96,7 @@ internal sealed class BTree
             var index = leaf.LowerBound(key, out var found);
             if (found)
             {
-                if (!replace) return false;
+                if (!overwrite) return false;
                 // On replace, the old cell's overflow chain is freed and the cell removed first,
                 // so the new cell goes into the same slot and may split the leaf if it is larger.
                 _pager.MarkDirty(page);

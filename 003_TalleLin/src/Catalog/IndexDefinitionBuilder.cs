@@ -56,14 +56,14 @@ internal static class IndexDefinitionBuilder
 
             if (table.Columns[at].IsVirtual)
             {
-                throw SqlErrors.At(column.Position, SqlErrorCode.NotIndexable,
+                throw SqlErrors.At(column.Position, SqlErrorCode.InvalidDefinition,
                     EngineMessages.SqlVirtualNotIndexable, column.Name);
             }
 
             // COLLATE applies to TEXT columns only.
             if (column.Collation is not null && table.Columns[at].Type.Type != DravonixType.Text)
             {
-                throw SqlErrors.At(column.Position, SqlErrorCode.NotIndexable,
+                throw SqlErrors.At(column.Position, SqlErrorCode.InvalidDefinition,
                     EngineMessages.SqlCollateNotText, column.Name, table.Columns[at].Type.ToSql());
             }
 

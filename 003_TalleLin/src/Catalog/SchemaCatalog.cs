@@ -111,7 +111,7 @@ internal sealed partial class SchemaCatalog
             var node = new Node(root);
             // Any page type other than Empty means a catalog already exists, so Create refuses to
             // overwrite it.
-            if (node.Type != DbPageType.Empty)
+            if (node.Type != PageType.None)
                 throw EngineException.General(EngineMessages.CatalogAlreadyExists);
             // The page is marked dirty before it is turned into an empty table leaf, so the pager
             // records the change.
@@ -137,7 +137,7 @@ internal sealed partial class SchemaCatalog
     public static bool IsInitialized(Pager pager)
     {
         var root = pager.GetPage(pager.Header.SchemaRootPage);
-        try { return new Node(root).Type != DbPageType.Empty; }
+        try { return new Node(root).Type != PageType.None; }
         finally { pager.Release(root); }
     }
 
@@ -423,6 +423,44 @@ internal sealed partial class SchemaCatalog
     }
 
     /// <summary>
+    /// Writes one schema row (type, name, tbl_name, root_page, sql) under the next RowId, records
+    /// the entry and bumps the schema version; a null sql is stored as NULL.
+    /// </summary>
+    private void AddEntry(string type, string name, string tableName, uint rootPage, string? sql)
+    {
+        var entry = new SchemaEntry(++_lastRowId, type, name, tableName, rootPage, sql);
+        DravonixValue[] row =
+        [
+            DravonixValue.FromText(type), DravonixValue.FromText(name), DravonixValue.FromText(tableName),
+            DravonixValue.FromInt64(rootPage), sql is null ? DravonixValue.Null : DravonixValue.FromText(sql),
+        ];
+        Span<byte> key = stackalloc byte[KeyEncoder.RowIdLength];
+        KeyEncoder.EncodeRowId(entry.RowId, key);
+        _tree.Insert(key, RecordEncoder.Encode(row));
+        _entries.Add(name, entry);
+        BumpSchemaVersion();
+    }
+
+    /// <summary>
+    /// Deletes an object's schema row, frees its B-tree when it has one, forgets it in every map
+    /// (names are unique across kinds) and bumps the schema version.
+    /// </summary>
+    private void RemoveEntry(SchemaEntry entry)
+    {
+        Span<byte> key = stackalloc byte[KeyEncoder.RowIdLength];
+        KeyEncoder.EncodeRowId(entry.RowId, key);
+        _tree.Delete(key);
+        if (entry.RootPage != 0)
+            new BTree.BTree(_pager, entry.RootPage, entry.Type == "index" ? BTreeKind.Index : BTreeKind.Table).Drop();
+        _entries.Remove(entry.Name);
+        _tables.Remove(entry.Name);
+        _indexes.Remove(entry.Name);
+        _views.Remove(entry.Name);
+        _triggers.Remove(entry.Name);
+        BumpSchemaVersion();
+    }
+
+    /// <summary>
     /// Raises the header's schema version and marks the header dirty so the new value is written
     /// out.
     /// </summary>
@@ -512,6 +550,28 @@ internal sealed partial class SchemaCatalog
                 _triggers.Add(entry.Name, SqlSchemaReader.ReadTrigger(entry));
             }
         }
+    }
+
+    /// <summary>
+    /// Reads one schema row: at least the five schema columns (later versions may add up to
+    /// MaxSchemaColumns), text, text, text, an integer root page within page numbers, and text or
+    /// NULL sql.
+    /// </summary>
+    private static SchemaEntry ParseEntry(long rowId, ReadOnlySpan<byte> record)
+    {
+        var count = RecordReader.ReadColumnCount(record);
+        if (count is < SchemaColumns or > MaxSchemaColumns)
+            throw Corrupt(EngineMessages.DetailCatalogColumns);
+        var reader = new RecordReader(record, stackalloc RecordColumn[MaxSchemaColumns]);
+        if (reader.GetColumnType(0) != DravonixType.Text || reader.GetColumnType(1) != DravonixType.Text
+            || reader.GetColumnType(2) != DravonixType.Text || reader.GetColumnType(3) != DravonixType.Integer
+            || reader.GetColumnType(4) is not (DravonixType.Text or DravonixType.Null))
+            throw Corrupt(EngineMessages.DetailCatalogTypes);
+        var rootPage = reader.GetInt64(3);
+        if (rootPage is < 0 or > uint.MaxValue)
+            throw Corrupt(EngineMessages.DetailCatalogRoot);
+        return new SchemaEntry(rowId, Utf8(reader.GetUtf8(0)), Utf8(reader.GetUtf8(1)), Utf8(reader.GetUtf8(2)),
+            (uint)rootPage, reader.IsNull(4) ? null : Utf8(reader.GetUtf8(4)));
     }
 
     private static string Utf8(ReadOnlySpan<byte> bytes) => Encoding.UTF8.GetString(bytes);

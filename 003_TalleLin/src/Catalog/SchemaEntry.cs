@@ -13,4 +13,4 @@ internal sealed record SchemaEntry(
     string Name,
     string TableName,
     uint RootPage,
-    string Sql);
+    string? Sql);

@@ -267,7 +267,7 @@ internal static class TableDefinitionBuilder
             if (column.Generated!.Any(candidate => candidate is ColumnExpression reference && (reference.Table is not null && !reference.Table.Equals(tableName, StringComparison.OrdinalIgnoreCase) || !names.ContainsKey(reference.Column)), out var missing))
             {
                 var reference = (ColumnExpression)missing;
-                throw SqlErrors.At(reference.Position, SqlErrorCode.ColumnNotInTable, EngineMessages.SqlColumnNotInTable,
+                throw SqlErrors.At(reference.Position, SqlErrorCode.UnknownColumn, EngineMessages.SqlColumnNotInTable,
                     reference.Column, tableName);
             }
 
@@ -344,7 +344,7 @@ internal static class TableDefinitionBuilder
             uniques.Add(new UniqueConstraintInfo(
                 primaryKeyName,
                 WithCollations(primaryKeyColumns, columns, names),
-                AutoIndex: true,
+                IsPrimaryKey: true,
                 IndexName: AutoIndexName(tableName, 1)));
         }
 
@@ -365,7 +365,7 @@ internal static class TableDefinitionBuilder
             uniques.Add(new UniqueConstraintInfo(
                 unique.Name,
                 WithCollations(unique.Columns, columns, names),
-                AutoIndex: false,
+                IsPrimaryKey: false,
                 IndexName: AutoIndexName(tableName, uniques.Count + 1)));
         }
 
@@ -453,7 +453,7 @@ internal static class TableDefinitionBuilder
         // The dictionary's comparer ignores case, so a differently cased reference still matches.
         if (!names.ContainsKey(name))
         {
-            throw SqlErrors.At(position, SqlErrorCode.ColumnNotInTable, EngineMessages.SqlColumnNotInTable, name, table);
+            throw SqlErrors.At(position, SqlErrorCode.UnknownColumn, EngineMessages.SqlColumnNotInTable, name, table);
         }
     }
 
@@ -475,7 +475,7 @@ internal static class TableDefinitionBuilder
             var what = offender is ParameterExpression ? EngineMessages.SqlWhatParameter
                 : offender is ColumnExpression ? EngineMessages.SqlWhatColumnReference
                 : EngineMessages.SqlWhatSubquery;
-            throw SqlErrors.At(offender.Position, SqlErrorCode.ConstantExpressionExpected, EngineMessages.SqlNotAllowedIn, what, where);
+            throw SqlErrors.At(offender.Position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlNotAllowedIn, what, where);
         }
     }
 }

@@ -233,6 +233,9 @@ public sealed class TalleLinDataReader : DbDataReader {
 	/// <summary>Maps the declared column type to the SQL type name.</summary>
 	public override string GetDataTypeName(int ordinal) => Column(ordinal).Type.ToSql();
 
+	/// <summary>The CLR type GetValue returns for the column's non-NULL values.</summary>
+	public override Type GetFieldType(int ordinal) => ValueConverter.FieldType(Column(ordinal).ValueType);
+
 	/// <summary>Reads the current value as a date and time.</summary>
 	public override DateTime GetDateTime(int ordinal) {
 		Records.DravonixValue value = Value(ordinal);

@@ -165,12 +165,12 @@ internal sealed class DravonixDatabase : IDisposable
         else _registry.Release(this);
     }
 
-    internal static DravonixDatabase OpenMemory(DravonixOptions options, DatabaseRegistry? registry, string name = MemoryPath)
+    internal static DravonixDatabase OpenMemory(DravonixOptions options, DatabaseRegistry? registry = null, string path = MemoryPath)
     {
         // Every call creates its own MemoryStorageBackend and store, so two in-memory handles do
         // not share a store.
         var store = PageStore.Create(new MemoryStorageBackend(), options.ToPagerOptions());
-        return new DravonixDatabase(name, options, store, lockFile: null, registry);
+        return new DravonixDatabase(path, options, store, lockFile: null, registry);
     }
 
     internal static DravonixDatabase OpenFile(string fullPath, DravonixOptions options, DatabaseRegistry registry)

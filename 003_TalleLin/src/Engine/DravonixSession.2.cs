@@ -14,10 +14,9 @@ using TalleLin.Catalog;
 using TalleLin.Collations;
 using TalleLin.Execution;
 using TalleLin.Execution.Dml;
-using TalleLin.Execution.Operators;
-using TalleLin.Expressions;
 using TalleLin.Planning;
 using TalleLin.Planning.Binding;
+using TalleLin.Planning.Bound;
 using TalleLin.Planning.Logical;
 using TalleLin.Planning.Physical;
 using TalleLin.Records;
@@ -25,7 +24,6 @@ using TalleLin.Resources;
 using TalleLin.Sql;
 using TalleLin.Sql.Ast;
 using TalleLin.Storage;
-using TalleLin.Storage.Faults;
 using TalleLin.Transactions;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
@@ -297,7 +295,7 @@ internal sealed partial class DravonixSession : IDisposable, IStatementDatabases
                 analyze.Table.Position);
             if (resolved is null)
             {
-                throw SqlErrors.At(analyze.Table.Position, SqlErrorCode.TableNotFound,
+                throw SqlErrors.At(analyze.Table.Position, SqlErrorCode.UnknownObject,
                     EngineMessages.SqlTableNotFound, analyze.Table.Name);
             }
             targets.Add((GetDatabase(resolved.DatabaseAlias, analyze.Table.Position), resolved.Table));
@@ -370,7 +368,7 @@ internal sealed partial class DravonixSession : IDisposable, IStatementDatabases
         row[0] = DravonixValue.FromText(table);
         row[1] = index is null ? DravonixValue.Null : DravonixValue.FromText(index);
         row[2] = DravonixValue.FromText(stat);
-        writer.Prepare(row, insert: true);
+        writer.Prepare(row, isInsert: true);
         writer.Insert(row);
     }
 
@@ -617,7 +615,7 @@ internal sealed partial class DravonixSession : IDisposable, IStatementDatabases
         // database; that is left to COMMIT.
         if (_explicit)
         {
-            FinishStatement(committed: true);
+            FinishStatement(success: true);
             return;
         }
         // The statement flag is cleared before the commit, so it is already false if the commit
@@ -808,7 +806,7 @@ internal sealed partial class DravonixSession : IDisposable, IStatementDatabases
         // database is attached.
         if (TryGetExisting(name) != null || name.Equals(TempAlias, StringComparison.OrdinalIgnoreCase))
         {
-            throw SqlErrors.At(attach.Position, SqlErrorCode.SchemaNameUsed,
+            throw SqlErrors.At(attach.Position, SqlErrorCode.ObjectExists,
                 EngineMessages.SqlAliasInUse, name);
         }
         // Only user attachments count toward the limit of 10; main and temp do not, so an eleventh
@@ -824,7 +822,7 @@ internal sealed partial class DravonixSession : IDisposable, IStatementDatabases
         }
         if (user >= 10)
         {
-            throw SqlErrors.At(attach.Position, SqlErrorCode.InvalidAttachOption,
+            throw SqlErrors.At(attach.Position, SqlErrorCode.InvalidArgument,
                 EngineMessages.SqlTooManyAttached, 10);
         }
         DravonixValue file = EvaluateConstant(attach.File, context);
@@ -891,7 +889,7 @@ internal sealed partial class DravonixSession : IDisposable, IStatementDatabases
         if (detach.Alias.Equals(MainAlias, StringComparison.OrdinalIgnoreCase)
             || detach.Alias.Equals(TempAlias, StringComparison.OrdinalIgnoreCase))
         {
-            throw SqlErrors.At(detach.Position, SqlErrorCode.InvalidAttachOption,
+            throw SqlErrors.At(detach.Position, SqlErrorCode.InvalidArgument,
                 EngineMessages.SqlDetachMain, detach.Alias);
         }
         SessionDatabase db = TryGetExisting(detach.Alias);

@@ -12,7 +12,6 @@
 using TalleLin.Catalog;
 using TalleLin.Execution;
 using TalleLin.Execution.Dml;
-using TalleLin.Execution.Query;
 using TalleLin.Planning;
 using TalleLin.Planning.Binding;
 using TalleLin.Planning.Logical;
@@ -31,7 +30,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
     /// Statistics cache keyed case-insensitively; each entry keeps the version and page count it
     /// was recorded with next to the per-table statistics.
     /// </summary>
-    private readonly Dictionary<string, (uint Version, ulong Pages, Dictionary<string, TableStatistics> Statistics)> _statistics = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (uint SchemaVersion, ulong ChangeCounter, Dictionary<string, TableStatistics> Tables)> _statistics = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Lookup order matters: main is always index 0 (the constructor adds it and Main reads it),
     /// and temp is inserted at index 1 when first created.
@@ -237,7 +236,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 // A named target must exist as a table or index somewhere first; with no target,
                 // Reindex receives null schema and name.
                 if (reindex.Target is { } target && !ReindexTargetExists(target))
-                    throw SqlErrors.At(target.Position, SqlErrorCode.UnknownTable, EngineMessages.SqlReindexUnknown, target.Name);
+                    throw SqlErrors.At(target.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlReindexUnknown, target.Name);
                 Reindex(reindex.Target?.Schema, reindex.Target?.Name, context);
                 break;
             case CheckpointStatement: Checkpoint(); break;
@@ -276,7 +275,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         if (temporary)
         {
             if (schema is not null && !schema.Equals(TempAlias, StringComparison.OrdinalIgnoreCase))
-                throw SqlErrors.At(position, SqlErrorCode.TempInOtherSchema, EngineMessages.SqlTempInOtherSchema, schema);
+                throw SqlErrors.At(position, SqlErrorCode.NotAllowedHere, EngineMessages.SqlTempInOtherSchema, schema);
             return GetDatabase(TempAlias, position);
         }
         return GetDatabase(schema ?? MainAlias, position);
@@ -297,7 +296,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         if (catalog.TryGetEntry(create.Table.Name, out _))
         {
             if (create.IfNotExists) return null;
-            throw SqlErrors.At(create.Table.Position, SqlErrorCode.ObjectAlreadyExists, EngineMessages.ObjectAlreadyExists, create.Table.Name);
+            throw SqlErrors.At(create.Table.Position, SqlErrorCode.ObjectExists, EngineMessages.ObjectAlreadyExists, create.Table.Name);
         }
 
         // Keep the original positions; the stored definition carries no schema.
@@ -533,11 +532,11 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
     }
 
     /// <summary>
-    /// An unknown table throws UnknownTable at the start position, not null.
+    /// An unknown table throws UnknownObject at the start position, not null.
     /// </summary>
     private ResolvedTable BulkTable(string? schema, string table)
         => FindTable(schema, table, SourcePosition.Start)
-           ?? throw SqlErrors.At(SourcePosition.Start, SqlErrorCode.UnknownTable, EngineMessages.SqlTableNotFound, table);
+           ?? throw SqlErrors.At(SourcePosition.Start, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, table);
 
     /// <summary>
     /// On failure the counters keep their old values; either way the statement is finished with the

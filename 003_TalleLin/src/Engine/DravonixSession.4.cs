@@ -14,8 +14,6 @@ using TalleLin.Catalog;
 using TalleLin.Collations;
 using TalleLin.Execution;
 using TalleLin.Execution.Dml;
-using TalleLin.Execution.Plans;
-using TalleLin.Optimizer;
 using TalleLin.Planning;
 using TalleLin.Planning.Binding;
 using TalleLin.Planning.Bound;
@@ -25,8 +23,6 @@ using TalleLin.Resources;
 using TalleLin.Sql;
 using TalleLin.Sql.Ast;
 using TalleLin.Storage;
-using TalleLin.Storage.Page;
-using TalleLin.Storage.Wal;
 using TalleLin.Transactions;
 
 namespace TalleLin.Engine;
@@ -56,7 +52,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
             ResolvedTable? table = FindTable(null, create.Table, create.Position);
             if (table == null)
             {
-                throw SqlErrors.At(create.Position, SqlErrorCode.UnknownTable, EngineMessages.SqlTableNotFound, create.Table);
+                throw SqlErrors.At(create.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, create.Table);
             }
 
             owner = GetDatabase(table.DatabaseAlias, create.Position);
@@ -74,17 +70,17 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 return;
             }
 
-            throw SqlErrors.At(create.Index.Position, SqlErrorCode.ObjectAlreadyExists, EngineMessages.ObjectAlreadyExists, create.Index.Name);
+            throw SqlErrors.At(create.Index.Position, SqlErrorCode.ObjectExists, EngineMessages.ObjectAlreadyExists, create.Index.Name);
         }
 
         if (!catalog.TryGetTable(create.Table, out TableInfo? indexedTable))
         {
-            throw SqlErrors.At(create.Position, SqlErrorCode.UnknownTable, EngineMessages.SqlTableNotFound, create.Table);
+            throw SqlErrors.At(create.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, create.Table);
         }
 
         if (indexedTable.IsSystem)
         {
-            throw SqlErrors.At(create.Position, SqlErrorCode.InvalidObjectReference, EngineMessages.SqlSystemTableWrite, indexedTable.Name);
+            throw SqlErrors.At(create.Position, SqlErrorCode.SystemObject, EngineMessages.SqlSystemTableWrite, indexedTable.Name);
         }
 
         // The catalog names the indexed table exactly (a case-folded request
@@ -112,7 +108,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         {
             throw SqlErrors.At(
                 statement.Position,
-                SqlErrorCode.TooManyObjects,
+                SqlErrorCode.InvalidDefinition,
                 EngineMessages.SqlTooManyIndexColumns,
                 statement.Index.Name,
                 2000);
@@ -247,7 +243,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
         // Entries are added in ascending byte order with empty values, since the key already
         // carries the rowid; 0.9 is the builder's fill factor.
-        var builder = new BTreeBuilder(new BTree(db.Transaction.Pager, index.RootPage, BTreeKind.Index), 0.9);
+        var builder = new BTreeBuilder(new BTree.BTree(db.Transaction.Pager, index.RootPage, BTreeKind.Index), 0.9);
         try
         {
             foreach ((byte[] entry, _, _) in entries)
@@ -289,7 +285,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         // dravonix_schema is matched on the requested name, ignoring case.
         if (info.IsSystem || name.Name.Equals("dravonix_schema", StringComparison.OrdinalIgnoreCase))
         {
-            throw SqlErrors.At(name.Position, SqlErrorCode.InvalidObjectReference, EngineMessages.SqlSystemTableWrite, info.Name);
+            throw SqlErrors.At(name.Position, SqlErrorCode.SystemObject, EngineMessages.SqlSystemTableWrite, info.Name);
         }
 
         return (owner, info);
@@ -305,13 +301,13 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 return;
             }
 
-            throw SqlErrors.At(drop.Table.Position, SqlErrorCode.UnknownTable, EngineMessages.SqlTableNotFound, drop.Table.Name);
+            throw SqlErrors.At(drop.Table.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, drop.Table.Name);
         }
 
         (SessionDatabase? owner, TableInfo? resolved) = existing;
         SchemaCatalog schema = GetCatalog(owner);
         // Dependent objects block the drop before any row is touched.
-        RequireNoDependents(schema, resolved.Name, null, rewrittenOnly: false, drop.Table.Position, EngineMessages.SqlDropUsedBy);
+        RequireNoDependents(schema, resolved.Name, null, ownTriggers: false, drop.Table.Position, EngineMessages.SqlDropUsedBy);
 
         // When foreign keys are enforced and another table references this
         // one, its rows are deleted first through the write path so the
@@ -432,15 +428,15 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 return;
             }
 
-            // A missing index reports the UnknownTable code with the index-not-found message.
-            throw SqlErrors.At(drop.Index.Position, SqlErrorCode.UnknownTable, EngineMessages.SqlIndexNotFound, drop.Index.Name);
+            // A missing index reports the UnknownObject code with the index-not-found message.
+            throw SqlErrors.At(drop.Index.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlIndexNotFound, drop.Index.Name);
         }
 
         // An automatically installed constraint index is not droppable:
         // dropping one would unenforce the constraint.
         if (info.IsAutomatic)
         {
-            throw SqlErrors.At(drop.Index.Position, SqlErrorCode.InvalidObjectReference, EngineMessages.SqlDropAutomaticIndex, info.Name);
+            throw SqlErrors.At(drop.Index.Position, SqlErrorCode.SystemObject, EngineMessages.SqlDropAutomaticIndex, info.Name);
         }
 
         // The automatic-index test comes first, so a read-only database holding an automatic index
@@ -500,8 +496,8 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
             {
                 // The view lookup runs only after the table lookup misses.
                 EngineException diagnostic = FindView(null, target.Name, target.Position) != null
-                    ? SqlErrors.At(target.Position, SqlErrorCode.InvalidObjectReference, EngineMessages.SqlViewReadOnly, target.Name)
-                    : SqlErrors.At(target.Position, SqlErrorCode.UnknownTable, EngineMessages.SqlTableNotFound, target.Name);
+                    ? SqlErrors.At(target.Position, SqlErrorCode.NotAllowedHere, EngineMessages.SqlViewReadOnly, target.Name)
+                    : SqlErrors.At(target.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, target.Name);
                 throw diagnostic;
             }
 
@@ -549,7 +545,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         ResolvedTable resolved = binder.ResolveTable(new ObjectName(name.Position, alias, name.Name));
         if (resolved.Table.IsSystem || name.Name.Equals("dravonix_schema", StringComparison.OrdinalIgnoreCase))
         {
-            throw SqlErrors.At(name.Position, SqlErrorCode.InvalidObjectReference, EngineMessages.SqlSystemTableWrite, resolved.Table.Name);
+            throw SqlErrors.At(name.Position, SqlErrorCode.SystemObject, EngineMessages.SqlSystemTableWrite, resolved.Table.Name);
         }
 
         return resolved;
@@ -578,7 +574,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
         if (table.Columns[ordinal].IsGenerated)
         {
-            throw SqlErrors.At(position, SqlErrorCode.GeneratedColumnWrite, EngineMessages.SqlGeneratedAssigned, column);
+            throw SqlErrors.At(position, SqlErrorCode.GeneratedColumnAssignment, EngineMessages.SqlGeneratedAssigned, column);
         }
 
         return ordinal;
@@ -598,7 +594,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
         // A TEXT value assigned to rowid fails with the value's SQL type, "rowid" and "INTEGER" in
         // the message.
-        if (!Assignment.IsAssignable(value.Type, DravonixType.Integer))
+        if (!Execution.Assignment.IsAssignable(value.Type, DravonixType.Integer))
         {
             throw SqlErrors.At(value.Position, SqlErrorCode.TypeMismatch, EngineMessages.TypeMismatch, ColumnType.SqlName(value.Type), "rowid", "INTEGER");
         }

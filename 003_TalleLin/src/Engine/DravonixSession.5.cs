@@ -47,7 +47,7 @@ internal sealed partial class DravonixSession
                 // is bound.
                 if (targets.Contains(ordinal))
                 {
-                    throw SqlErrors.At(insert.Position, SqlErrorCode.Analysis, EngineMessages.SqlDuplicateAssignment, name);
+                    throw SqlErrors.At(insert.Position, SqlErrorCode.InvalidClause, EngineMessages.SqlDuplicateAssignment, name);
                 }
                 targets.Add(ordinal);
             }
@@ -76,7 +76,7 @@ internal sealed partial class DravonixSession
                 // (1) fails with 2 expected and 1 given.
                 if (row.Count != targets.Count)
                 {
-                    throw SqlErrors.At(insert.Position, SqlErrorCode.RuleViolation, EngineMessages.SqlInsertValueCount, table.Name, targets.Count, row.Count);
+                    throw SqlErrors.At(insert.Position, SqlErrorCode.ColumnCountMismatch, EngineMessages.SqlInsertValueCount, table.Name, targets.Count, row.Count);
                 }
                 var row2 = new Evaluator[row.Count];
                 for (int i = 0; i < row.Count; i++)
@@ -94,7 +94,7 @@ internal sealed partial class DravonixSession
             BoundQuery query = binder.BindQuery(insert.Select, new Scope(null));
             if (query.Columns.Count != targets.Count)
             {
-                throw SqlErrors.At(insert.Position, SqlErrorCode.RuleViolation, EngineMessages.SqlInsertValueCount, table.Name, targets.Count, query.Columns.Count);
+                throw SqlErrors.At(insert.Position, SqlErrorCode.ColumnCountMismatch, EngineMessages.SqlInsertValueCount, table.Name, targets.Count, query.Columns.Count);
             }
             for (int i = 0; i < targets.Count; i++)
             {
@@ -104,7 +104,7 @@ internal sealed partial class DravonixSession
                 if (targets[i] < table.Columns.Count && !Execution.Assignment.IsAssignable(source, table.Columns[targets[i]].Type.Type))
                 {
                     ColumnInfo target = table.Columns[targets[i]];
-                    throw SqlErrors.At(insert.Position, SqlErrorCode.TypeMismatch, EngineMessages.TypeMismatch, source.SqlName(), target.Name, target.Type.ToSql());
+                    throw SqlErrors.At(insert.Position, SqlErrorCode.TypeMismatch, EngineMessages.TypeMismatch, ColumnType.SqlName(source), target.Name, target.Type.ToSql());
                 }
             }
             select = binder.Planner.PlanQuery(query);
@@ -124,14 +124,14 @@ internal sealed partial class DravonixSession
                 foreach (string name in upsert.TargetColumns)
                 {
                     int ordinal = table.GetOrdinal(name);
-                    if (ordinal < 0) throw SqlErrors.At(upsert.Position, SqlErrorCode.UndefinedColumn, EngineMessages.SqlColumnNotInTable, name, table.Name);
+                    if (ordinal < 0) throw SqlErrors.At(upsert.Position, SqlErrorCode.UnknownColumn, EngineMessages.SqlColumnNotInTable, name, table.Name);
                     conflictTarget.Add(ordinal);
                 }
                 // Rejected at prepare time unless a unique plain index or the rowid column covers
                 // exactly these columns.
                 if (!IsConflictTarget(resolved, conflictTarget))
                 {
-                    throw SqlErrors.At(upsert.Position, SqlErrorCode.Analysis, EngineMessages.SqlUpsertTarget, string.Join(", ", upsert.TargetColumns), (object)table.Name);
+                    throw SqlErrors.At(upsert.Position, SqlErrorCode.InvalidClause, EngineMessages.SqlUpsertTarget, string.Join(", ", upsert.TargetColumns), (object)table.Name);
                 }
             }
             if (!upsert.DoNothing)
@@ -142,7 +142,7 @@ internal sealed partial class DravonixSession
                 // count. InsertOne builds the combined row with the rejected row at
                 // writer.Target.Width, so these two offsets must agree.
                 binder.AddTargetSource(scope, resolved, table.Name, 0);
-                binder.AddTargetSource(scope, resolved, "excluded", table.Columns.Count + 1, excluded: true);
+                binder.AddTargetSource(scope, resolved, "excluded", table.Columns.Count + 1, qualifiedOnly: true);
                 assignments = BindAssignments(binder, upsert.Assignments, scope, table);
                 // The optional DO UPDATE ... WHERE is compiled against the same combined scope as
                 // the assignments.
@@ -223,11 +223,11 @@ internal sealed partial class DravonixSession
         {
             int ordinal = TargetOrdinal(table, assignment.Column, assignment.Position);
             // HashSet.Add returns false on a repeat, so SET a = 1, a = 2 is rejected.
-            if (!assigned.Add(ordinal)) throw SqlErrors.At(assignment.Position, SqlErrorCode.Analysis, EngineMessages.SqlDuplicateAssignment, assignment.Column);
+            if (!assigned.Add(ordinal)) throw SqlErrors.At(assignment.Position, SqlErrorCode.InvalidClause, EngineMessages.SqlDuplicateAssignment, assignment.Column);
             // Assignment expressions may not call aggregates: their value must be a per-row scalar.
             if (Binder.ContainsAggregate(assignment.Value))
             {
-                throw SqlErrors.At(assignment.Position, SqlErrorCode.AggregateMisuse, EngineMessages.SqlAggregateInWhere, "SET");
+                throw SqlErrors.At(assignment.Position, SqlErrorCode.AggregateNotAllowed, EngineMessages.SqlAggregateInWhere, "SET");
             }
             BoundExpression value = binder.Bind(assignment.Value, scope);
             // Each value is type-checked against its target column and compiled on its own.
@@ -498,7 +498,7 @@ internal sealed partial class DravonixSession
         DravonixValue[] row = writer.NewRow();
         for (int i = 0; i < values.Length; i++) row[prepared.Targets[i]] = values[i];
         // Prepare runs before conflict detection, so the probe sees the row as it will be stored.
-        writer.Prepare(row, cache: true);
+        writer.Prepare(row, isInsert: true);
         (TriggerSet Insert, TriggerSet Update, List<int>? Assigned)? triggers = _rowTriggers;
 
         if (prepared.HasUpsert)

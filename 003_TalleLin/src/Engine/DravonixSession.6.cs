@@ -3,7 +3,6 @@ using TalleLin.Catalog;
 using TalleLin.Collations;
 using TalleLin.Execution;
 using TalleLin.Execution.Dml;
-using TalleLin.Execution.Operators;
 using TalleLin.Planning;
 using TalleLin.Planning.Binding;
 using TalleLin.Planning.Bound;
@@ -12,9 +11,6 @@ using TalleLin.Records;
 using TalleLin.Resources;
 using TalleLin.Sql;
 using TalleLin.Sql.Ast;
-using TalleLin.Storage.BTree;
-using TalleLin.Storage.Logging;
-using TalleLin.Storage.Pager;
 
 namespace TalleLin.Engine;
 
@@ -282,7 +278,7 @@ internal sealed partial class DravonixSession : IStatementDatabases
                     InsertStatement i => i.Table, UpdateStatement u => u.Table, _ => ((DeleteStatement)inner).Table
                 };
                 ResolvedTable? resolved = FindTable(table.Schema, table.Name, table.Position);
-                if (resolved == null) throw SqlErrors.At(table.Position, SqlErrorCode.NoSuchTable, EngineMessages.SqlTableNotFound, table.Name);
+                if (resolved == null) throw SqlErrors.At(table.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, table.Name);
                 PreparedDml info = PrepareDml(inner, resolved.DatabaseAlias);
                 string verb = inner switch
                 {
@@ -341,7 +337,7 @@ internal sealed partial class DravonixSession : IStatementDatabases
             case "synchronous": return ReadOnlyValue(pragma, DravonixValue.FromText(db.Database.Options.Synchronous.ToString().ToUpperInvariant()));
             case "rekey": return Rekey(pragma, db, context);
             case "reindex": return Reindex(pragma, context);
-            default: throw SqlErrors.At(pragma.Position, SqlErrorCode.UnknownPragma, EngineMessages.SqlUnknownPragma, pragma.Name);
+            default: throw SqlErrors.At(pragma.Position, SqlErrorCode.InvalidPragma, EngineMessages.SqlUnknownPragma, pragma.Name);
         }
     }
 
@@ -357,7 +353,7 @@ internal sealed partial class DravonixSession : IStatementDatabases
     }
 
     private string RequireArgument(PragmaStatement pragma) =>
-        PragmaText(pragma) ?? throw SqlErrors.At(pragma.Position, SqlErrorCode.UnknownPragma, EngineMessages.SqlPragmaNeedsArgument, pragma.Name);
+        PragmaText(pragma) ?? throw SqlErrors.At(pragma.Position, SqlErrorCode.InvalidPragma, EngineMessages.SqlPragmaNeedsArgument, pragma.Name);
 
     private static QueryResult Rows(IReadOnlyList<BoundOutputColumn> columns, List<DravonixValue[]> rows) =>
         new(columns, rows);
@@ -367,7 +363,7 @@ internal sealed partial class DravonixSession : IStatementDatabases
 
     private QueryResult ReadOnlyValue(PragmaStatement pragma, DravonixValue value)
     {
-        if (pragma.Value != null) throw SqlErrors.At(pragma.Position, SqlErrorCode.UnknownPragma, EngineMessages.SqlPragmaReadOnly, pragma.Name);
+        if (pragma.Value != null) throw SqlErrors.At(pragma.Position, SqlErrorCode.InvalidPragma, EngineMessages.SqlPragmaReadOnly, pragma.Name);
         return Rows([Column(pragma.Name.ToLowerInvariant(), value.Type)], [[value]]);
     }
 
@@ -375,7 +371,7 @@ internal sealed partial class DravonixSession : IStatementDatabases
     {
         string name = RequireArgument(pragma);
         ResolvedTable? table = FindTable(pragma.Schema, name, pragma.Position);
-        if (table == null) throw SqlErrors.At(pragma.Position, SqlErrorCode.NoSuchTable, EngineMessages.SqlTableNotFound, name);
+        if (table == null) throw SqlErrors.At(pragma.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, name);
         return table;
     }
 
@@ -454,7 +450,7 @@ internal sealed partial class DravonixSession : IStatementDatabases
             if (catalog.TryGetIndex(name, out IndexInfo found) && catalog.TryGetTable(found.TableName, out TableInfo table))
             { info = found; owner = table; break; }
         }
-        if (info == null || owner == null) throw SqlErrors.At(pragma.Position, SqlErrorCode.NoSuchTable, EngineMessages.SqlIndexNotFound, name);
+        if (info == null || owner == null) throw SqlErrors.At(pragma.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlIndexNotFound, name);
         var rows = new List<DravonixValue[]>();
         for (int i = 0; i < info.Columns.Count; i++)
         {

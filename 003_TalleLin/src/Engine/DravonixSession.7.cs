@@ -38,7 +38,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
     {
         "ON" or "TRUE" or "YES" or "1" => true,
         "NO" or "OFF" or "FALSE" or "0" => false,
-        _ => throw SqlErrors.At(pragma.Position, SqlErrorCode.Syntax, EngineMessages.SqlPragmaBadValue, text, pragma.Name)
+        _ => throw SqlErrors.At(pragma.Position, SqlErrorCode.InvalidPragma, EngineMessages.SqlPragmaBadValue, text, pragma.Name)
     };
 
     // ---- Pragmas over attached databases. ----
@@ -61,7 +61,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         // EnsureRead opens a read transaction if none is held, so the header values come from a
         // consistent snapshot.
         var header = EnsureRead(db).Header;
-        IReadOnlyList<DravonixValue[]> rows =
+        List<DravonixValue[]> rows =
         [
             [Text("file"), Text(db.Database.Path)],
             [Text("format_version"), Text(header.FormatVersion.ToString(System.Globalization.CultureInfo.InvariantCulture))],
@@ -139,7 +139,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 // The index tree is emptied in place at its existing root page. FillIndex then
                 // rebuilds every entry from the table rows, so the index is empty only between
                 // these two calls.
-                new BTree(attached.Transaction!.Pager, index.RootPage, BTreeKind.Index).Clear();
+                new BTree.BTree(attached.Transaction!.Pager, index.RootPage, BTreeKind.Index).Clear();
                 FillIndex(attached, table, index, context);
             }
         }
@@ -158,7 +158,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
         // The schema tree is verified first so the report survives partial damage.
         if (SchemaCatalog.IsInitialized(pager))
-            Verify(new BTree(pager, pager.Header.SchemaRootPage, BTreeKind.Table), "dravonix_schema", problems);
+            Verify(new BTree.BTree(pager, pager.Header.SchemaRootPage, BTreeKind.Table), "dravonix_schema", problems);
 
         // The WriteScope is used only to read every row through the table's write target, so index
         // predicates and expressions are evaluated exactly as writes evaluate them.
@@ -168,7 +168,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
             context.ThrowIfCancelled();
             // When a table tree fails its structural check, its rows and indexes are not read,
             // because a cursor over a damaged tree cannot be relied on.
-            if (!Verify(new BTree(pager, table.RootPage, BTreeKind.Table), table.Name, problems))
+            if (!Verify(new BTree.BTree(pager, table.RootPage, BTreeKind.Table), table.Name, problems))
                 continue;
             var target = GetWriteTarget(db.Alias, table);
             List<DravonixValue[]> rows;
@@ -188,7 +188,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
             // index's own predicate.
             foreach (var indexTarget in target.Indexes)
             {
-                var tree = new BTree(pager, indexTarget.Index.RootPage, BTreeKind.Index);
+                var tree = new BTree.BTree(pager, indexTarget.Index.RootPage, BTreeKind.Index);
                 // A structurally damaged index skips the count and lookup checks but still leaves
                 // its own report line.
                 if (!Verify(tree, indexTarget.Index.Name, problems))
@@ -239,7 +239,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
     /// Returns false and records the tree's name with the exception message when structural
     /// verification throws an EngineException. Other exception types propagate to the caller.
     /// </summary>
-    private static bool Verify(BTree tree, string name, List<string> problems)
+    private static bool Verify(BTree.BTree tree, string name, List<string> problems)
     {
         try { tree.Verify(); return true; }
         catch (EngineException ex) { problems.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, EngineMessages.IntegrityTree, name, ex.Message)); return false; }
@@ -293,7 +293,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         // A cached target is reused only when the schema version is unchanged and it was built
         // from this same TableInfo instance. A catalog reload that yields new table objects
         // therefore forces a rebuild even at the same version.
-        if (_targets.TryGetValue(key, out var existing) && existing.Schema == version && ReferenceEquals(existing.Target.Table, table))
+        if (_targets.TryGetValue(key, out var existing) && existing.Version == version && ReferenceEquals(existing.Target.Table, table))
             return existing.Target;
         var target = BuildTarget(db, catalog, table);
         _targets[key] = (version, target);
@@ -324,7 +324,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         }
         var checks = new (CheckConstraintInfo Info, Evaluator Expression)[binding.Checks.Count];
         for (var i = 0; i < checks.Length; i++)
-            checks[i] = (binding.Checks[i].Info, Planner.Compile(binding.Checks[i].Expression));
+            checks[i] = (binding.Checks[i].Meta, Planner.Compile(binding.Checks[i].Expr));
         var parents = new List<ParentLink>();
         foreach (var fk in table.ForeignKeys)
             parents.Add(ParentLinkFor(catalog, table, fk, indexTargets));

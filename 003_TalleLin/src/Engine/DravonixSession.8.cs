@@ -22,7 +22,6 @@ using TalleLin.Resources;
 using TalleLin.Sql;
 using TalleLin.Sql.Ast;
 using TalleLin.Storage;
-using TalleLin.Storage.Btree;
 
 namespace TalleLin.Engine;
 
@@ -178,7 +177,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
             }
         }
 
-        throw SqlErrors.At(position, SqlErrorCode.SavepointNotFound, EngineMessages.SavepointNotFound, name);
+        throw SqlErrors.At(position, SqlErrorCode.UnknownObject, EngineMessages.SavepointNotFound, name);
     }
 
     private void Release(string name, SourcePosition position)
@@ -306,12 +305,12 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
     private void CreateTrigger(CreateTriggerStatement create)
     {
         // The target database is the trigger's schema qualifier when given. Otherwise it is the
-        // database where the table name resolves, and an unresolved table raises SqlTableNotFound.
+        // database where the table name resolves, and an unresolved table raises UnknownObject.
         var target = create.Trigger.Schema is not null
             ? GetDatabase(create.Trigger.Schema, create.Trigger.Position)
             : FindTable(null, create.Table, create.Position)?.DatabaseAlias is { } alias
                 ? GetDatabase(alias, create.Position)
-                : throw SqlErrors.At(create.Position, SqlErrorCode.SqlTableNotFound, EngineMessages.SqlTableNotFound, create.Table);
+                : throw SqlErrors.At(create.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, create.Table);
         EnsureWrite(target);
         var catalog = GetCatalog(target);
         // The trigger name must not already be used by any catalog entry in the target database.
@@ -322,15 +321,15 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 return;
             }
 
-            throw SqlErrors.At(create.Trigger.Position, SqlErrorCode.ObjectAlreadyExists, EngineMessages.ObjectAlreadyExists, create.Trigger.Name);
+            throw SqlErrors.At(create.Trigger.Position, SqlErrorCode.ObjectExists, EngineMessages.ObjectAlreadyExists, create.Trigger.Name);
         }
 
-        // The table is looked up only in the target catalog. A view there gives SqlNotATable with
+        // The table is looked up only in the target catalog. A view there gives NotAllowedHere with
         // the view read-only message; anything else gives table-not-found.
         if (!catalog.TryGetTable(create.Table, out var table))
         {
             throw SqlErrors.At(create.Position,
-                catalog.TryGetView(create.Table, out _) ? SqlErrorCode.SqlNotATable : SqlErrorCode.SqlTableNotFound,
+                catalog.TryGetView(create.Table, out _) ? SqlErrorCode.NotAllowedHere : SqlErrorCode.UnknownObject,
                 catalog.TryGetView(create.Table, out _) ? EngineMessages.SqlViewReadOnly : EngineMessages.SqlTableNotFound,
                 create.Table);
         }
@@ -338,7 +337,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         if (table.IsSystem)
         {
             // Triggers on a system catalog table would fire inside schema DML and re-enter the catalog.
-            throw SqlErrors.At(create.Position, SqlErrorCode.SqlNotATable, EngineMessages.SqlSystemTableWrite, table.Name);
+            throw SqlErrors.At(create.Position, SqlErrorCode.SystemObject, EngineMessages.SqlSystemTableWrite, table.Name);
         }
 
         // UPDATE OF columns are checked here, because BuildProgram maps them with GetOrdinal and
@@ -347,7 +346,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         {
             if (table.GetOrdinal(column) < 0)
             {
-                throw SqlErrors.At(create.Position, SqlErrorCode.SqlColumnNotInTable, EngineMessages.SqlColumnNotInTable,
+                throw SqlErrors.At(create.Position, SqlErrorCode.UnknownColumn, EngineMessages.SqlColumnNotInTable,
                     column, table.Name);
             }
         }
@@ -428,7 +427,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 return;
             }
 
-            throw SqlErrors.At(drop.Trigger.Position, SqlErrorCode.SqlTableNotFound, EngineMessages.SqlTriggerNotFound, drop.Trigger.Name);
+            throw SqlErrors.At(drop.Trigger.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTriggerNotFound, drop.Trigger.Name);
         }
 
         // The write check applies to the database that actually holds the trigger.
@@ -575,7 +574,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
             // both.
             if (isNew && triggerEvent == TriggerEvent.Delete || !isNew && triggerEvent == TriggerEvent.Insert)
             {
-                throw SqlErrors.At(token.Position, SqlErrorCode.SqlTriggerRowMissing, EngineMessages.SqlTriggerRowMissing,
+                throw SqlErrors.At(token.Position, SqlErrorCode.InvalidClause, EngineMessages.SqlTriggerRowMissing,
                     token.Text.ToUpperInvariant(), trigger);
             }
 
@@ -590,7 +589,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
             if (ordinal < 0)
             {
-                throw SqlErrors.At(access.Position, SqlErrorCode.SqlColumnNotInTable, EngineMessages.SqlColumnNotInTable, access.Text, table.Name);
+                throw SqlErrors.At(access.Position, SqlErrorCode.UnknownColumn, EngineMessages.SqlColumnNotInTable, access.Text, table.Name);
             }
 
             // Finds where the column token ends in the source. For a quoted name, inner quotes are
@@ -823,7 +822,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
     private void CreateView(CreateViewStatement create)
     {
-        var target = CreationTarget(create.View.Schema, permanentRequired: false, create.View.Position);
+        var target = CreationTarget(create.View.Schema, temporary: false, create.View.Position);
         EnsureWrite(target);
         var catalog = GetCatalog(target);
         // The view name must not already be used by any catalog entry in the target database.
@@ -834,7 +833,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 return;
             }
 
-            throw SqlErrors.At(create.View.Position, SqlErrorCode.ObjectAlreadyExists, EngineMessages.ObjectAlreadyExists, create.View.Name);
+            throw SqlErrors.At(create.View.Position, SqlErrorCode.ObjectExists, EngineMessages.ObjectAlreadyExists, create.View.Name);
         }
 
         // Validate the body upfront so a broken view is rejected at definition time.
@@ -853,7 +852,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         var bound = binder.BindQuery(create.Select, new Scope(null));
         if (create.Columns.Count > 0 && create.Columns.Count != bound.Columns.Count)
         {
-            throw SqlErrors.At(create.Position, SqlErrorCode.SqlViewColumnCount, EngineMessages.SqlViewColumnCount,
+            throw SqlErrors.At(create.Position, SqlErrorCode.ColumnCountMismatch, EngineMessages.SqlViewColumnCount,
                 create.View.Name, create.Columns.Count, bound.Columns.Count);
         }
 
@@ -863,7 +862,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         {
             if (!seen.Add(column))
             {
-                throw SqlErrors.At(create.Position, SqlErrorCode.SqlDuplicateColumn, EngineMessages.SqlDuplicateColumn, column, create.View.Name);
+                throw SqlErrors.At(create.Position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlDuplicateColumn, column, create.View.Name);
             }
         }
 
@@ -901,7 +900,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 return;
             }
 
-            throw SqlErrors.At(drop.View.Position, SqlErrorCode.SqlTableNotFound, EngineMessages.SqlViewNotFound, drop.View.Name);
+            throw SqlErrors.At(drop.View.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlViewNotFound, drop.View.Name);
         }
 
         EnsureWrite(found);

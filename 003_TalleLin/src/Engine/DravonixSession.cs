@@ -15,17 +15,12 @@ using System.Text;
 using TalleLin.Catalog;
 using TalleLin.Execution;
 using TalleLin.Execution.Dml;
-using TalleLin.Execution.Planning;
-using TalleLin.Platform;
 using TalleLin.Planning.Logical;
 using TalleLin.Records;
-using TalleLin.Execution.Expressions;
 using TalleLin.Resources;
 using TalleLin.Sql;
 using TalleLin.Sql.Ast;
 using TalleLin.Storage;
-using TalleLin.Storage.Journal;
-using TalleLin.Storage.Wal;
 using TalleLin.Transactions;
 
 namespace TalleLin.Engine;
@@ -82,7 +77,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         var existing = FindExisting(alter.Table);
         if (existing is null)
         {
-            throw SqlErrors.At(alter.Table.Position, SqlErrorCode.TableNotFound, EngineMessages.SqlTableNotFound, alter.Table.Name);
+            throw SqlErrors.At(alter.Table.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, alter.Table.Name);
         }
 
         var (db, table) = existing.Value;
@@ -128,7 +123,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 {
                     if (SqlDependencies.Objects(trigger.Statement).Contains(table.Name))
                     {
-                        throw SqlErrors.At(position, SqlErrorCode.ObjectInUse, EngineMessages.SqlRenameUsedBy, table.Name, trigger.Name, string.Empty);
+                        throw SqlErrors.At(position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlRenameUsedBy, table.Name, trigger.Name, string.Empty);
                     }
                 }
 
@@ -146,14 +141,14 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 break;
             case AlterTableActionKind.DropColumn:
             {
-                // ColumnIndex throws ColumnNotFound when the column does not exist, so the later
+                // ColumnIndex throws UnknownColumn when the column does not exist, so the later
                 // steps can assume a valid position.
-                int index = ColumnIndex(columns, action.Column!, table.Name, position);
+                int ordinal = ColumnIndex(columns, action.Column!, table.Name, position);
                 // A table with one column cannot lose it, because the result would have no
                 // columns.
                 if (columns.Count == 1)
                 {
-                    throw SqlErrors.At(position, SqlErrorCode.ObjectInUse, EngineMessages.SqlDropLastColumn, table.Name);
+                    throw SqlErrors.At(position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlDropLastColumn, table.Name);
                 }
 
                 // Every table constraint, index WHERE clause, indexed column and indexed
@@ -163,7 +158,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 {
                     if (Uses(constraint, action.Column!))
                     {
-                        throw SqlErrors.At(position, SqlErrorCode.ObjectInUse, EngineMessages.SqlColumnInConstraint, action.Column!, constraint.Name ?? constraint.Kind.ToString());
+                        throw SqlErrors.At(position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlColumnInConstraint, action.Column!, constraint.Name ?? constraint.Kind.ToString());
                     }
                 }
 
@@ -171,22 +166,22 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 {
                     if (index.Where is not null && ExpressionUses(index.Where, action.Column!))
                     {
-                        throw SqlErrors.At(position, SqlErrorCode.ObjectInUse, EngineMessages.SqlColumnInIndex, action.Column!, index.Index.Name);
+                        throw SqlErrors.At(position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlColumnInIndex, action.Column!, index.Index.Name);
                     }
 
                     foreach (var indexed in index.Columns)
                     {
                         if (indexed.Expression is null ? indexed.Name.Equals(action.Column, StringComparison.OrdinalIgnoreCase) : ExpressionUses(indexed.Expression, action.Column!))
                         {
-                            throw SqlErrors.At(position, SqlErrorCode.ObjectInUse, EngineMessages.SqlColumnInIndex, action.Column!, index.Index.Name);
+                            throw SqlErrors.At(position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlColumnInIndex, action.Column!, index.Index.Name);
                         }
                     }
                 }
 
                 // The mapping key is the stored spelling of the name; the dictionary ignores case,
                 // so it matches the entry built from table.Columns.
-                mapping[columns[index].Name] = null;
-                columns.RemoveAt(index);
+                mapping[columns[ordinal].Name] = null;
+                columns.RemoveAt(ordinal);
                 break;
             }
             case AlterTableActionKind.RenameTable:
@@ -194,12 +189,12 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 // Renaming to the same name, even with different case, skips the duplicate check.
                 if (!renamedTable.Equals(table.Name, StringComparison.OrdinalIgnoreCase) && catalog.TryGetEntry(renamedTable, out _))
                 {
-                    throw SqlErrors.At(position, SqlErrorCode.DuplicateObject, EngineMessages.ObjectAlreadyExists, renamedTable);
+                    throw SqlErrors.At(position, SqlErrorCode.ObjectExists, EngineMessages.ObjectAlreadyExists, renamedTable);
                 }
 
                 if (IsReferenced(catalog, table))
                 {
-                    throw SqlErrors.At(position, SqlErrorCode.ObjectInUse, EngineMessages.SqlRenameReferenced, table.Name);
+                    throw SqlErrors.At(position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlRenameReferenced, table.Name);
                 }
 
                 break;
@@ -212,12 +207,12 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 // must not already belong to a column.
                 if (!from.Equals(to, StringComparison.OrdinalIgnoreCase) && ColumnIndexOrNone(columns, to) >= 0)
                 {
-                    throw SqlErrors.At(position, SqlErrorCode.DuplicateObject, EngineMessages.SqlDuplicateColumn, to!, table.Name);
+                    throw SqlErrors.At(position, SqlErrorCode.ObjectExists, EngineMessages.SqlDuplicateColumn, to!, table.Name);
                 }
 
                 if (IsReferenced(catalog, table))
                 {
-                    throw SqlErrors.At(position, SqlErrorCode.ObjectInUse, EngineMessages.SqlRenameReferenced, table.Name);
+                    throw SqlErrors.At(position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlRenameReferenced, table.Name);
                 }
 
                 mapping[from] = to;
@@ -277,7 +272,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 // lists and returns false when nothing matched, which becomes an error.
                 if (!DropConstraint(columns, constraints, action.Column!))
                 {
-                    throw SqlErrors.At(position, SqlErrorCode.TableNotFound, EngineMessages.SqlConstraintNotFound, action.Column!, table.Name);
+                    throw SqlErrors.At(position, SqlErrorCode.UnknownObject, EngineMessages.SqlConstraintNotFound, action.Column!, table.Name);
                 }
 
                 break;
@@ -304,7 +299,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
     private void Rebuild(SessionDatabase db, TableInfo table, CreateTableStatement statement, List<CreateIndexStatement> indexes, Dictionary<string, string?> mapping, ExecutionContext context)
     {
         SchemaCatalog catalog = GetCatalog(db);
-        WriteScope oldScope = new(context, GetWriteTarget, new(this));
+        WriteScope oldScope = new(context, GetWriteTarget, new SequenceStore(this));
         // All rows are read into memory before the drop, because the old storage is gone after
         // catalog.Drop. Each row holds the column values followed by the row id.
         List<DravonixValue[]> rows = oldScope.Writer(GetWriteTarget(db.Alias, table)).ReadAll();
@@ -342,7 +337,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         // Foreign key checks are off while rows are reinserted, so a row can refer to a row not
         // yet reinserted, such as a later row in a self-referencing table.
         context.ForeignKeys = false;
-        WriteScope scope = new(context, GetWriteTarget, new(this));
+        WriteScope scope = new(context, GetWriteTarget, new SequenceStore(this));
         TableWriter writer = scope.Writer(GetWriteTarget(db.Alias, newTable));
         var rebuilt = new List<DravonixValue[]>(rows.Count);
         try
@@ -412,7 +407,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
     private static int ColumnIndex(List<ColumnDefinition> columns, string name, string table, SourcePosition position)
     {
         int index = ColumnIndexOrNone(columns, name);
-        return index < 0 ? throw SqlErrors.At(position, SqlErrorCode.ColumnNotFound, EngineMessages.SqlColumnNotInTable, name, table) : index;
+        return index < 0 ? throw SqlErrors.At(position, SqlErrorCode.UnknownColumn, EngineMessages.SqlColumnNotInTable, name, table) : index;
     }
 
     /// <summary>
@@ -487,7 +482,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
             return false;
         }
 
-        TokenKind next = i + 1 < tokens.Count ? tokens[i + 1].Kind : TokenKind.EndOfFile;
+        TokenKind next = i + 1 < tokens.Count ? tokens[i + 1].Kind : TokenKind.EndOfInput;
         return next is not TokenKind.LeftParen and not TokenKind.Dot;
     }
 

@@ -67,7 +67,7 @@ internal sealed class QueryResult : IDisposable
 		_batch = prepared.RentBatch();
 	}
 
-	internal QueryResult(IReadOnlyList<BoundOutputColumn> columns, List<DravonixValue[]> rows, long recordsAffected)
+	internal QueryResult(IReadOnlyList<BoundOutputColumn> columns, List<DravonixValue[]> rows, long recordsAffected = -1)
 	{
 		Columns = columns;
 		_rows = rows;
@@ -77,7 +77,7 @@ internal sealed class QueryResult : IDisposable
 	/// <summary>
 	/// A result with no columns and no rows, carrying only a count of affected records.
 	/// </summary>
-	public static QueryResult Empty(long recordsAffected) =>
+	public static QueryResult Empty(long recordsAffected = -1) =>
 		new(Array.Empty<BoundOutputColumn>(), NoRows, recordsAffected);
 
 	/// <summary>

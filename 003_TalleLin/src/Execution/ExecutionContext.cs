@@ -10,7 +10,6 @@ using TalleLin.Storage;
 
 namespace TalleLin.Execution;
 
-using TalleLin.Diagnostics;
 
 /// <summary>
 /// Mutable per-execution state: parameter values, the correlated-outer-row stack, and the counters behind

@@ -500,7 +500,7 @@ internal static class ExpressionCompiler
         // operand, the pattern and the escape.
         if (value.Type != DravonixType.Text)
         {
-            throw SqlErrors.At(position, SqlErrorCode.InvalidOperatorType, TalleLin.Resources.EngineMessages.SqlOperatorType, "LIKE", ColumnType.SqlName(value.Type));
+            throw SqlErrors.At(position, SqlErrorCode.TypeMismatch, TalleLin.Resources.EngineMessages.SqlOperatorType, "LIKE", ColumnType.SqlName(value.Type));
         }
     }
 
@@ -534,7 +534,7 @@ internal static class ExpressionCompiler
         var whens = new (Evaluator When, Evaluator Then, SourcePosition WhenPosition)[@case.Whens.Count];
         for (var i = 0; i < whens.Length; i++)
         {
-            whens[i] = (Compile(@case.Whens[i].When), Compile(@case.Whens[i].Then), @case.Whens[i].When.Position);
+            whens[i] = (Compile(@case.Whens[i].When), Compile(@case.Whens[i].Result), @case.Whens[i].When.Position);
         }
 
         // Without an ELSE, the result is NULL when no branch is chosen, and that NULL is returned

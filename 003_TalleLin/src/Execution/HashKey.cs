@@ -37,6 +37,23 @@ internal static partial class HashKey
         => Encode(new ReadOnlySpan<DravonixValue>(in value), new ReadOnlySpan<HashKeyColumn>(in column));
 
     /// <summary>
+    /// Encodes several columns' values as one key, each under its own column's equality. Every part
+    /// starts with its tag and the encoder's forms are self-delimiting, so the parts cannot run into
+    /// each other.
+    /// </summary>
+    public static byte[] Encode(ReadOnlySpan<DravonixValue> values, ReadOnlySpan<HashKeyColumn> columns)
+    {
+        var size = 0;
+        for (var i = 0; i < values.Length; i++)
+            size += 1 + MaxSize(values[i], columns[i].Collation);
+        Span<byte> buffer = size <= 256 ? stackalloc byte[size] : new byte[size];
+        var length = 0;
+        for (var i = 0; i < values.Length; i++)
+            length += Write(values[i], columns[i], buffer[length..]);
+        return buffer[..length].ToArray();
+    }
+
+    /// <summary>
     /// Text is sized by its collation's sort-key bound rather than its UTF-8 length, because the
     /// sort key is what Write encodes; a null adds no encoder bytes at all.
     /// </summary>
@@ -63,7 +80,7 @@ internal static partial class HashKey
         var encoder = new KeyEncoder(destination[1..]);
         switch (value.Type)
         {
-            case DravonixType.Integer or DravonixType.Decimal when column.Normalization is KeyNormalization.None:
+            case DravonixType.Integer or DravonixType.Decimal when column.Normalization is KeyNormalization.Exact:
                 destination[0] = TagNumber;
                 encoder.WriteDecimal(value.Type is DravonixType.Integer ? value.AsInt64() : value.AsDecimal());
                 break;

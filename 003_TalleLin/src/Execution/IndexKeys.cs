@@ -8,6 +8,7 @@
  */
 using TalleLin.BTree;
 using TalleLin.Catalog;
+using TalleLin.Collations;
 using TalleLin.Engine;
 using TalleLin.Records;
 using TalleLin.Resources;
@@ -48,6 +49,31 @@ internal static partial class IndexKeys
         for (var i = 0; i < ordinals.Length; i++)
             values[i] = row[ordinals[i]];
         return Prefix(index.Columns, values);
+    }
+
+    /// <summary>The key of one row of a plain index: its column parts, then the 8-byte rowid.</summary>
+    public static byte[] ForRow(IndexInfo index, int[] ordinals, DravonixValue[] row, long rowId)
+    {
+        var prefix = Prefix(index, ordinals, row);
+        var key = new byte[prefix.Length + KeyEncoder.RowIdLength];
+        prefix.CopyTo(key, 0);
+        KeyEncoder.EncodeRowId(rowId, key.AsSpan(prefix.Length));
+        return key;
+    }
+
+    /// <summary>
+    /// Encodes the first values.Length columns of an index, without a rowid: a seek prefix, or a
+    /// unique key's value part.
+    /// </summary>
+    public static byte[] Prefix(IReadOnlyList<IndexColumn> columns, ReadOnlySpan<DravonixValue> values)
+    {
+        var size = 0;
+        for (var i = 0; i < values.Length; i++)
+            size += MaxSize(values[i], columns[i].Collation);
+        var encoder = new KeyEncoder(new byte[size]);
+        for (var i = 0; i < values.Length; i++)
+            Write(ref encoder, values[i], columns[i]);
+        return encoder.Written.ToArray();
     }
 
     /// <summary>
@@ -99,7 +125,7 @@ internal static partial class IndexKeys
                     return SeekValue.Exact;
                 }
 
-                if (role is SeekRole.None) // an equality on a non-whole value matches nothing
+                if (role is SeekRole.Equal) // an equality on a non-whole value matches nothing
                     return SeekValue.NoMatch;
 
                 // Round OUTWARD: the bound moves to the whole number outside it, so no row that

@@ -5,7 +5,6 @@
  */
 using TalleLin.Catalog;
 using TalleLin.Records;
-using TalleLin.Storage.BTree;
 
 namespace TalleLin.Execution;
 
@@ -39,6 +38,20 @@ internal sealed class TableDecoder
         // its slice is copied into this zero-based buffer. The extra element holds the row
         // identifier slot.
         _local = virtuals.Length > 0 && offset > 0 ? new DravonixValue[table.Columns.Count + 1] : null;
+    }
+
+    /// <summary>
+    /// Decodes the wanted columns of a stored record into the table's slice of the row, then
+    /// finishes it. A record holds one value per table column in table order; a column added after
+    /// the record was written is missing from it and takes its stored default.
+    /// </summary>
+    public void Decode(ReadOnlySpan<byte> record, long rowId, DravonixValue[] row, ExecutionContext context)
+    {
+        var count = RecordReader.ReadColumnCount(record);
+        var reader = new RecordReader(record, count <= 64 ? stackalloc RecordColumn[count] : new RecordColumn[count]);
+        foreach (var ordinal in _ordinals)
+            row[_offset + ordinal] = ordinal < reader.ColumnCount ? reader.GetValue(ordinal) : _defaults[ordinal];
+        Finish(rowId, row, context);
     }
 
     /// <summary>

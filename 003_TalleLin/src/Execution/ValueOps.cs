@@ -133,7 +133,7 @@ internal static class ValueOps
     {
         if (double.IsNaN(value) || value is > (double)decimal.MaxValue or < (double)decimal.MinValue)
         {
-            throw SqlErrors.At(position, SqlErrorCode.NumericOverflow, EngineMessages.SqlDecimalOverflow,
+            throw SqlErrors.At(position, SqlErrorCode.ArithmeticError, EngineMessages.SqlDecimalOverflow,
                 "REAL → DECIMAL");
         }
 
@@ -188,7 +188,7 @@ internal static class ValueOps
         }
         catch (OverflowException)
         {
-            throw SqlErrors.At(position, SqlErrorCode.NumericOverflow, EngineMessages.SqlIntegerOverflow, op.ToString());
+            throw SqlErrors.At(position, SqlErrorCode.ArithmeticError, EngineMessages.SqlIntegerOverflow, op.ToString());
         }
     }
 
@@ -211,7 +211,7 @@ internal static class ValueOps
         }
         catch (OverflowException)
         {
-            throw SqlErrors.At(position, SqlErrorCode.NumericOverflow, EngineMessages.SqlDecimalOverflow, op.ToString());
+            throw SqlErrors.At(position, SqlErrorCode.ArithmeticError, EngineMessages.SqlDecimalOverflow, op.ToString());
         }
     }
 
@@ -231,7 +231,7 @@ internal static class ValueOps
         };
         if (!double.IsFinite(value))
         {
-            throw SqlErrors.At(position, SqlErrorCode.NumericOverflow, EngineMessages.SqlDecimalOverflow, op.ToString());
+            throw SqlErrors.At(position, SqlErrorCode.ArithmeticError, EngineMessages.SqlDecimalOverflow, op.ToString());
         }
 
         return DravonixValue.FromDouble(value);
@@ -246,7 +246,7 @@ internal static class ValueOps
         return value.Type switch
         {
             DravonixType.Integer when value.AsInt64() != long.MinValue => DravonixValue.FromInt64(-value.AsInt64()),
-            DravonixType.Integer => throw SqlErrors.At(position, SqlErrorCode.NumericOverflow, EngineMessages.SqlIntegerOverflow, "-"),
+            DravonixType.Integer => throw SqlErrors.At(position, SqlErrorCode.ArithmeticError, EngineMessages.SqlIntegerOverflow, "-"),
             DravonixType.Decimal => DravonixValue.FromDecimal(-value.AsDecimal()),
             DravonixType.Real => DravonixValue.FromDouble(-value.AsDouble()),
             _ => throw SqlErrors.At(position, SqlErrorCode.TypeMismatch, EngineMessages.SqlOperatorType, "-", ColumnType.SqlName(value.Type))
@@ -374,15 +374,15 @@ internal static class ValueOps
         }
         catch (FormatException)
         {
-            throw SqlErrors.At(position, SqlErrorCode.CastFailed, EngineMessages.SqlCastFailed, Shorten(ToText(value)), type.ToSql());
+            throw SqlErrors.At(position, SqlErrorCode.ConversionFailed, EngineMessages.SqlCastFailed, Shorten(ToText(value)), type.ToSql());
         }
         catch (OverflowException)
         {
-            throw SqlErrors.At(position, SqlErrorCode.CastFailed, EngineMessages.SqlCastFailed, Shorten(ToText(value)), type.ToSql());
+            throw SqlErrors.At(position, SqlErrorCode.ConversionFailed, EngineMessages.SqlCastFailed, Shorten(ToText(value)), type.ToSql());
         }
         catch (EngineException exception) when (exception.Kind == EngineErrorKind.Constraint)
         {
-            throw SqlErrors.At(position, SqlErrorCode.CastFailed, EngineMessages.SqlCastFailed, Shorten(ToText(value)), type.ToSql());
+            throw SqlErrors.At(position, SqlErrorCode.ConversionFailed, EngineMessages.SqlCastFailed, Shorten(ToText(value)), type.ToSql());
         }
     }
 

@@ -373,6 +373,6 @@ internal sealed class FullTextQuery
         /// The error carries the whole query text and the position given to Get, not the offset
         /// where parsing stopped.
         /// </summary>
-        private EngineException Bad() => SqlErrors.At(_at, SqlErrorCode.GenericError, EngineMessages.SqlFtsBadQuery, _text);
+        private EngineException Bad() => SqlErrors.At(_at, SqlErrorCode.InvalidArgument, EngineMessages.SqlFtsBadQuery, _text);
     }
 }

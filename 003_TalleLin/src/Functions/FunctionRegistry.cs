@@ -25,8 +25,6 @@ using TalleLin.Planning.Bound;
 using TalleLin.Records;
 using TalleLin.Resources;
 using TalleLin.Sql;
-using TalleLin.Text;
-using TalleLin.Values;
 using static TalleLin.Functions.FunctionTypes;
 
 namespace TalleLin.Functions;
@@ -324,7 +322,7 @@ internal static partial class FunctionRegistry
     private static DravonixValue Abs(ReadOnlySpan<DravonixValue> a, SourcePosition position) => a[0].Type switch
     {
         DravonixType.Integer => a[0].AsInt64() != long.MinValue ? DravonixValue.FromInt64(Math.Abs(a[0].AsInt64()))
-            : throw SqlErrors.At(position, SqlErrorCode.IntegerOverflow, EngineMessages.SqlIntegerOverflow, "ABS"),
+            : throw SqlErrors.At(position, SqlErrorCode.ArithmeticError, EngineMessages.SqlIntegerOverflow, "ABS"),
         DravonixType.Decimal => DravonixValue.FromDecimal(Math.Abs(a[0].AsDecimal())),
         DravonixType.Real => DravonixValue.FromDouble(Math.Abs(a[0].AsDouble())),
         _ => throw TypeError("ABS", a[0], position),
@@ -389,7 +387,7 @@ internal static partial class FunctionRegistry
         // Text is tried first as an exact, trimmed year-month-day string. If that fails, a general
         // invariant parse is tried, which assumes UTC when no offset is given and converts any
         // stated offset to UTC before the day is taken, so an offset can move the result to the
-        // neighbouring day. Text that neither parse accepts raises CastFailed, and non-date,
+        // neighbouring day. Text that neither parse accepts raises ConversionFailed, and non-date,
         // non-text values raise an argument-type error.
         return value.Type switch
         {
@@ -401,7 +399,7 @@ internal static partial class FunctionRegistry
             DravonixType.Text when DateTime.TryParse(value.AsString(), CultureInfo.InvariantCulture,
                 DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime moment) =>
                 DravonixValue.FromDate(DateOnly.FromDateTime(moment)),
-            DravonixType.Text => throw SqlErrors.At(position, SqlErrorCode.CastFailed, EngineMessages.SqlCastFailed, value.AsString(), "DATE"),
+            DravonixType.Text => throw SqlErrors.At(position, SqlErrorCode.ConversionFailed, EngineMessages.SqlCastFailed, value.AsString(), "DATE"),
             _ => throw TypeError("DATE", value, position),
         };
     }
@@ -411,7 +409,7 @@ internal static partial class FunctionRegistry
     /// argument 1 and reports the value's SQL type name.
     /// </summary>
     private static EngineException TypeError(string name, in DravonixValue value, SourcePosition position) =>
-        SqlErrors.At(position, SqlErrorCode.ArgumentType, EngineMessages.SqlArgumentType,
+        SqlErrors.At(position, SqlErrorCode.TypeMismatch, EngineMessages.SqlArgumentType,
             1, name, ColumnType.SqlName(value.Type), EngineMessages.SqlExpectedNumber);
 
     #endregion
@@ -630,7 +628,7 @@ internal static partial class FunctionRegistry
 
     /// <summary>
     /// On a cache miss the pattern is compiled with the timeout, and an invalid pattern becomes an
-    /// SQL ArgumentValue error that carries the parser's message. Two threads can compile the same
+    /// SQL InvalidArgument error that carries the parser's message. Two threads can compile the same
     /// pattern at once; the last write wins, and both results are usable.
     /// </summary>
     private static Regex GetRegex(string name, string pattern, RegexOptions options, SourcePosition position)
@@ -646,7 +644,7 @@ internal static partial class FunctionRegistry
         }
         catch (ArgumentException exception)
         {
-            throw SqlErrors.At(position, SqlErrorCode.ArgumentValue, EngineMessages.SqlRegexInvalid, name, pattern, exception.Message);
+            throw SqlErrors.At(position, SqlErrorCode.InvalidArgument, EngineMessages.SqlRegexInvalid, name, pattern, exception.Message);
         }
         // Once 64 patterns are cached, the whole cache is emptied before the new one is added,
         // which bounds the cache's memory without tracking usage.
@@ -662,7 +660,7 @@ internal static partial class FunctionRegistry
     /// seconds.
     /// </summary>
     private static EngineException RegexTimedOut(string name, SourcePosition position) =>
-        SqlErrors.At(position, SqlErrorCode.ArgumentValue, EngineMessages.SqlRegexTimeout, name, RegexTimeout.TotalSeconds);
+        SqlErrors.At(position, SqlErrorCode.InvalidArgument, EngineMessages.SqlRegexTimeout, name, RegexTimeout.TotalSeconds);
 
     private static void AddDates(List<ScalarFunction> list)
     {
@@ -742,18 +740,18 @@ internal static partial class FunctionRegistry
         DravonixType.Date => v.AsDate().ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc),
         DravonixType.Text when DateTime.TryParse(v.AsString(), CultureInfo.InvariantCulture,
             DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime moment) => moment,
-        _ when v.Type == DravonixType.Text => throw SqlErrors.At(position, SqlErrorCode.CastFailed,
+        _ when v.Type == DravonixType.Text => throw SqlErrors.At(position, SqlErrorCode.ConversionFailed,
             EngineMessages.SqlCastFailed, v.AsString(), "DATETIME"),
-        _ => throw SqlErrors.At(position, SqlErrorCode.ArgumentType, EngineMessages.SqlArgumentType,
+        _ => throw SqlErrors.At(position, SqlErrorCode.TypeMismatch, EngineMessages.SqlArgumentType,
             1, name, ColumnType.SqlName(v.Type), EngineMessages.SqlExpectedDate),
     };
 
     /// <summary>
-    /// Turns an unrecognized part name into an SQL ArgumentValue error that names the function and
+    /// Turns an unrecognized part name into an SQL InvalidArgument error that names the function and
     /// the text given.
     /// </summary>
     private static DatePart ParsePart(string name, string text, SourcePosition position) =>
-        TryParsePart(text) ?? throw SqlErrors.At(position, SqlErrorCode.ArgumentValue, EngineMessages.SqlDatePartUnknown, name, text);
+        TryParsePart(text) ?? throw SqlErrors.At(position, SqlErrorCode.InvalidArgument, EngineMessages.SqlDatePartUnknown, name, text);
 
     /// <summary>
     /// Matching trims and lower-cases first, so " Month " and "MM" both give Month. The single
@@ -915,7 +913,7 @@ internal static partial class FunctionRegistry
         // arguments and fails at planning time.
         if (args.Count % 2 != 0)
         {
-            throw SqlErrors.At(position, SqlErrorCode.ArgumentCount, EngineMessages.SqlJsonObjectPairs, name);
+            throw SqlErrors.At(position, SqlErrorCode.WrongArgumentCount, EngineMessages.SqlJsonObjectPairs, name);
         }
         // Only the keys at even positions are checked; the values may be of any type.
         for (int index = 0; index < args.Count; index += 2)
@@ -931,7 +929,7 @@ internal static partial class FunctionRegistry
         // '$.a', 1) has three arguments, and a fourth argument without its value fails here.
         if (args.Count % 2 == 0)
         {
-            throw SqlErrors.At(position, SqlErrorCode.ArgumentCount, EngineMessages.SqlJsonEditPairs, name);
+            throw SqlErrors.At(position, SqlErrorCode.WrongArgumentCount, EngineMessages.SqlJsonEditPairs, name);
         }
         RequireText(name, args, 0);
         // Only the path positions 1, 3, 5 and so on are checked; the value positions accept any

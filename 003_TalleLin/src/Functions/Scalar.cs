@@ -55,7 +55,7 @@ internal static class FunctionTypes
         // in any position; only a typed argument that fails ok raises the mismatch.
         if (!ok && argument.Type != DravonixType.Null)
         {
-            throw SqlErrors.At(argument.Position, SqlErrorCode.DatatypeMismatch,
+            throw SqlErrors.At(argument.Position, SqlErrorCode.TypeMismatch,
                 EngineMessages.SqlArgumentType, index + 1, name, ColumnType.SqlName(argument.Type), expected);
         }
     }
@@ -104,9 +104,9 @@ internal static class FunctionTypes
             return DravonixType.DateTime;
         }
 
-        // Text with a number, or any other unlike pair, is a DatatypeMismatch naming the what
+        // Text with a number, or any other unlike pair, is a TypeMismatch naming the what
         // context and both SQL types, reported at the position of the value that brought in b.
-        throw SqlErrors.At(position, SqlErrorCode.DatatypeMismatch,
+        throw SqlErrors.At(position, SqlErrorCode.TypeMismatch,
             EngineMessages.SqlIncompatibleTypes, what, ColumnType.SqlName(a), ColumnType.SqlName(b));
     }
 
@@ -196,7 +196,7 @@ internal static class JsonSupport
     {
         string text = value.AsString();
         // JsonNode.Parse yields a null root for the text null, which the Document holds like any
-        // other root; only a JsonException is turned into a JsonMalformed error naming the
+        // other root; only a JsonException is turned into an InvalidArgument error naming the
         // function.
         try
         {
@@ -204,12 +204,12 @@ internal static class JsonSupport
         }
         catch (JsonException)
         {
-            throw SqlErrors.At(position, SqlErrorCode.JsonMalformed, EngineMessages.SqlJsonMalformed, function);
+            throw SqlErrors.At(position, SqlErrorCode.InvalidArgument, EngineMessages.SqlJsonMalformed, function);
         }
     }
 
     // Whether a text value is JSON at all; IS JSON is a predicate, so a failure is "no", not an error.
-    public static bool IsValid(string text)
+    public static bool Valid(string text)
     {
         // Uses the same DocumentOptions as Parse, so IS JSON accepts exactly the documents the
         // other functions can open; the JsonDocument is disposed at once because only success
@@ -230,6 +230,9 @@ internal static class JsonSupport
     /// </summary>
     public static string Write(JsonNode? node, bool indented = false)
         => node?.ToJsonString(indented ? Pretty : Compact) ?? "null";
+
+    // A text as a JSON string literal, quoted and escaped the way Write escapes strings.
+    public static string Quote(string text) => Write(JsonValue.Create(text));
 
     // A path is the portable subset of the standard path language -- `$`, dotted names, quoted names
     // and bracketed indexes, with `$#` the end of an array. An integer is an array index (negative
@@ -351,7 +354,7 @@ internal static class JsonSupport
     }
 
     private static EngineException BadPath(string path, string function, SourcePosition position)
-        => SqlErrors.At(position, SqlErrorCode.JsonBadPath, EngineMessages.SqlJsonBadPath, path, function);
+        => SqlErrors.At(position, SqlErrorCode.InvalidArgument, EngineMessages.SqlJsonBadPath, path, function);
 
     // Follows a path of property names and array indexes into the document; missing is an answer, not
     // an error, so the caller can choose the default or the PATH_NOT_FOUND response.

@@ -19,7 +19,7 @@ internal sealed class OrderRequest
     private OrderRequest(List<(int StorageOrdinal, bool Descending, CollationKind Collation)> terms)
         => Terms = terms;
 
-    public IReadOnlyList<(int StorageOrdinal, bool Descending, CollationKind Collation)> Terms { get; }
+    public IReadOnlyList<(int Column, bool Descending, CollationKind Collation)> Terms { get; }
 
     public static OrderRequest? Create(
         BoundSelectCore core,

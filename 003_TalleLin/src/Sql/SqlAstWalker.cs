@@ -13,7 +13,7 @@ namespace TalleLin.Sql;
 internal static class SqlAstWalker
 {
     /// <summary>Whether any expression in the tree satisfies the predicate, reporting it.</summary>
-    public static bool Any(SqlExpression expression, Func<SqlExpression, bool> predicate, out SqlExpression? found)
+    public static bool Any(this SqlExpression expression, Func<SqlExpression, bool> predicate, out SqlExpression? found)
     {
         // An explicit stack replaces recursion, so very deep nesting cannot overflow the call
         // stack. Children are pushed in order and popped in reverse, so siblings are visited

@@ -437,7 +437,7 @@ internal sealed class SqlParser
 
     /// <summary>
     /// Builds but does not throw the error; callers write throw Unexpected(...). At end of input it
-    /// uses UnexpectedEndOfSql with the expectation only, otherwise SyntaxError with the
+    /// uses UnexpectedEnd with the expectation only, otherwise UnexpectedToken with the
     /// expectation and a description of the token found.
     /// </summary>
     private EngineException Unexpected(string expected)
@@ -445,10 +445,10 @@ internal sealed class SqlParser
         Token token = Current;
         if (token.Kind == TokenKind.EndOfInput)
         {
-            return SqlErrors.At(token.Position, SqlErrorCode.UnexpectedEndOfSql, EngineMessages.SqlUnexpectedEnd, expected);
+            return SqlErrors.At(token.Position, SqlErrorCode.UnexpectedEnd, EngineMessages.SqlUnexpectedEnd, expected);
         }
 
-        return SqlErrors.At(token.Position, SqlErrorCode.SyntaxError, EngineMessages.SqlExpected, expected, SqlErrors.Describe(token));
+        return SqlErrors.At(token.Position, SqlErrorCode.UnexpectedToken, EngineMessages.SqlExpected, expected, SqlErrors.Describe(token));
     }
 
     /// <summary>
@@ -456,7 +456,7 @@ internal sealed class SqlParser
     /// INSERT OR FAIL.
     /// </summary>
     private static EngineException NotSupported(in Token token, string feature) =>
-        SqlErrors.At(token.Position, SqlErrorCode.NotSupportedSyntax, EngineMessages.SqlNotSupported, feature);
+        SqlErrors.At(token.Position, SqlErrorCode.NotSupported, EngineMessages.SqlNotSupported, feature);
 
     /// <summary>
     /// Every caller pairs this with Leave in a finally. The counter check runs first, so an
@@ -632,7 +632,7 @@ internal sealed class SqlParser
         // here, reported at the CREATE keyword.
         if (columns.Count == 0)
         {
-            throw SqlErrors.At(position, SqlErrorCode.SyntaxError, EngineMessages.SqlExpected, EngineMessages.SqlWhatColumn, ")");
+            throw SqlErrors.At(position, SqlErrorCode.UnexpectedToken, EngineMessages.SqlExpected, EngineMessages.SqlWhatColumn, ")");
         }
 
         // WITHOUT ROWID and STRICT table options are not supported: they fail with 1103.
@@ -1324,7 +1324,7 @@ internal sealed class SqlParser
         // "BEGIN END" parses but is rejected, reported at the trigger name.
         if (body.Count == 0)
         {
-            throw SqlErrors.At(trigger.Position, SqlErrorCode.TriggerBodyEmpty, EngineMessages.SqlTriggerEmpty, trigger.Name);
+            throw SqlErrors.At(trigger.Position, SqlErrorCode.InvalidClause, EngineMessages.SqlTriggerEmpty, trigger.Name);
         }
 
         return new CreateTriggerStatement(position)
@@ -1725,7 +1725,7 @@ internal sealed class SqlParser
                 continue;
             }
 
-            if (Current.Kind is TokenKind.Arrow or TokenKind.ArrowArrow)
+            if (Current.Kind is TokenKind.Arrow or TokenKind.DoubleArrow)
             {
                 Token token = Advance();
                 string functionName = token.Kind == TokenKind.Arrow ? "JSON_QUERY" : "JSON_EXTRACT";
@@ -2053,7 +2053,7 @@ internal sealed class SqlParser
         {
             // OVER named-window is not supported: reject with a precise diagnostic rather than an
             // ambiguous syntax error.
-            throw SqlErrors.At(Current.Position, SqlErrorCode.NotSupportedSyntax, EngineMessages.SqlNotSupported, EngineMessages.SqlFeatureNamedWindow);
+            throw SqlErrors.At(Current.Position, SqlErrorCode.NotSupported, EngineMessages.SqlNotSupported, EngineMessages.SqlFeatureNamedWindow);
         }
 
         return Track(new FunctionCallExpression(name.Position, name.Text.ToUpperInvariant(), arguments, distinct, star)
@@ -2080,7 +2080,7 @@ internal sealed class SqlParser
             Token refName = Current;
             if (!refName.IsKeyword("PARTITION") && !refName.IsKeyword("ORDER") && !refName.IsKeyword("ROWS") && !refName.IsKeyword("RANGE") && !refName.IsKeyword("GROUPS"))
             {
-                throw SqlErrors.At(refName.Position, SqlErrorCode.NotSupportedSyntax, EngineMessages.SqlNotSupported, EngineMessages.SqlFeatureNamedWindow);
+                throw SqlErrors.At(refName.Position, SqlErrorCode.NotSupported, EngineMessages.SqlNotSupported, EngineMessages.SqlFeatureNamedWindow);
             }
         }
 
@@ -2219,7 +2219,7 @@ internal sealed class SqlParser
 
         if (action is not ("IGNORE" or "ABORT" or "FAIL" or "ROLLBACK"))
         {
-            throw SqlErrors.At(actionToken.Position, SqlErrorCode.SyntaxError, EngineMessages.SqlExpected, "IGNORE, ABORT, FAIL, ROLLBACK", SqlErrors.Describe(actionToken));
+            throw SqlErrors.At(actionToken.Position, SqlErrorCode.UnexpectedToken, EngineMessages.SqlExpected, "IGNORE, ABORT, FAIL, ROLLBACK", SqlErrors.Describe(actionToken));
         }
 
         var arguments = new List<SqlExpression> { new LiteralExpression(actionToken.Position, DravonixValue.FromText(action)) };
@@ -2987,7 +2987,7 @@ internal sealed class SqlParser
         if (upsert is not null && conflict != InsertConflict.Abort)
         {
             string mode = conflict == InsertConflict.Ignore ? "INSERT OR IGNORE ... ON CONFLICT" : "INSERT OR REPLACE ... ON CONFLICT";
-            throw SqlErrors.At(upsert.Position, SqlErrorCode.NotSupportedSyntax, EngineMessages.SqlNotSupported, mode);
+            throw SqlErrors.At(upsert.Position, SqlErrorCode.NotSupported, EngineMessages.SqlNotSupported, mode);
         }
 
         // RETURNING is read last, after any ON CONFLICT clause.
@@ -3135,7 +3135,7 @@ internal sealed class SqlParser
         pragmaName = pragmaName.ToLowerInvariant();
         if (Accept(TokenKind.Equal))
         {
-            return new PragmaStatement(position, schema, pragmaName, ParsePragmaValue(), twoArgument: false);
+            return new PragmaStatement(position, schema, pragmaName, ParsePragmaValue(), isCall: false);
         }
 
         if (Accept(TokenKind.LeftParen))
@@ -3143,10 +3143,10 @@ internal sealed class SqlParser
             // PRAGMA name(value): the parenthesized form of PRAGMA name = value.
             SqlExpression value = ParsePragmaValue();
             Expect(TokenKind.RightParen);
-            return new PragmaStatement(position, schema, pragmaName, value, twoArgument: true);
+            return new PragmaStatement(position, schema, pragmaName, value, isCall: true);
         }
 
-        return new PragmaStatement(position, schema, pragmaName, null, twoArgument: false);
+        return new PragmaStatement(position, schema, pragmaName, null, isCall: false);
     }
 
     private SqlExpression ParsePragmaValue()

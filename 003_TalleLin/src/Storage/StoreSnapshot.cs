@@ -11,7 +11,7 @@ namespace TalleLin.Storage;
 /// <summary>A self-contained view: reads check the store's versions first, then fall through to the committed main file, so a reader never walks the WAL linearly.</summary>
 internal sealed class StoreSnapshot
 {
-    public StoreSnapshot(uint maxFrame, FileHeader header, PageCipher cipher)
+    public StoreSnapshot(uint maxFrame, FileHeader header, PageCipher? cipher)
     {
         MaxFrame = maxFrame;
         Header = header;
@@ -22,5 +22,5 @@ internal sealed class StoreSnapshot
 
     public FileHeader Header { get; }
 
-    public PageCipher Cipher { get; }
+    public PageCipher? Cipher { get; }
 }

@@ -40,7 +40,7 @@ internal sealed class SumState(bool average) : AggregateState
         _count++;
         var type = value.Type;
         if (!ValueOps.IsNumeric(type))
-            throw SqlErrors.At(position, SqlErrorCode.InvalidOperandType, EngineMessages.SqlOperatorType, average ? "AVG" : "SUM", ColumnType.SqlName(type));
+            throw SqlErrors.At(position, SqlErrorCode.TypeMismatch, EngineMessages.SqlOperatorType, average ? "AVG" : "SUM", ColumnType.SqlName(type));
         // AVG accumulates integers as decimal so the final division keeps its fraction: 1 and 2
         // give 3 / 2 = 1.5 rather than 1.
         if (average && type == DravonixType.Integer) type = DravonixType.Decimal;
@@ -62,7 +62,7 @@ internal sealed class SumState(bool average) : AggregateState
         }
         catch (OverflowException)
         {
-            throw SqlErrors.At(position, SqlErrorCode.ArithmeticOverflow,
+            throw SqlErrors.At(position, SqlErrorCode.ArithmeticError,
                 _mode == DravonixType.Integer ? EngineMessages.SqlIntegerOverflow : EngineMessages.SqlDecimalOverflow,
                 average ? "AVG" : "SUM");
         }

@@ -5,7 +5,6 @@
 using TalleLin.Catalog;
 using TalleLin.Planning;
 using TalleLin.Records;
-using TalleLin.Sql.Parser;
 
 namespace TalleLin.Execution.Dml;
 

@@ -131,8 +131,8 @@ internal sealed partial class Binder
         var resolved = _resolver.FindTable(name.Schema, name.Name, name.Position);
         if (resolved is not null) return resolved;
         if (_resolver.FindView(name.Schema, name.Name, name.Position) is not null)
-            throw SqlErrors.At(name.Position, SqlErrorCode.ReadOnlyView, EngineMessages.SqlViewReadOnly, name.Name);
-        throw SqlErrors.At(name.Position, SqlErrorCode.TableNotFound, EngineMessages.SqlTableNotFound, name.Name);
+            throw SqlErrors.At(name.Position, SqlErrorCode.NotAllowedHere, EngineMessages.SqlViewReadOnly, name.Name);
+        throw SqlErrors.At(name.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, name.Name);
     }
 
     /// <summary>The columns a table contributes to scopes.</summary>
@@ -273,7 +273,7 @@ internal sealed partial class Binder
     {
         // Only type classes are compared, through the shared Assignment rule. The error reports
         // the value's type, the column name and the column's full declared type.
-        if (!Assignment.IsAssignable(value.Type, column.Type.Type))
+        if (!Execution.Assignment.IsAssignable(value.Type, column.Type.Type))
             throw SqlErrors.At(value.Position, SqlErrorCode.TypeMismatch, EngineMessages.TypeMismatch,
                 ColumnType.SqlName(value.Type), column.Name, column.Type.ToSql());
     }
@@ -434,7 +434,7 @@ internal sealed partial class Binder
         // The step must have as many visible columns as the anchor. The message names the
         // operator, for example UNION ALL.
         if (stepCore.VisibleCount != columns.Count)
-            throw SqlErrors.At(step.Position, SqlErrorCode.SyntaxError, EngineMessages.SqlCompoundColumns, name, columns.Count, stepCore.VisibleCount);
+            throw SqlErrors.At(step.Position, SqlErrorCode.ColumnCountMismatch, EngineMessages.SqlCompoundColumns, name, columns.Count, stepCore.VisibleCount);
         for (var i = 0; i < columns.Count; i++)
         {
             var target = columns[i].ValueType;
@@ -465,7 +465,7 @@ internal sealed partial class Binder
         // A column list must match the output count exactly, and an empty list keeps the query's
         // names. Only Name changes in each copy; types and collations carry over.
         if (names.Count > 0 && names.Count != outputs.Count)
-            throw SqlErrors.At(definition.Position, SqlErrorCode.SyntaxError, EngineMessages.SqlCteColumnCount,
+            throw SqlErrors.At(definition.Position, SqlErrorCode.ColumnCountMismatch, EngineMessages.SqlCteColumnCount,
                 definition.Name, names.Count, outputs.Count);
         for (var i = 0; i < outputs.Count; i++)
             renamed.Add(names.Count > 0 ? outputs[i] with { Name = names[i] } : outputs[i]);
@@ -869,7 +869,7 @@ internal sealed partial class Binder
         // A column in any enclosing scope wins over a niladic function of the same name. The error
         // includes the qualifier when one was written, as in t.x.
         var name = column.Table is null ? column.Column : column.Table + "." + column.Column;
-        throw SqlErrors.At(column.Position, SqlErrorCode.ColumnNotFound, EngineMessages.SqlColumnNotFound, name);
+        throw SqlErrors.At(column.Position, SqlErrorCode.UnknownColumn, EngineMessages.SqlColumnNotFound, name);
     }
 
     /// <summary>Builds the bound column for a scope match, keeping its collation, strength and declared type.</summary>
@@ -1113,7 +1113,7 @@ internal sealed partial class Binder
             throw SqlErrors.At(cast.Position, SqlErrorCode.TypeMismatch, EngineMessages.SqlCastInvalid, ColumnType.SqlName(operand.Type), cast.Type.ToSql());
         // The target type becomes the declared type, so the full target type, not just its class,
         // goes with the value.
-        return new BoundCast(cast.Position, operand, cast.Type) { DeclaredType = cast.Type };
+        return new BoundCast(cast.Position, operand, cast.Type, cast.Type.Type) { DeclaredType = cast.Type };
     }
 
     /// <summary>Binds <c>COLLATE</c>, requiring a text operand.</summary>
@@ -1124,7 +1124,7 @@ internal sealed partial class Binder
             throw SqlErrors.At(collate.Position, SqlErrorCode.TypeMismatch, EngineMessages.SqlCollateExpressionNotText, ColumnType.SqlName(operand.Type));
         // COLLATE keeps the operand's type and declared type and only sets the collation, with
         // explicit strength, which the IN, BETWEEN and CASE rules here let win.
-        return new BoundCollate(collate.Position, operand)
+        return new BoundCollate(collate.Position, operand, collate.Collation, CollationStrength.Explicit)
         { Collation = collate.Collation, CollationStrength = CollationStrength.Explicit, DeclaredType = operand.DeclaredType };
     }
 
@@ -1174,7 +1174,7 @@ internal sealed partial class Binder
         finally { _subqueryDepth--; }
         // Scalar and IN subqueries must return exactly one column; EXISTS may return any number.
         if (kind != SubqueryKind.Exists && bound.Columns.Count != 1)
-            throw SqlErrors.At(position, SqlErrorCode.SubqueryColumns, EngineMessages.SqlSubqueryColumns, bound.Columns.Count);
+            throw SqlErrors.At(position, SqlErrorCode.SubqueryShape, EngineMessages.SqlSubqueryColumns, bound.Columns.Count);
         var plan = _planner.PlanQuery(bound);
         var first = kind == SubqueryKind.Exists ? null : bound.Columns[0];
         // EXISTS has no first column, so its column type is NULL.
@@ -1246,7 +1246,7 @@ internal sealed partial class Binder
             // Correlation in any arm marks the whole query as correlated through the first scope.
             if (part_scope.Correlated) scope.Correlated = true;
             if (core.VisibleCount != first.VisibleCount)
-                throw SqlErrors.At(part.Position, SqlErrorCode.SyntaxError, EngineMessages.SqlCompoundColumns,
+                throw SqlErrors.At(part.Position, SqlErrorCode.ColumnCountMismatch, EngineMessages.SqlCompoundColumns,
                     OperatorName(part.Operator), first.VisibleCount, core.VisibleCount);
             // Each output column's type is widened to its common type with this arm's projection;
             // names and collations stay the first arm's.
@@ -1565,13 +1565,13 @@ internal sealed partial class Binder
         }
         // Reached only for t.* when no source is named t.
         if (!matched)
-            throw SqlErrors.At(item.Position, SqlErrorCode.TableNotFound, EngineMessages.SqlStarUnknownTable, item.StarTable);
+            throw SqlErrors.At(item.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlStarUnknownTable, item.StarTable);
     }
 
     /// <summary>Binds a FROM source node, adding its sources to the scope and binding join conditions.</summary>
-    private BoundFrom BindFrom(TableSource source, Scope scope, List<BoundSource> sources, ref int offset)
+    private BoundFrom BindFrom(TableSource node, Scope scope, List<BoundSource> sources, ref int offset)
     {
-        switch (source)
+        switch (node)
         {
             // An unqualified name matches a CTE in scope first, so a CTE hides a table or view of
             // the same name.
@@ -1632,7 +1632,7 @@ internal sealed partial class Binder
                 return new BoundJoin { Left = left, Right = right, Kind = join.Kind, Condition = condition, Offset = left.Offset };
             }
             default:
-                throw new InvalidOperationException(source.GetType().Name);
+                throw new InvalidOperationException(node.GetType().Name);
         }
     }
 
@@ -1671,7 +1671,7 @@ internal sealed partial class Binder
         if (names.Count > 0)
         {
             if (names.Count != outputs.Count)
-                throw SqlErrors.At(reference.Position, SqlErrorCode.SyntaxError, EngineMessages.SqlViewColumnCount, view.Name, names.Count, outputs.Count);
+                throw SqlErrors.At(reference.Position, SqlErrorCode.ColumnCountMismatch, EngineMessages.SqlViewColumnCount, view.Name, names.Count, outputs.Count);
             var renamed = new List<BoundOutputColumn>(outputs.Count);
             for (var i = 0; i < outputs.Count; i++) renamed.Add(outputs[i] with { Name = names[i] });
             outputs = renamed;
@@ -1702,6 +1702,9 @@ internal sealed partial class Binder
             if (source.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                 throw SqlErrors.At(position, SqlErrorCode.InvalidClause, EngineMessages.SqlDuplicateSourceName, name);
     }
+
+    /// <summary>Whether an (upper-cased) name is a window function, which needs <c>OVER</c>.</summary>
+    private static bool IsWindowOnly(string name) => WindowFunctionOf(name) is not null;
 
     /// <summary>The window function a name spells, or <c>null</c> for any other name.</summary>
     private static WindowFunction? WindowFunctionOf(string name) => name switch

@@ -13,13 +13,13 @@ namespace TalleLin.Planning.Binding;
 /// <summary>Name-resolution scope (spec section 30.2.2).</summary>
 internal sealed class Scope
 {
-    public Scope(Scope parent)
+    public Scope(Scope? parent = null)
     {
         Parent = parent;
         Sources = [];
     }
 
-    public Scope Parent { get; }
+    public Scope? Parent { get; }
     public List<ScopeSource> Sources { get; }
     public ScopeMode Mode { get; set; }
     public AggregateBinding? Aggregation { get; set; }

@@ -53,7 +53,7 @@ internal sealed class BoundBinary(
 
     /// <summary>Comparison operators this binder accepts: =, !=, &lt;&gt;, &lt;, &gt;, &lt;=, &gt;=.</summary>
     public bool IsComparison => op is BinaryOperator.Equal or BinaryOperator.NotEqual
-        or BinaryOperator.LessThan or BinaryOperator.GreaterThan
+        or BinaryOperator.Less or BinaryOperator.Greater
         or BinaryOperator.LessOrEqual or BinaryOperator.GreaterOrEqual;
 }
 

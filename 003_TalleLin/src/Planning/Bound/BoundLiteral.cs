@@ -7,7 +7,7 @@ using TalleLin.Records;
 namespace TalleLin.Planning.Bound;
 
 /// <summary>A constant value.</summary>
-internal sealed class BoundLiteral : BoundExpression
+internal sealed class BoundLiteral(SourcePosition position, DravonixValue value) : BoundExpression(position, value.Type)
 {
-    public DravonixValue Value { get; }
+    public DravonixValue Value { get; } = value;
 }

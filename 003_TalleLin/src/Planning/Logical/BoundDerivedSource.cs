@@ -3,9 +3,7 @@
  * equals its output column count.
  */
 using TalleLin.Collations;
-using TalleLin.Metadata;
 using TalleLin.Planning.Bound;
-using TalleLin.Schema;
 
 namespace TalleLin.Planning.Logical;
 

@@ -29,7 +29,7 @@ internal sealed record ResolvedTable(
     string DatabaseAlias,
     TableInfo Table,
     IReadOnlyList<IndexInfo> Indexes,
-    TableStatistics Statistics);
+    TableStatistics? Statistics = null);
 
 /// <summary>A view resolved for binding: the database it belongs to and the persisted entry.</summary>
 internal sealed record ResolvedView(string DatabaseAlias, ViewInfo View);

@@ -206,8 +206,8 @@ internal sealed class AggregateNode : PlanNode
                     AggregateKind.CountStar or AggregateKind.Count => new CountState(),
                     AggregateKind.Sum => new SumState(average: false),
                     AggregateKind.Avg => new SumState(average: true),
-                    AggregateKind.Min => new ExtremeState(maximum: false, spec.Collation),
-                    AggregateKind.Max => new ExtremeState(maximum: true, spec.Collation),
+                    AggregateKind.Min => new ExtremeState(max: false, spec.Collation),
+                    AggregateKind.Max => new ExtremeState(max: true, spec.Collation),
                     AggregateKind.JsonGroupArray => new JsonArrayState(),
                     _ => new GroupConcatState()
                 };

@@ -223,7 +223,7 @@ internal sealed class IndexScanNode : SourceNode
                     // this branch of the combinations.
                     continue;
                 }
-                if (seek != SeekValue.Prepared)
+                if (seek != SeekValue.Exact)
                 {
                     // No query value belongs to the column's own type, so the term cannot
                     // correspond to an indexed entry. The complete predicate still verifies it.
@@ -286,7 +286,7 @@ internal sealed class IndexScanNode : SourceNode
                 case SeekValue.NoMatch:
                     return false;
 
-                case SeekValue.Prepared:
+                case SeekValue.Exact:
                     _values[position] = bound;
                     // The key is the equality prefix followed by the bound value, in the column's
                     // index encoding.

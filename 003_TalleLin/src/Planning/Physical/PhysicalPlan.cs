@@ -15,7 +15,6 @@ using TalleLin.Planning.Bound;
 using TalleLin.Records;
 using TalleLin.Sql;
 using TalleLin.Sql.Ast;
-using ExecutionContext = TalleLin.Execution.ExecutionContext;
 
 namespace TalleLin.Planning.Physical;
 
@@ -475,7 +474,7 @@ internal sealed class TableAccess
         for (int i = 0; i < template.Length; i++)
             template[i] = Defaults[i] is null
                 ? DravonixValue.Null
-                : Assignment.Convert(Defaults[i]([], context), Table.Columns[i]);
+                : Execution.Assignment.Convert(Defaults[i]([], context), Table.Columns[i]);
         return new TableDecoder(Table, Offset, DecodeOrdinals, template, Virtuals);
     }
 }
@@ -550,7 +549,7 @@ internal sealed class TableScanNode : SourceNode
                 {
                     bool inclusive = true;
                     var seek = IndexKeys.PrepareSeek(evaluator(row, context), DravonixType.Integer, SeekRole.Equal, out var id, ref inclusive);
-                    if (seek == SeekValue.Value) _rowIds.Add(id.AsInt64());
+                    if (seek == SeekValue.Exact) _rowIds.Add(id.AsInt64());
                 }
                 _rowIds.Sort();
                 return;
@@ -573,7 +572,7 @@ internal sealed class TableScanNode : SourceNode
             var seek = IndexKeys.PrepareSeek(evaluator(row, context), DravonixType.Integer, role, out var id, ref inclusive);
             if (seek == SeekValue.NoMatch)
                 return false;
-            if (seek == SeekValue.Value)
+            if (seek == SeekValue.Exact)
             {
                 long value = id.AsInt64();
                 if (!inclusive)

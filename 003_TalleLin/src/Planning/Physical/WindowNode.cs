@@ -14,6 +14,7 @@ using TalleLin.Records;
 using TalleLin.Resources;
 using TalleLin.Sql;
 using TalleLin.Sql.Ast;
+using Aggregates = TalleLin.Execution.Aggregates;
 
 namespace TalleLin.Planning.Physical;
 
@@ -223,7 +224,7 @@ internal sealed class WindowNode : PlanNode
             DravonixValue value = evaluator([], _context);
             if (value.IsNull || value.AsInt64() < 0)
             {
-                throw SqlErrors.At(_spec.Position, SqlErrorCode.WindowIntegerArgument, EngineMessages.SqlWindowFrameOffset, value.IsNull ? "NULL" : ValueOps.ToText(in value));
+                throw SqlErrors.At(_spec.Position, SqlErrorCode.InvalidArgument, EngineMessages.SqlWindowFrameOffset, value.IsNull ? "NULL" : ValueOps.ToText(in value));
             }
 
             // Large offsets are capped at 2^29 - 1 (536870911) before the cast to int; for
@@ -333,7 +334,7 @@ internal sealed class WindowNode : PlanNode
                     // always exists because partitions are never empty.
                     DravonixValue buckets = _spec.Arguments[0](Row(0), _context);
                     if (buckets.IsNull) { Fill(index, start, n, DravonixValue.Null); break; }
-                    if (buckets.AsInt64() <= 0) { throw SqlErrors.At(_spec.Position, SqlErrorCode.WindowIntegerArgument, EngineMessages.SqlWindowIntegerArgument, 1, _spec.Name, 1); }
+                    if (buckets.AsInt64() <= 0) { throw SqlErrors.At(_spec.Position, SqlErrorCode.InvalidArgument, EngineMessages.SqlWindowIntegerArgument, 1, _spec.Name, 1); }
 
                     // More buckets than rows collapses to one row per tile, which also keeps the
                     // int cast in range.
@@ -367,7 +368,7 @@ internal sealed class WindowNode : PlanNode
                             if (value.IsNull) { row[_column] = DravonixValue.Null; continue; }
 
                             offset = value.AsInt64();
-                            if (offset < 0) { throw SqlErrors.At(_spec.Position, SqlErrorCode.WindowIntegerArgument, EngineMessages.SqlWindowIntegerArgument, 2, _spec.Name, 0); }
+                            if (offset < 0) { throw SqlErrors.At(_spec.Position, SqlErrorCode.InvalidArgument, EngineMessages.SqlWindowIntegerArgument, 2, _spec.Name, 0); }
                         }
 
                         // An offset of 0 reads the current row; sources are only looked up inside
@@ -395,7 +396,7 @@ internal sealed class WindowNode : PlanNode
                         {
                             DravonixValue index_ = _spec.Arguments[1](row, _context);
                             if (index_.IsNull) { row[_column] = DravonixValue.Null; continue; }
-                            if (index_.AsInt64() <= 0) { throw SqlErrors.At(_spec.Position, SqlErrorCode.WindowIntegerArgument, EngineMessages.SqlWindowIntegerArgument, 2, _spec.Name, 1); }
+                            if (index_.AsInt64() <= 0) { throw SqlErrors.At(_spec.Position, SqlErrorCode.InvalidArgument, EngineMessages.SqlWindowIntegerArgument, 2, _spec.Name, 1); }
 
                             // An index above the partition size maps to n, which always lies past
                             // the frame and so yields NULL; this also avoids an overflowing cast.
@@ -424,7 +425,7 @@ internal sealed class WindowNode : PlanNode
         {
             // NULL, a value already of the result type, or a Null result type pass through
             // unchanged; anything else is converted by FunctionTypes.ToCommon.
-            return value.IsNull || value.Type == _spec.ResultType || _spec.ResultType == ColumnType.Null ? value : FunctionTypes.ToCommon(in value, _spec.ResultType, _spec.Position);
+            return value.IsNull || value.Type == _spec.ResultType || _spec.ResultType == DravonixType.Null ? value : FunctionTypes.ToCommon(in value, _spec.ResultType, _spec.Position);
         }
 
         /// <summary>

@@ -10,15 +10,6 @@ using TalleLin.Records;
 
 namespace TalleLin.Sql.Ast;
 
-/// <summary>Which of SQLite's four table-alteration forms this action is.</summary>
-internal enum AlterTableActionKind
-{
-    RenameTo,
-    RenameColumn,
-    AddColumn,
-    DropColumn,
-}
-
 /// <summary>
 /// One action of an <c>ALTER TABLE</c> statement. Only the members the action actually uses are
 /// meaningful: <see cref="Column"/> for a column rename or drop, <see cref="NewName"/> for a table or

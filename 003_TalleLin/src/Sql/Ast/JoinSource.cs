@@ -13,7 +13,7 @@ internal sealed class JoinSource(
     TableSource right,
     JoinKind kind,
     SqlExpression? condition,
-    bool comma = false) : TableSource(position)
+    bool implicitJoin = false) : TableSource(position)
 {
     /// <summary>
     /// Can itself be a JoinSource, which is how three or more sources are represented.
@@ -28,5 +28,5 @@ internal sealed class JoinSource(
     public SqlExpression? Condition { get; } = condition;
 
     /// <summary>Whether the join was written with a comma rather than the word <c>JOIN</c>, as <c>FROM a, b</c> is.</summary>
-    public bool Comma { get; } = comma;
+    public bool Comma { get; } = implicitJoin;
 }

@@ -1,0 +1,10 @@
+namespace TalleLin.Tools;
+
+/// <summary>The file formats rows are exported to and imported from.</summary>
+public enum ExportFormat
+{
+    Csv,
+    Json,
+    Excel,
+    InsertScript,
+}

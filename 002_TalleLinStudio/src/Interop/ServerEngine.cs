@@ -1,0 +1,11 @@
+namespace TalleLin.Studio.Interop;
+
+/// <summary>The server engines a dialect speaks to.</summary>
+public enum ServerEngine
+{
+    SqlServer,
+    MySql,
+    PostgreSql,
+    Oracle,
+    Db2,
+}
