@@ -50,11 +50,11 @@ public class QueryTests : StudioTest
         Assert.Null(session.SetText(added, 1, "2"));
         Assert.Null(session.SetText(added, 2, "c"));
 
-        // The new row takes the deleted row's key, so only a single transaction can save it.
+        // Deletes run before inserts, so the new row can take the deleted row's key.
         session.Apply(Db.Connection);
 
         Assert.False(session.HasChanges);
-        Assert.Equal(new[] { new[] { "1", "A", "1" }, new[] { "2", "c", null } }, Db.Rows("SELECT id, name, qty FROM p ORDER BY id"));
+        Assert.Equal(new string?[][] { ["1", "A", "1"], ["2", "c", null] }, Db.Rows("SELECT id, name, qty FROM p ORDER BY id"));
     }
 
     [Fact]
