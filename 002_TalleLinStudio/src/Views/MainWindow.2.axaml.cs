@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window
 	/// <summary>
 	/// Archivo: nombre en negrita y ruta completa debajo.
 	/// </summary>
-	internal static readonly IDataTemplate FileTemplate = new FuncDataTemplate<object>((_, _) => new StackPanel
+	public static readonly IDataTemplate FileTemplate = new FuncDataTemplate<object>((_, _) => new StackPanel
 	{
 		Children =
 		{
@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
 	/// <summary>
 	/// Objeto: icono, nombre y descripción.
 	/// </summary>
-	internal static readonly IDataTemplate ObjectTemplate = new FuncDataTemplate<object>((_, _) => new StackPanel
+	public static readonly IDataTemplate ObjectTemplate = new FuncDataTemplate<object>((_, _) => new StackPanel
 	{
 		Orientation = Orientation.Horizontal,
 		Spacing = 6,
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
 	/// <summary>
 	/// Cabecera de una pestaña de consulta con su botón de cierre.
 	/// </summary>
-	internal static readonly IDataTemplate QueryTabHeaderTemplate = new FuncDataTemplate<object>((_, _) => new StackPanel
+	public static readonly IDataTemplate QueryTabHeaderTemplate = new FuncDataTemplate<object>((_, _) => new StackPanel
 	{
 		Orientation = Orientation.Horizontal,
 		Spacing = 6,
@@ -118,5 +118,5 @@ public sealed partial class MainWindow : Window
 	/// <summary>
 	/// Contenido de una pestaña de consulta.
 	/// </summary>
-	internal static readonly IDataTemplate QueryTabContentTemplate = new FuncDataTemplate<object>((_, _) => new QueryTabView());
+	public static readonly IDataTemplate QueryTabContentTemplate = new FuncDataTemplate<object>((_, _) => new QueryTabView());
 }

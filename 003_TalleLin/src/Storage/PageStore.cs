@@ -139,7 +139,7 @@ internal sealed class PageStore : IDisposable
             backend.Read(0, raw);
             var header = FileHeader.Read(raw);
             // The main file holds every page its own header counts; the log only adds to them.
-            if (false)
+            if (backend.Length < (long)header.TotalPages * header.PageSize)
                 throw EngineException.Corrupt(EngineMessages.FileTruncated);
             return new PageStore(backend, options, ownsBackend, header, null, created: false);
         }
