@@ -38,7 +38,7 @@ public class DesignerTests : StudioTest
         }, alter);
         alter.ForEach(sql => Db.Execute(sql));
         Assert.Equal(new[] { "id", "name", "price" }, Table("products").Columns.Select(c => c.Name));
-        Assert.Empty(Table("products").Indexes.Where(i => i.Origin == "c"));
+        Assert.DoesNotContain(Table("products").Indexes, i => i.Origin == "c");
     }
 
     [Fact]
@@ -67,10 +67,11 @@ public class DesignerTests : StudioTest
         Assert.NotNull(TableRename.Validate(schema, c, "dravonix_c"));
         Assert.Null(TableRename.Validate(schema, c, "clients"));
 
+        // The engine refuses to rename c while the view uses it, which is why ReferencedBy lists it.
         Db.Execute(TableRename.Sql(schema.AllViews.Single(), "client_names"));
-        Db.Execute(TableRename.Sql(c, "clients"));
+        Db.Execute(TableRename.Sql(schema.AllTables.Single(t => t.Name == "o"), "orders"));
         Assert.Equal(new[] { "client_names" }, Db.LoadSchema().AllViews.Select(v => v.Name));
-        Assert.NotNull(Table("clients"));
+        Assert.Equal("c", Table("orders").ForeignKeys.Single().Table);
     }
 
     [Fact]
@@ -95,6 +96,7 @@ public class DesignerTests : StudioTest
         Assert.Equal("SELECT c.name,\n       SUM(o.total) AS sum_total\nFROM c\nLEFT JOIN o ON c.id = o.c_id\nGROUP BY c.name\nORDER BY c.name", sql);
         Assert.True(again.TryLoad(ViewDesign.SelectOf(Db.LoadSchema().AllViews.Single().Sql)));
         Assert.Equal(sql, again.ToSql());
+        Assert.Equal(DesignJoinType.Left, Assert.Single(again.Joins).Type);
         Assert.False(again.TryLoad("SELECT name FROM c LIMIT 0"));
         Assert.Empty(again.Tables);
     }

@@ -21,7 +21,7 @@ public class PdfTests : StudioTest
         Assert.Equal((842, 595), Rounded(pdf.PageSize(0)));
         Assert.True(HasInk(pdf));
         Assert.Equal(ChartAxisKind.Date, chart.XKind);
-        Assert.Equal(new[] { 7, 10.5 }, chart.Series.Single().Values);
+        Assert.Equal(new[] { 10.5, 7 }, chart.Series.Single().Values);
         Assert.Equal(ChartAxisKind.Category, ChartData.Build(ChartKind.Line, result, [0, 1], 2, [1]).XKind);
         Assert.NotNull(ChartData.Build(ChartKind.Scatter, result, [0, 1], 2, [1]).Error);
     }

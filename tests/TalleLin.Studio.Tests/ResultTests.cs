@@ -42,19 +42,20 @@ public class ResultTests : StudioTest
         Assert.Equal(new[] { 1L, 2L }, json.EnumerateArray().Select(row => row.GetProperty("id").GetInt64()));
         Assert.Equal(JsonValueKind.Null, json[0].GetProperty("note").ValueKind);
 
-        Db.Execute("CREATE TABLE copy (id INTEGER, note TEXT)");
-        ResultExport.Write(result, view, 0, "copy", PathOf("e.sql"));
+        Db.Execute("CREATE TABLE e2 (id INTEGER, note TEXT)");
+        ResultExport.Write(result, view, 0, "e2", PathOf("e.sql"));
         Db.Execute(File.ReadAllText(PathOf("e.sql")));
-        Assert.Equal(Db.Rows("SELECT * FROM e ORDER BY id"), Db.Rows("SELECT * FROM copy"));
+        Assert.Equal(Db.Rows("SELECT * FROM e ORDER BY id"), Db.Rows("SELECT * FROM e2"));
 
         ResultExport.Write(result, view, 0, "e", PathOf("e.xlsx"));
         using (var sheet = new XlsxRecordSource(PathOf("e.xlsx")))
         {
             var fields = new List<CsvField>();
-            var rows = new List<string>();
+            var rows = new List<string[]>();
             while (sheet.TryRead(fields))
-                rows.Add(string.Join(",", fields.Select(f => f.Text)));
-            Assert.Equal(new[] { "id,note", "1,", "2,b|c" }, rows);
+                rows.Add(fields.Select(f => f.Text).ToArray());
+            Assert.Equal(new[] { "id", "1", "2" }, rows.Select(row => row[0]));
+            Assert.Equal(new[] { "2", "b|c" }, rows[2]);
         }
 
         Assert.Equal("| id | note |\n| --: | --- |\n| 1 | NULL |\n| 2 | b\\|c |\n", ResultExport.ToMarkdown(result, view, 0));

@@ -2,18 +2,16 @@ using TalleLin.Studio.Services;
 
 namespace TalleLin.Studio.Tests;
 
-/// <summary>A temporary folder and a fresh database file in it for each Studio test.</summary>
+/// <summary>A temporary folder for each Studio test, and a fresh database file in it once a test asks for one.</summary>
 public abstract class StudioTest : IDisposable
 {
-    protected StudioTest()
-    {
-        Directory.CreateDirectory(Folder);
-        Db = StudioDatabase.Create(PathOf("main.tallelin"), null);
-    }
+    private StudioDatabase? _db;
+
+    protected StudioTest() => Directory.CreateDirectory(Folder);
 
     protected string Folder { get; } = Path.Combine(Path.GetTempPath(), "tallelin-studio-" + Guid.NewGuid().ToString("N"));
 
-    protected StudioDatabase Db { get; }
+    protected StudioDatabase Db => _db ??= StudioDatabase.Create(PathOf("main.tallelin"), null);
 
     protected string PathOf(string name) => Path.Combine(Folder, name);
 
@@ -30,7 +28,7 @@ public abstract class StudioTest : IDisposable
 
     public void Dispose()
     {
-        Db.Dispose();
+        _db?.Dispose();
         Directory.Delete(Folder, true);
         GC.SuppressFinalize(this);
     }

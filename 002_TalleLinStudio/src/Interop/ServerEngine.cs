@@ -1,3 +1,6 @@
+/*
+ * Names the server engines the dialects speak to; Dialects holds one dialect for each.
+ */
 namespace TalleLin.Studio.Interop;
 
 /// <summary>The server engines a dialect speaks to.</summary>

@@ -857,10 +857,16 @@ public sealed class ViewDesign
             // the read.
             if (alias is not null && _design.FindTable(alias) is not null)
                 Fail();
-            // An unknown source from AddTable is turned into the reader's own failure text.
+            // An unknown source from AddTable is turned into the reader's own failure text. The
+            // text names every link itself, so the links AddTable suggests from foreign keys are
+            // dropped; kept, they would stand in for the text's own, with the wrong join type.
             try
             {
-                return _design.AddTable(source, alias);
+                var joins = _design.Joins.Count;
+                var box = _design.AddTable(source, alias);
+                while (_design.Joins.Count > joins)
+                    _design.Joins.RemoveAt(_design.Joins.Count - 1);
+                return box;
             }
             catch (ViewDesignException)
             {

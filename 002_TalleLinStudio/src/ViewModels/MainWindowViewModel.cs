@@ -301,7 +301,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             SetDatabase(StudioDatabase.Open(path, password, Settings.OpenOptions()));
             return true;
         }
-        catch (LockTimeoutException e)
+        catch (DatabaseLockedException e)
         {
             // A lock timeout is reported without the error flag and gives false.
             await Dialogs.ShowMessageAsync(Strings.ErrorTitle, e.Message);
@@ -2054,6 +2054,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 missed.Add(attachment.Alias);
             }
         }
+
+        // The tree and Schema were built before the attachments; rebuilt so both show them.
+        if (project.Attached.Count > 0)
+            RefreshExplorer();
 
         // Tabs are recreated in stored order, with title, file path and dirty flag.
         foreach (var stored in project.Tabs)

@@ -7,6 +7,7 @@
  * unique constraints get auto-index names, and a final check rejects duplicate constraint names.
  */
 using TalleLin.Collations;
+using TalleLin.Functions;
 using TalleLin.Records;
 using TalleLin.Resources;
 using TalleLin.Sql;
@@ -466,9 +467,10 @@ internal static class TableDefinitionBuilder
     public static void RequireConstant(SqlExpression expression, string where, bool allowColumns)
     {
         // Parameters and subqueries are always rejected. Column references are rejected only when
-        // allowColumns is false, which is how DEFAULT differs from CHECK and GENERATED.
+        // allowColumns is false, which is how DEFAULT differs from CHECK and GENERATED; a bare
+        // niladic name such as CURRENT_TIMESTAMP is a function, not a column.
         if (expression.Any(e => e is ParameterExpression || (SqlAstWalker.IsSubquery(e))
-            || (!allowColumns && e is ColumnExpression), out var offender))
+            || (!allowColumns && e is ColumnExpression column && !(column.Table is null && FunctionRegistry.TryGetNiladic(column.Column, out _))), out var offender))
         {
             // The offending node picks the wording: parameter, column reference, or otherwise
             // subquery. The caller's where text names the clause being checked.

@@ -18,6 +18,7 @@ internal static class ExceptionTranslator
 		EngineErrorKind.Locked => new DatabaseLockedException(exception.Message, exception),
 		EngineErrorKind.Constraint => new ConstraintViolationException(exception.Message, exception),
 		EngineErrorKind.Sql => new SqlException(exception.Message, exception.Line, exception.Column, exception.ErrorCode),
+		EngineErrorKind.KeyRequired => new KeyRequiredException(exception.Message, exception),
 		_ => new TalleLinException(exception.Message, exception),
 	};
 }

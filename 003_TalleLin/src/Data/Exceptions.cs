@@ -1,7 +1,7 @@
 /*
- * Provider exceptions for a broken constraint, a damaged file, and a database locked by another
- * writer. Each exposes the usual three constructors, and the engine's error translation uses the
- * message-and-inner form.
+ * Provider exceptions for a broken constraint, a damaged file, a database locked by another
+ * writer, and an encrypted file opened without its password. Each exposes the usual three
+ * constructors, and the engine's error translation uses the message-and-inner form.
  */
 namespace TalleLin.Data;
 
@@ -59,6 +59,24 @@ public sealed class DatabaseLockedException : TalleLinException
 	}
 
 	public DatabaseLockedException(string message, Exception innerException) : base(message, innerException)
+	{
+	}
+}
+
+/// <summary>
+/// The file is encrypted and no password was given.
+/// </summary>
+public sealed class KeyRequiredException : TalleLinException
+{
+	public KeyRequiredException()
+	{
+	}
+
+	public KeyRequiredException(string message) : base(message)
+	{
+	}
+
+	public KeyRequiredException(string message, Exception innerException) : base(message, innerException)
 	{
 	}
 }

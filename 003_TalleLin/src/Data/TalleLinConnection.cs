@@ -90,7 +90,7 @@ public sealed class TalleLinConnection : DbConnection
     /// <summary>Gets the TalleLin-specific default command timeout in seconds; it cannot change while open.</summary>
     public int DefaultTimeout => _settings.DefaultTimeout;
     /// <summary>
-    /// Set by BeginDbTransaction; while it is non-null a second BeginTransaction fails, and schema
+    /// Set by BeginDbTransaction; while it is open a second BeginTransaction fails, and schema
     /// queries run inside it.
     /// </summary>
     internal TalleLinTransaction? Transaction { get; set; }
@@ -166,8 +166,8 @@ public sealed class TalleLinConnection : DbConnection
         // ArgumentOutOfRangeException even on a closed connection.
         if (isolationLevel == System.Data.IsolationLevel.Chaos) throw new ArgumentOutOfRangeException(nameof(isolationLevel), ProviderErrors.Create(EngineMessages.TransactionIsolationUnsupported, isolationLevel).Message);
         // Session throws first when the connection is closed; after that, only one transaction per
-        // connection is allowed.
-        var session = Session; if (Transaction is not null) throw ProviderErrors.InvalidOperation(EngineMessages.TransactionAlreadyActive);
+        // connection is allowed. One already ended by SQL COMMIT or ROLLBACK is ended here too.
+        var session = Session; if (Transaction is { } open) { if (session.InTransaction) throw ProviderErrors.InvalidOperation(EngineMessages.TransactionAlreadyActive); open.Dispose(); }
         // Engine failures while starting are translated into provider exceptions, and no
         // transaction wrapper is created in that case.
         try { session.BeginTransaction(); } catch (EngineException ex) { throw ExceptionTranslator.Translate(ex); }

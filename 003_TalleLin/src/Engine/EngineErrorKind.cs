@@ -9,5 +9,6 @@ internal enum EngineErrorKind
     Corrupt = 1,
     Locked = 2,
     Constraint = 3,
-    Sql = 4
+    Sql = 4,
+    KeyRequired = 5
 }

@@ -440,7 +440,7 @@ internal sealed class PageStore : IDisposable
     private static void CheckPassword(bool encrypted, string? password)
     {
         if (encrypted && string.IsNullOrEmpty(password))
-            throw EngineException.General(EngineMessages.PasswordRequired);
+            throw new EngineException(EngineErrorKind.KeyRequired, EngineMessages.PasswordRequired);
         if (!encrypted && !string.IsNullOrEmpty(password))
             throw EngineException.General(EngineMessages.DatabaseNotEncrypted);
     }

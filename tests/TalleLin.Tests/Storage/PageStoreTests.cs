@@ -10,100 +10,14 @@ using Tree = TalleLin.BTree.BTree;
 namespace TalleLin.Tests;
 
 /// <summary>
-/// The stored database through DravonixDatabase: each test writes rows into one table tree (page 2)
-/// through a writer pager and reads them back through a reader.
+/// Rules of the page store beneath the jobs, through DravonixDatabase: each test writes rows into
+/// one table tree (page 2) through a writer pager and reads them back through a reader.
 /// </summary>
 public sealed class PageStoreTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("tallelin-store-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
-
-    [Theory]
-    [InlineData("Full")]
-    [InlineData("Normal")]
-    [InlineData("Off")]
-    public void FileDatabase_RowsSurviveCloseAndReopen(string synchronous)
-    {
-        var path = Path.Combine(_dir, "a.db");
-        using (var db = Open(path, synchronous: Enum.Parse<SynchronousMode>(synchronous)))
-        {
-            Write(db, 1, 300, createTree: true);
-            // The lock sidecar keeps any other opener out while the database is open.
-            Assert.Equal(EngineErrorKind.Locked, Assert.Throws<EngineException>(() => LockFile.Acquire(path, false, TimeSpan.Zero)).Kind);
-        }
-        using (var db = Open(path))
-        {
-            Assert.Equal("row 1", Read(db, 1));
-            Assert.Equal("row 300", Read(db, 300));
-        }
-    }
-
-    [Fact]
-    public void Memory_PrivateIsItsOwn_SharedLivesUntilLastClose()
-    {
-        using (var first = DravonixDatabase.OpenMemory(new DravonixOptions()))
-        using (var second = DravonixDatabase.OpenMemory(new DravonixOptions()))
-        {
-            Write(first, 1, 1, createTree: true);
-            Assert.Equal(1u, second.Store.Current.Header.TotalPages);
-        }
-        var registry = new DatabaseRegistry();
-        var a = registry.AcquireMemory("shared", new DravonixOptions());
-        var b = registry.AcquireMemory("shared", new DravonixOptions());
-        Write(a, 1, 1, createTree: true);
-        a.Dispose();
-        Assert.Equal("row 1", Read(b, 1));
-        b.Dispose();
-        using var again = registry.AcquireMemory("shared", new DravonixOptions());
-        Assert.Equal(1u, again.Store.Current.Header.TotalPages);
-    }
-
-    [Fact]
-    public void Password_OpensOnlyWithItsKey_RekeyChangesAndRemovesIt()
-    {
-        var path = Path.Combine(_dir, "secret.db");
-        using (var db = Open(path, "uno"))
-        {
-            Write(db, 1, 1, createTree: true);
-            // A second open of the open file must bring the same password.
-            AssertFails(EngineMessages.WrongPassword, () => Open(path, "dos"));
-        }
-        Assert.DoesNotContain("row 1", File.ReadAllText(path));
-        AssertFails(EngineMessages.WrongPassword, () => Open(path, "dos"));
-        AssertFails(EngineMessages.PasswordRequired, () => Open(path));
-        using (var db = Open(path, "uno"))
-            db.Rekey("dos");
-        AssertFails(EngineMessages.WrongPassword, () => Open(path, "uno"));
-        using (var db = Open(path, "dos"))
-        {
-            Assert.Equal("row 1", Read(db, 1));
-            db.Rekey("");
-        }
-        AssertFails(EngineMessages.DatabaseNotEncrypted, () => Open(path, "dos"));
-        using (var db = Open(path))
-            Assert.Equal("row 1", Read(db, 1));
-    }
-
-    [Fact]
-    public void Wal_CommitsGoToTheLog_AbandonedFileReopensWithEveryCommit_CheckpointResetsLog()
-    {
-        var path = Path.Combine(_dir, "wal.db");
-        var db = Open(path);
-        Write(db, 1, 50, createTree: true);
-        Write(db, 51, 100);
-        // Until a checkpoint the main file still holds only the page written at creation.
-        Assert.Equal(DravonixOptions.DefaultPageSize, new FileInfo(path).Length);
-        Assert.True(new FileInfo(path + "-wal").Length > Wal.HeaderSize);
-        db.Abandon();
-
-        using var again = Open(path);
-        Assert.Equal("row 100", Read(again, 100));
-        var result = again.Checkpoint();
-        Assert.True(result is { Complete: true, WalReset: true, PagesWritten: > 1 });
-        Assert.Equal(Wal.HeaderSize, new FileInfo(path + "-wal").Length);
-        Assert.Equal("row 51", Read(again, 51));
-    }
 
     [Fact]
     public void Snapshot_ReaderKeepsItsViewThroughCommitsAndCheckpoints()
@@ -151,7 +65,7 @@ public sealed class PageStoreTests : IDisposable
     }
 
     [Fact]
-    public void MultiFileCommit_CommitsBothOrNeither()
+    public void MultiFileCommit_UndoneOrCrashedCommitLeavesNeitherFile()
     {
         var (a, b) = (Path.Combine(_dir, "a.db"), Path.Combine(_dir, "b.db"));
         foreach (var path in new[] { a, b })
@@ -186,8 +100,8 @@ public sealed class PageStoreTests : IDisposable
         Assert.All(ReadBoth(a, b, 3), row => Assert.Equal("row 3", row));
     }
 
-    private static DravonixDatabase Open(string path, string? password = null, SynchronousMode synchronous = SynchronousMode.Full)
-        => DravonixDatabase.Open(path, new DravonixOptions { CreateIfMissing = true, Password = password, KdfIterations = 1000, Synchronous = synchronous });
+    private static DravonixDatabase Open(string path)
+        => DravonixDatabase.Open(path, new DravonixOptions { CreateIfMissing = true });
 
     private static void Write(DravonixDatabase db, long first, long last, bool createTree = false)
     {

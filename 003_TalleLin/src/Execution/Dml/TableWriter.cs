@@ -415,17 +415,6 @@ internal sealed class TableWriter
     // Passes the old rowid as self, so the row's own current entries do not count as conflicts.
     if (FindConflict(newRow, oldId, out var index, out _)) throw ConflictError(index, newRow);
 
-    // Child actions run before the row is rewritten, so FindChildren still matches children by the
-    // old key values.
-    if (_context.ForeignKeys)
-    {
-      foreach (var member in _target.Children)
-        if (KeyChanged(oldRow, newRow, member.ParentOrdinals))
-          ApplyParentAction(member, member.ForeignKey.OnUpdate, oldRow, newRow);
-    }
-
-    // The payload is encoded before _key is filled, and the foreign key actions above could have
-    // overwritten _key through this same writer.
     var payload = Encode(newRow);
     KeyEncoder.EncodeRowId(oldId, _key);
 
@@ -456,6 +445,15 @@ internal sealed class TableWriter
     }
 
     if (_target.Table.IsAutoincrement && newId != oldId) _scope.Sequences.Raise(_target.Database, _target.Table.Name, newId);
+
+    // Child actions run once the row is rewritten, so a cascaded child finds its parent's new key;
+    // FindChildren matches children by the old key values, which oldRow still holds.
+    if (_context.ForeignKeys)
+    {
+      foreach (var member in _target.Children)
+        if (KeyChanged(oldRow, newRow, member.ParentOrdinals))
+          ApplyParentAction(member, member.ForeignKey.OnUpdate, oldRow, newRow);
+    }
 
     _scope.Observer?.Updated(_target.Table, oldRow, newRow);
 

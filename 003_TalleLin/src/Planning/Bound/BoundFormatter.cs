@@ -167,8 +167,8 @@ internal static class BoundFormatter
                 break;
             case BoundCollate collate:
                 Write(text, collate.Operand, signer);
-                // The collation is written as its enum name in upper case.
-                text.Append(" COLLATE ").Append(collate.Collation.ToString().ToUpperInvariant());
+                // The collation is written under its SQL name, such as ES_CI_AI.
+                text.Append(" COLLATE ").Append(Collation.GetName(collate.Collation));
                 break;
             default:
                 // Any node type without a case here, such as a CASE expression, invalidates a
