@@ -1,3 +1,6 @@
+/*
+ * A table column as DbCatalog reads it from PRAGMA table_info.
+ */
 namespace TalleLin.Tools;
 
 /// <summary>One row of PRAGMA table_info: the column's name, declared type and whether it is generated.</summary>

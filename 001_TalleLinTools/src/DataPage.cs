@@ -1,3 +1,6 @@
+/*
+ * One page of a query result as the data viewer hands it out: headers, types and display rows.
+ */
 namespace TalleLin.Tools;
 
 /// <summary>One page of a query as display text; null stands for NULL.</summary>

@@ -22,8 +22,14 @@ public static class UpdateChecker
 {
     public const string ProductCode = "TALLELIN";
 
-    public const string VersionUrl =
-        "https://www.vendor.example/api/version/TALLELIN";
+    /// <summary>
+    /// TALLELIN_UPDATE_URL, when set and not empty, points the check at another version service;
+    /// otherwise the vendor's.
+    /// </summary>
+    public static string VersionUrl =>
+        Environment.GetEnvironmentVariable("TALLELIN_UPDATE_URL") is { Length: > 0 } url
+            ? url
+            : "https://www.vendor.example/api/version/TALLELIN";
 
     /// <summary>Returns the published version only when it is strictly newer.</summary>
     public static async Task<VersionInfo?> CheckAsync(

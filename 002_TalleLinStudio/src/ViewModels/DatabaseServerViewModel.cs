@@ -58,7 +58,7 @@ public sealed partial class DatabaseServerViewModel : ObservableObject
         Connections = new ServerConnectionList(settings, dialogs, ApplyConnection, () => new(SelectedDialect.Engine.ToString(), ConnectionString));
 
         var dialects = new List<IDatabaseDialect>();
-        foreach (var dialect in Dialects.All)
+        foreach (var dialect in Interop.Dialects.All)
         {
             // Only engines that DatabaseExport supports are offered.
             if (DatabaseExport.Supports(dialect.Engine)) dialects.Add(dialect);

@@ -200,7 +200,7 @@ public sealed partial class PdfViewerViewModel : ObservableObject, IDisposable
         for (var index = 0; index < Pages.Count; index++)
         {
             var end = offset + Pages[index].DisplayHeight;
-            if (end >= top && offset <= bottom)
+            if (end > top && offset <= bottom)
             {
                 firstVisible = firstVisible < 0 ? index : firstVisible;
                 lastVisible = index;

@@ -107,7 +107,8 @@ public sealed partial class QueryTabViewModel : ObservableObject
 		nameof(ExecuteCurrentLineCommand),
 		nameof(ExplainCommand),
 		nameof(CancelCommand),
-		nameof(SaveChangesCommand))]
+		nameof(SaveChangesCommand),
+		nameof(DiscardChangesCommand))]
 	public partial bool IsRunning { get; set; }
 
 	/// <summary>

@@ -69,7 +69,7 @@ public sealed partial class ChartWindow : Window
         {
             // OnExport is only subscribed through _viewModel, so it is set whenever this handler
             // runs.
-            _viewModel!.Error = string.Format(CultureInfo.CurrentCulture, Resources.Strings.ChartExportFailed, ex.Message);
+            _viewModel!.Error = string.Format(CultureInfo.CurrentCulture, TalleLin.Studio.Resources.Strings.ChartExportFailed, ex.Message);
         }
     }
 

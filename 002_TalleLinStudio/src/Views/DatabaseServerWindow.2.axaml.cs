@@ -1,8 +1,8 @@
 /*
  * Builds, in code, one grid row for the database list. BuildDatabaseRow lays out six columns and
  * calls AddBoundText once per cell, which adds a TextBlock, places it, and binds its text to a
- * path on the inherited data context. Two blocks share the last column, and HasError decides which
- * one shows.
+ * path on the inherited data context. Two blocks share the last column, and HasWarning decides
+ * which one shows.
  */
 namespace TalleLin.Studio.Views;
 
@@ -25,26 +25,26 @@ public sealed partial class DatabaseServerWindow : Window
             Margin = new Thickness(0, 2, 0, 2),
         };
 
-        AddBoundText(grid, 0, "Name");
+        AddBoundText(grid, 0, "Table");
 
-        AddBoundText(grid, 1, "Tables").HorizontalAlignment = HorizontalAlignment.Stretch;
-        AddBoundText(grid, 2, "Rows").HorizontalAlignment = HorizontalAlignment.Stretch;
-        AddBoundText(grid, 3, "Size").HorizontalAlignment = HorizontalAlignment.Stretch;
-        AddBoundText(grid, 4, "Status").HorizontalAlignment = HorizontalAlignment.Stretch;
+        AddBoundText(grid, 1, "Rows").HorizontalAlignment = HorizontalAlignment.Right;
+        AddBoundText(grid, 2, "Updated").HorizontalAlignment = HorizontalAlignment.Right;
+        AddBoundText(grid, 3, "Deleted").HorizontalAlignment = HorizontalAlignment.Right;
+        AddBoundText(grid, 4, "Unchanged").HorizontalAlignment = HorizontalAlignment.Right;
 
-        var hint = AddBoundText(grid, 5, "Message");
+        var hint = AddBoundText(grid, 5, "Note");
         hint.TextWrapping = TextWrapping.Wrap;
         hint.Margin = new Thickness(12, 0, 0, 0);
         hint.Classes.Add("hint");
-        // The "!" negates HasError, so exactly one of the two overlapping message blocks is
+        // The "!" negates HasWarning, so exactly one of the two overlapping message blocks is
         // visible.
-        hint.Bind(Visual.IsVisibleProperty, new Binding("!HasError"));
+        hint.Bind(Visual.IsVisibleProperty, new Binding("!HasWarning"));
 
-        var error = AddBoundText(grid, 5, "Message");
+        var error = AddBoundText(grid, 5, "Note");
         error.TextWrapping = TextWrapping.Wrap;
         error.Margin = new Thickness(12, 0, 0, 0);
         error.Foreground = new ImmutableSolidColorBrush(4290804224);
-        error.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+        error.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
 
         return grid;
     }

@@ -46,7 +46,7 @@ public sealed partial class DatabaseServerWindow : Window
 
             var title = new TextBlock();
             panel.Children.Add(title);
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
             title.FontWeight = FontWeight.SemiBold;
 
             var detail = new TextBlock();
@@ -60,7 +60,7 @@ public sealed partial class DatabaseServerWindow : Window
         public static Control CreateMessageItem()
         {
             var text = new TextBlock();
-            text.Bind(TextBlock.TextProperty, new Binding("Text"));
+            text.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
             return text;
         }
 
@@ -82,8 +82,8 @@ public sealed partial class DatabaseServerWindow : Window
             var check = new CheckBox();
             // With no column set, the checkbox stays in column 0.
             grid.Children.Add(check);
-            // CheckBox.IsChecked binds two-way by default, so a click writes back to IsSelected.
-            check.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
+            // CheckBox.IsChecked binds two-way by default, so a click writes back to Include.
+            check.Bind(CheckBox.IsCheckedProperty, new Binding("Include"));
 
             var name = new TextBlock();
             grid.Children.Add(name);

@@ -20,17 +20,15 @@ namespace TalleLin.Studio.Views
     {
         /// <summary>
         /// On OK this always closes with an empty string. An error message is drawn in red, and
-        /// otherwise a null foreground keeps the default text colour.
+        /// otherwise the text keeps the default colour.
         /// </summary>
         public static PromptWindow Message(string title, string message, bool isError)
         {
             var window = new PromptWindow(title);
-            window._body.Children.Add(new TextBlock
-            {
-                Text = message,
-                TextWrapping = TextWrapping.Wrap,
-                Foreground = isError ? new SolidColorBrush(Color.FromRgb(209, 52, 56)) : null
-            });
+            var text = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap };
+            if (isError)
+                text.Foreground = new SolidColorBrush(Color.FromRgb(209, 52, 56));
+            window._body.Children.Add(text);
             // This is the only button and it is the default, so Enter confirms it. Escape still
             // closes with null through OnKeyDown.
             window.AddButton(Strings.ButtonOk, true, () => window.Close(string.Empty));

@@ -232,9 +232,10 @@ public sealed partial class QueryTabView : UserControl
             ShowCompletion(force: true);
             e.Handled = true;
         }
-        else if (e.Key == Key.Tab && e.KeyModifiers == KeyModifiers.None && _completion is null
-                 && TryExpandSnippet())
+        else if (e.Key == Key.Tab && e.KeyModifiers == KeyModifiers.None && TryExpandSnippet())
         {
+            // A snippet shortcut wins over the completion popup the word has opened.
+            _completion?.Close();
             e.Handled = true;
         }
     }
@@ -254,8 +255,14 @@ public sealed partial class QueryTabView : UserControl
 
     private void OnTextEntered(object? sender, TextInputEventArgs e)
     {
+        if (e.Text is not { Length: 1 } text) return;
+        // A character no name holds, or a word the list no longer matches, ends the popup, which
+        // would otherwise stay open and empty and take the next keys.
+        if (_completion is not null && (!(char.IsLetterOrDigit(text[0]) || text[0] == '_')
+                                        || _completion.CompletionList.ListBox.ItemCount == 0))
+            _completion.Close();
         // Qualquer letra ou ponto abre a sugestao.
-        if (e.Text is { Length: 1 } text && (char.IsLetter(text[0]) || text[0] == '.'))
+        if (char.IsLetter(text[0]) || text[0] == '.')
             ShowCompletion(force: false);
     }
 

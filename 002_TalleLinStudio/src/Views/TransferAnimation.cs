@@ -252,6 +252,13 @@ public sealed partial class TransferAnimation : Control
         return g;
     }
 
+    /// <summary>The point at fraction t (0–1) of the cubic wire P0..P3.</summary>
+    private static Point PointAt(double t)
+    {
+        var u = 1 - t;
+        return P0 * (u * u * u) + P1 * (3 * u * u * t) + P2 * (3 * u * t * t) + P3 * (t * t * t);
+    }
+
     private void UpdateTimer()
     {
         // VisualRoot is null while the control is detached, which keeps a hidden or removed

@@ -232,7 +232,7 @@ public sealed partial class ViewDesignerWindow : Window
         });
 
         // Fixed green brush, not a theme resource. It applies both to the footer check mark and to
-        // the status text while IsStatusOk is true.
+        // the status text while StatusIsOk is true.
         Styles.Add(new Style(x => x.OfType<TextBlock>().Class("ok"))
         {
             Setters =
@@ -280,9 +280,9 @@ public sealed partial class ViewDesignerWindow : Window
         firstSeparator.Margin = new Thickness(10, 3);
         tools.Children.Add(firstSeparator);
 
-        // The F5 hot key clicks this button, which runs PreviewCommand through its command
+        // The F5 hot key clicks this button, which runs RunPreviewCommand through its command
         // binding.
-        var preview = ToolButton("Preview", Strings.ViewDesignerPreview, "PreviewCommand");
+        var preview = ToolButton("Preview", Strings.ViewDesignerPreview, "RunPreviewCommand");
         preview.HotKey = KeyGesture.Parse("F5");
         tools.Children.Add(preview);
 
@@ -334,26 +334,26 @@ public sealed partial class ViewDesignerWindow : Window
         };
         footer.Children.Add(status);
 
-        // The check mark is visible only while IsStatusOk is true.
+        // The check mark is visible only while StatusIsOk is true.
         status.Children.Add(Bound(new TextBlock
         {
             Text = "✓",
             Classes = { "ok" },
             FontWeight = FontWeight.Bold,
             VerticalAlignment = VerticalAlignment.Center,
-        }, Visual.IsVisibleProperty, "IsStatusOk"));
+        }, Visual.IsVisibleProperty, "StatusIsOk"));
 
         var statusText = Bound(new TextBlock
         {
             TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center,
         }, TextBlock.TextProperty, "StatusText");
-        // Classes follow three flags independently. With HasError false and IsStatusOk true, both
-        // "hint" and "ok" are set and the text turns green. With HasError true, only "error" is
-        // set, unless IsStatusOk is also true. The "!" prefix negates the bound value.
-        statusText.BindClass("error", new Binding("HasError"), null);
-        statusText.BindClass("ok", new Binding("IsStatusOk"), null);
-        statusText.BindClass("hint", new Binding("!HasError"), null);
+        // Classes follow three flags independently. With StatusIsError false and StatusIsOk true, both
+        // "hint" and "ok" are set and the text turns green. With StatusIsError true, only "error" is
+        // set, unless StatusIsOk is also true. The "!" prefix negates the bound value.
+        statusText.BindClass("error", new Binding("StatusIsError"), null);
+        statusText.BindClass("ok", new Binding("StatusIsOk"), null);
+        statusText.BindClass("hint", new Binding("!StatusIsError"), null);
         status.Children.Add(statusText);
 
         return footer;
@@ -471,6 +471,7 @@ public sealed partial class ViewDesignerWindow : Window
             ItemTemplate = new FuncDataTemplate<DesignSource>((_, _) => BuildSourceItem()),
         };
         nameScope.Register("SourceList", sourceList);
+        SourceList = sourceList;
         sourceList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredSources"));
         sourceList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSource"));
         panel.Children.Add(sourceList);
@@ -504,6 +505,8 @@ public sealed partial class ViewDesignerWindow : Window
         };
         nameScope.Register("DiagramScroller", scroller);
         nameScope.Register("Diagram", diagram);
+        Diagram = diagram;
+        DiagramScroller = scroller;
         panel.Children.Add(scroller);
 
         return Pane(panel);
@@ -549,12 +552,12 @@ public sealed partial class ViewDesignerWindow : Window
 
         content.Children.Add(new TextBlock { Text = Strings.ViewDesignerOptions, Classes = { "title" } });
 
-        // IsChecked binds two-way to IsDistinct.
+        // IsChecked binds two-way to Distinct.
         content.Children.Add(Bound(new CheckBox
         {
             Content = Strings.ViewDesignerDistinct,
             Margin = new Thickness(0, 8, 0, 0),
-        }, ToggleButton.IsCheckedProperty, "IsDistinct"));
+        }, ToggleButton.IsCheckedProperty, "Distinct"));
 
         content.Children.Add(new TextBlock { Text = Strings.ViewDesignerLimit, Classes = { "label" } });
 
@@ -582,13 +585,13 @@ public sealed partial class ViewDesignerWindow : Window
         {
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 4, 0, 0),
-        }, TextBlock.TextProperty, "JoinDescription"));
+        }, TextBlock.TextProperty, "JoinTitle"));
 
         join.Children.Add(new TextBlock { Text = Strings.ViewDesignerJoinType, Classes = { "label" } });
 
         // The shared GroupName makes the three radio buttons mutually exclusive. Checking one
-        // clears the others, and their two-way IsChecked bindings carry that to IsInnerJoin,
-        // IsLeftJoin and IsRightJoin.
+        // clears the others, and their two-way IsChecked bindings carry that to JoinIsInner,
+        // JoinIsLeft and JoinIsRight.
         join.Children.Add(Bound(new RadioButton
         {
             GroupName = "JoinType",
@@ -597,7 +600,7 @@ public sealed partial class ViewDesignerWindow : Window
                 Text = Strings.ViewDesignerJoinInner,
                 TextWrapping = TextWrapping.Wrap,
             },
-        }, ToggleButton.IsCheckedProperty, "IsInnerJoin"));
+        }, ToggleButton.IsCheckedProperty, "JoinIsInner"));
 
         // The left and right labels come from bound text properties, while the inner join label is
         // a fixed string.
@@ -605,15 +608,15 @@ public sealed partial class ViewDesignerWindow : Window
         {
             GroupName = "JoinType",
             Margin = new Thickness(0, 4, 0, 0),
-            Content = Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "LeftJoinText"),
-        }, ToggleButton.IsCheckedProperty, "IsLeftJoin"));
+            Content = Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "JoinLeftText"),
+        }, ToggleButton.IsCheckedProperty, "JoinIsLeft"));
 
         join.Children.Add(Bound(new RadioButton
         {
             GroupName = "JoinType",
             Margin = new Thickness(0, 4, 0, 0),
-            Content = Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "RightJoinText"),
-        }, ToggleButton.IsCheckedProperty, "IsRightJoin"));
+            Content = Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "JoinRightText"),
+        }, ToggleButton.IsCheckedProperty, "JoinIsRight"));
 
         join.Children.Add(new TextBlock { Text = Strings.ViewDesignerJoinOn, Classes = { "label" } });
 
@@ -636,7 +639,7 @@ public sealed partial class ViewDesignerWindow : Window
 
     /// <summary>
     /// Visible only while IsTableSelected is true. The heading binds the nested path
-    /// SelectedTable.DisplayName, so it updates when SelectedTable is replaced as well as when its
+    /// SelectedTable.Title, so it updates when SelectedTable is replaced as well as when its
     /// name changes.
     /// </summary>
     private Control BuildTableProperties()
@@ -647,13 +650,13 @@ public sealed partial class ViewDesignerWindow : Window
         {
             Classes = { "title" },
             TextTrimming = TextTrimming.CharacterEllipsis,
-        }, TextBlock.TextProperty, "SelectedTable.DisplayName")));
+        }, TextBlock.TextProperty, "SelectedTable.Title")));
 
         table.Children.Add(Bound(new TextBlock
         {
             Classes = { "hint" },
             Margin = new Thickness(0, 2, 0, 0),
-        }, TextBlock.TextProperty, "SelectedTableInfo"));
+        }, TextBlock.TextProperty, "SelectedTableKind"));
 
         table.Children.Add(Bound(new TextBlock
         {
@@ -679,7 +682,7 @@ public sealed partial class ViewDesignerWindow : Window
     }
 
     /// <summary>
-    /// The tab order fixes the meaning of SelectedBottomTab: 0 is outputs, 1 is SQL and 2 is the
+    /// The tab order fixes the meaning of SelectedTab: 0 is outputs, 1 is SQL and 2 is the
     /// result. Inserting or reordering tabs shifts those indices.
     /// </summary>
     private Control BuildBottomPane()
@@ -690,9 +693,9 @@ public sealed partial class ViewDesignerWindow : Window
             Padding = new Thickness(0),
             Margin = new Thickness(4, 0, 4, 4),
         };
-        tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedBottomTab"));
+        tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedTab"));
 
-        var outputsTab = Bound(new TabItem(), HeaderedContentControl.HeaderProperty, "OutputsHeader");
+        var outputsTab = Bound(new TabItem(), HeaderedContentControl.HeaderProperty, "ColumnsHeader");
         var outputsPanel = new DockPanel();
         outputsTab.Content = outputsPanel;
 
@@ -743,7 +746,7 @@ public sealed partial class ViewDesignerWindow : Window
         DockPanel.SetDock(sqlEdited, Dock.Top);
         sqlPanel.Children.Add(sqlEdited);
 
-        // A multi-line editor bound two-way to SqlText. NoWrap keeps each SQL line on one row and
+        // A multi-line editor bound two-way to Sql. NoWrap keeps each SQL line on one row and
         // scrolls long lines sideways.
         sqlPanel.Children.Add(Bound(new TextBox
         {
@@ -753,7 +756,7 @@ public sealed partial class ViewDesignerWindow : Window
             Background = Brushes.Transparent,
             FontFamily = new FontFamily(MonoFont),
             FontSize = 13,
-        }, TextBox.TextProperty, "SqlText"));
+        }, TextBox.TextProperty, "Sql"));
 
         tabs.Items.Add(new TabItem
         {
@@ -761,10 +764,10 @@ public sealed partial class ViewDesignerWindow : Window
             Content = sqlPanel,
         });
 
-        // The tab header comes from ResultHeader, and the grid's Result property binds to the view
-        // model's Result.
-        var resultTab = Bound(new TabItem(), HeaderedContentControl.HeaderProperty, "ResultHeader");
-        resultTab.Content = Bound(new ResultGrid(), ResultGrid.ResultProperty, "Result");
+        // The tab header comes from PreviewHeader, and the grid's Result property binds to the view
+        // model's Preview.
+        var resultTab = Bound(new TabItem(), HeaderedContentControl.HeaderProperty, "PreviewHeader");
+        resultTab.Content = Bound(new ResultGrid(), ResultGrid.ResultProperty, "Preview");
         tabs.Items.Add(resultTab);
 
         return Pane(tabs);

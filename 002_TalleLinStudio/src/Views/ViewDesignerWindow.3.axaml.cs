@@ -14,7 +14,7 @@ namespace TalleLin.Studio.Views;
 public sealed partial class ViewDesignerWindow : Window
 {
     // List entry for a database object: a table or view icon followed by the object's name.
-    private static Control BuildObjectItem()
+    private static Control BuildSourceItem()
     {
         // A transparent background, unlike no background, lets the whole row take pointer input,
         // including the gaps between its children.

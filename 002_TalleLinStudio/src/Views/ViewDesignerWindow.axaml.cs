@@ -30,6 +30,11 @@ public sealed partial class ViewDesignerWindow : Window
     private Avalonia.Point _dragStart;
     private bool _dragging;
 
+    // Set by the pane builders of InitializeComponent (ViewDesignerWindow.2).
+    private ListBox SourceList = null!;
+    private ViewDiagram Diagram = null!;
+    private ScrollViewer DiagramScroller = null!;
+
     public ViewDesignerWindow()
     {
         InitializeComponent();
@@ -118,5 +123,12 @@ public sealed partial class ViewDesignerWindow : Window
         return p.X >= 0 && p.Y >= 0 && p.X <= DiagramScroller.Bounds.Width && p.Y <= DiagramScroller.Bounds.Height;
     }
 
-    private void OnClose(object? sender, RoutedEventArgs e) => Close();
+    // Output-grid row: the layout in ViewDesignerWindow.axaml.
+    private static Control BuildOutputItem() => new ViewDesignerOutputRow();
+}
+
+/// <summary>One row of the designer's output grid, laid out in ViewDesignerWindow.axaml.</summary>
+public sealed partial class ViewDesignerOutputRow : Grid
+{
+    public ViewDesignerOutputRow() => InitializeComponent();
 }

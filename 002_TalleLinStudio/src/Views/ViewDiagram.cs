@@ -75,6 +75,22 @@ public sealed class ViewDiagram : Canvas
     internal (DesignColumn From, Point To)? Pending { get; private set; }
 
     /// <summary>
+    /// The join layer sits above the boxes (ZIndex 1); the transparent background lets presses on
+    /// bare canvas reach OnCanvasPressed.
+    /// </summary>
+    public ViewDiagram()
+    {
+        _layer = new JoinLayer(this) { ZIndex = 2 };
+        Children.Add(_layer);
+        Background = Brushes.Transparent;
+        DataContextChanged += OnDataContextChanged;
+        PointerPressed += OnCanvasPressed;
+        PointerMoved += OnPointerMoved;
+        PointerReleased += OnPointerReleased;
+        LayoutUpdated += OnLayoutUpdated;
+    }
+
+    /// <summary>
     /// Unsubscribes from the previous view model and removes its boxes before subscribing, so
     /// rebuilding with the same model, as Reset does, does not subscribe twice; a null model leaves
     /// an empty canvas.
@@ -516,6 +532,8 @@ public sealed class ViewDiagram : Canvas
         /// before the first render no badge can be clicked.
         /// </summary>
         private readonly List<(Rect At, DesignJoin Join)> _badges = [];
+
+        protected override void OnPointerPressed(PointerPressedEventArgs e) => OnPressed(this, e);
 
         public bool HitTest(Point point)
         {

@@ -290,6 +290,14 @@ public sealed class TalleLinCommand : DbCommand
                 token = _timeoutSource.Token;
             }
         }
+        else
+        {
+            // With no time limit Cancel still needs a source of its own to act on.
+            _linked?.Dispose();
+            _linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            _running = _linked;
+            token = _linked.Token;
+        }
         return (connection, script, token);
     }
 

@@ -24,21 +24,8 @@ public sealed class TalleLinParameterCollection : DbParameterCollection
 
     public override object SyncRoot => ((ICollection)_items).SyncRoot;
 
-    public new TalleLinParameter this[int index]
-    {
-        get => _items[index];
-        set => _items[index] = value;
-    }
-
-    public new TalleLinParameter this[string parameterName]
-    {
-        get => _items[Find(parameterName)];
-        set => _items[Find(parameterName)] = value;
-    }
-
     public TalleLinParameter Add(TalleLinParameter parameter)
     {
-        ArgumentNullException.ThrowIfNull(parameter);
         _items.Add(parameter);
         return parameter;
     }
@@ -86,11 +73,11 @@ public sealed class TalleLinParameterCollection : DbParameterCollection
 
     protected override DbParameter GetParameter(int index) => _items[index];
 
-    protected override DbParameter GetParameter(string parameterName) => this[parameterName];
+    protected override DbParameter GetParameter(string parameterName) => _items[Find(parameterName)];
 
     protected override void SetParameter(int index, DbParameter value) => _items[index] = (TalleLinParameter)value;
 
-    protected override void SetParameter(string parameterName, DbParameter value) => this[parameterName] = (TalleLinParameter)value;
+    protected override void SetParameter(string parameterName, DbParameter value) => _items[Find(parameterName)] = (TalleLinParameter)value;
 
     /// <summary>
     /// Replaces <paramref name="values"/> with this collection's values; a later parameter with

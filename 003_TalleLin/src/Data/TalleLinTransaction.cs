@@ -26,12 +26,7 @@ public sealed class TalleLinTransaction : DbTransaction
         _isolationLevel = isolationLevel;
     }
 
-    /// <summary>The connection, or null once the transaction has ended.</summary>
-    public new TalleLinConnection? Connection => _connection;
-
     public override IsolationLevel IsolationLevel => _isolationLevel;
-
-    public override bool SupportsSavepoints => true;
 
     protected override DbConnection? DbConnection => _connection;
 

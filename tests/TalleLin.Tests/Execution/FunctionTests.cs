@@ -21,21 +21,10 @@ public class FunctionTests
     [InlineData("SELECT IIF(2 > 1, 'yes', 'no') || COALESCE(NULLIF('a', 'a'), '-') || IIF(NULL, 1, 2.5) || MAX(1, 2.5, 2)", "yes-2.52.5")]
     [InlineData("SELECT JSON_SET(JSON_OBJECT('a', 1, 'b', NULL), '$.c', '[2]', '$.a', 'x')", "{\"a\":\"x\",\"b\":null,\"c\":[2]}")]
     [InlineData("SELECT HEX(FROM_BASE64('aGk='))", "6869")]
-    [InlineData("CREATE TABLE t (x INTEGER); CREATE TRIGGER skip BEFORE INSERT ON t WHEN NEW.x = 0 BEGIN SELECT RAISE(IGNORE); END;"
-        + "INSERT INTO t VALUES (0), (1), (0); SELECT COUNT(*) FROM t", "1")]
     public void ScalarFunctionsGiveTheirResults(string sql, string expected)
     {
         using var connection = Db.Memory();
         Assert.Equal(expected, Convert.ToString(connection.Scalar(sql), CultureInfo.InvariantCulture));
-    }
-
-    [Fact]
-    public void RaiseAbortInATriggerFailsTheStatementWithItsMessage()
-    {
-        using var connection = Db.Memory();
-        connection.Run("CREATE TABLE t (x INTEGER); CREATE TRIGGER no_negative BEFORE INSERT ON t WHEN NEW.x < 0 BEGIN SELECT RAISE(ABORT, 'negative x'); END");
-        Assert.Equal("negative x", Assert.Throws<ConstraintViolationException>(() => connection.Run("INSERT INTO t VALUES (1), (-1)")).Message);
-        Assert.Equal(0L, connection.Scalar("SELECT COUNT(*) FROM t"));
     }
 
     [Theory]

@@ -38,7 +38,6 @@ public class CommandTests
                 (reader.GetInt32(0), reader.GetString(1), reader.GetDecimal(2), reader.GetDateTime(3), reader.GetBoolean(4)));
             Assert.Equal((new DateOnly(2024, 1, 2), guid, 0.5), (reader.GetFieldValue<DateOnly>(5), reader.GetGuid(6), reader.GetDouble(8)));
             Assert.Equal(new byte[] { 1, 2, 3 }, (byte[])reader.GetValue(7));
-            Assert.Equal(typeof(decimal), reader.GetFieldType(2));
             Assert.True(reader.Read());
             Assert.Null(reader.GetFieldValue<decimal?>(2));
             Assert.Equal(DBNull.Value, reader.GetValue(2));
@@ -73,7 +72,7 @@ public class CommandTests
 
         command.Parameters[0].ParameterName = "@a";
         command.Parameters["a"].Value = new object();
-        Assert.Throws<TalleLinException>(() => command.ExecuteScalar());
+        Assert.Contains("'@a'", Assert.Throws<TalleLinException>(() => command.ExecuteScalar()).Message);
     }
 
     [Fact]

@@ -37,8 +37,8 @@ public class TransactionTests
 
         var endedBySql = connection.BeginTransaction();
         connection.Run("COMMIT", endedBySql);
-        Assert.Throws<InvalidOperationException>(() => endedBySql.Rollback());
-        connection.BeginTransaction().Dispose();
+        using (connection.BeginTransaction())
+            Assert.Throws<InvalidOperationException>(() => endedBySql.Rollback());
     }
 
     private static List<long> Values(TalleLinConnection connection)

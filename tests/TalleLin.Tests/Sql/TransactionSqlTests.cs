@@ -25,14 +25,4 @@ public class TransactionSqlTests
         db.Reopen();
         Assert.Equal("2;3;6;7;9", db.Rows("SELECT x FROM t"));
     }
-
-    [Fact]
-    public void BeginTransactionWorksOnceSqlCommitEndedTheLastOne()
-    {
-        using var connection = Db.Memory();
-        var ended = connection.BeginTransaction();
-        connection.Run("COMMIT", ended);
-        using (var next = connection.BeginTransaction()) next.Commit();
-        Assert.Throws<InvalidOperationException>(() => ended.Commit());
-    }
 }

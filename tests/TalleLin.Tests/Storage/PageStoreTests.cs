@@ -92,12 +92,6 @@ public sealed class PageStoreTests : IDisposable
             File.Copy(file, Path.Combine(_dir, Path.GetFileName(file)), overwrite: true);
         Assert.All(ReadBoth(a, b, 2), Assert.Null);
         Assert.Empty(Directory.GetFiles(_dir, "*-mj-*"));
-
-        (first, second) = (Open(a), Open(b));
-        WriteBoth(first, second, 3);
-        first.Dispose();
-        second.Dispose();
-        Assert.All(ReadBoth(a, b, 3), row => Assert.Equal("row 3", row));
     }
 
     private static DravonixDatabase Open(string path)

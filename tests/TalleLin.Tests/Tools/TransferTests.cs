@@ -56,7 +56,7 @@ public class TransferTests : ToolsTest
     {
         Exec("CREATE TABLE t (id INTEGER, note TEXT)");
         string file = PathOf("bad.csv");
-        System.IO.File.WriteAllText(file, "id,note\r\n1,\"two\r\nlines\"\r\nx,three\r\n");
+        System.IO.File.WriteAllText(file, "id,note\r\n1,\"two \"\"2\"\"\r\nlines\"\r\nx,three\r\n");
         CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo(culture);
 
         var error = Assert.Throws<ToolException>(() => Import(file, "t", out _));

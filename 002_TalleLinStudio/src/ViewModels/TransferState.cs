@@ -1,0 +1,13 @@
+/*
+ * Where a server move shown by the transfer animation stands.
+ */
+namespace TalleLin.Studio.ViewModels;
+
+public enum TransferState
+{
+    Idle,
+    Running,
+    Failed,
+    Cancelled,
+    Done,
+}
