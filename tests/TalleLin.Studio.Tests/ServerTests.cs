@@ -1,5 +1,6 @@
 using System.Data.Common;
 using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Input;
 using TalleLin.Studio.Interop;
 using TalleLin.Studio.Resources;
 using TalleLin.Studio.Services;
@@ -51,24 +52,23 @@ public sealed class ServerTests : StudioTest, IDisposable
         return command.ExecuteScalar();
     }
 
-    /// <summary>The MariaDB test server's string aimed at a database of this test's own, dropped after it.</summary>
-    string NewMariaDatabase()
-    {
-        _dropDatabase = true;
-        return new DbConnectionStringBuilder { ConnectionString = Maria, ["Database"] = _name }.ConnectionString;
-    }
+    /// <summary>The MariaDB test server's string aimed at a database of this test's own, missing until a run creates it.</summary>
+    string MariaDatabase => new DbConnectionStringBuilder { ConnectionString = Maria, ["Database"] = _name }.ConnectionString;
 
     bool _dropDatabase;
 
-    async Task<DatabaseServerViewModel> DatabaseServerAsync(string sql, string connectionString)
+    /// <summary>The database server window's model over a file the SQL fills, aimed at <see cref="MariaDatabase"/> (dropped after the test).</summary>
+    async Task<DatabaseServerViewModel> DatabaseServerAsync(string sql)
     {
         await RunAsync(sql);
-        return new DatabaseServerViewModel(Db, _settings, _dialogs) { ConnectionString = connectionString };
+        _dropDatabase = true;
+        return new DatabaseServerViewModel(Db, _settings, _dialogs) { ConnectionString = MariaDatabase };
     }
 
-    static async Task Run(System.Windows.Input.ICommand command)
+    /// <summary>Runs a command as its button does, then the UI updates it posted.</summary>
+    static async Task Run(IAsyncRelayCommand command)
     {
-        await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)command).ExecuteAsync(null);
+        await command.ExecuteAsync(null);
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -147,8 +147,7 @@ public sealed class ServerTests : StudioTest, IDisposable
     [ServerFact]
     public async Task TheWholeDatabaseGoesToANewServerDatabaseInKeyOrderAndAFailedTableIsRetried()
     {
-        var server = NewMariaDatabase();
-        var vm = await DatabaseServerAsync("CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER REFERENCES customer(id), note TEXT); CREATE TABLE customer (id INTEGER PRIMARY KEY, name TEXT); CREATE INDEX ix_note ON orders(note); INSERT INTO customer VALUES (1, 'ann'), (2, 'bob'); INSERT INTO orders VALUES (1, 1, 'x'), (2, 2, 'y'), (3, 1, 'z')", server);
+        var vm = await DatabaseServerAsync("CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER REFERENCES customer(id), note TEXT); CREATE TABLE customer (id INTEGER PRIMARY KEY, name TEXT); CREATE INDEX ix_note ON orders(note); INSERT INTO customer VALUES (1, 'ann'), (2, 'bob'); INSERT INTO orders VALUES (1, 1, 'x'), (2, 2, 'y'), (3, 1, 'z')");
         vm.ShowScript();
         Assert.True(vm.Script.IndexOf("CREATE TABLE `customer`") < vm.Script.IndexOf("CREATE TABLE `orders`"));
         Assert.Contains("FOREIGN KEY", vm.Script);
@@ -166,16 +165,15 @@ public sealed class ServerTests : StudioTest, IDisposable
         Assert.Equal(TransferState.Done, vm.RunState);
         Assert.Equal(["customer", "orders"], vm.Outcomes.Select(o => o.Table));
         Assert.Equal("3", vm.Outcomes[1].Rows);
-        Assert.Equal(3L, Convert.ToInt64(Scalar(ServerEngine.MySql, server, "SELECT COUNT(*) FROM orders")));
-        Assert.Equal(1L, Convert.ToInt64(Scalar(ServerEngine.MySql, server, $"SELECT COUNT(*) FROM information_schema.REFERENTIAL_CONSTRAINTS WHERE CONSTRAINT_SCHEMA = '{_name}'")));
-        Assert.Equal(1L, Convert.ToInt64(Scalar(ServerEngine.MySql, server, $"SELECT COUNT(*) FROM information_schema.STATISTICS WHERE TABLE_SCHEMA = '{_name}' AND INDEX_NAME = 'ix_note'")));
+        Assert.Equal(3L, Convert.ToInt64(Scalar(ServerEngine.MySql, MariaDatabase, "SELECT COUNT(*) FROM orders")));
+        Assert.Equal(1L, Convert.ToInt64(Scalar(ServerEngine.MySql, MariaDatabase, $"SELECT COUNT(*) FROM information_schema.REFERENTIAL_CONSTRAINTS WHERE CONSTRAINT_SCHEMA = '{_name}'")));
+        Assert.Equal(1L, Convert.ToInt64(Scalar(ServerEngine.MySql, MariaDatabase, $"SELECT COUNT(*) FROM information_schema.STATISTICS WHERE TABLE_SCHEMA = '{_name}' AND INDEX_NAME = 'ix_note'")));
     }
 
     [ServerFact]
     public async Task SyncMatchesRowsByKeyADryRunChangesNothingAndKeylessTablesAreSkipped()
     {
-        var server = NewMariaDatabase();
-        var vm = await DatabaseServerAsync("CREATE TABLE customer (id INTEGER PRIMARY KEY, name TEXT); CREATE TABLE log (msg TEXT); INSERT INTO customer VALUES (1, 'ann'), (2, 'bob')", server);
+        var vm = await DatabaseServerAsync("CREATE TABLE customer (id INTEGER PRIMARY KEY, name TEXT); CREATE TABLE log (msg TEXT); INSERT INTO customer VALUES (1, 'ann'), (2, 'bob')");
         vm.IsSync = true;
         vm.SyncDelete = true;
         _dialogs.Answer(true);
@@ -184,12 +182,12 @@ public sealed class ServerTests : StudioTest, IDisposable
 
         await Run(vm.PreviewCommand);
         Assert.Equal(string.Format(Strings.DbServerPreviewSummary, 1, 1, 1, 1), vm.Summary);
-        Assert.Equal("ann,bob", Scalar(ServerEngine.MySql, server, "SELECT GROUP_CONCAT(name ORDER BY id) FROM customer"));
+        Assert.Equal("ann,bob", Scalar(ServerEngine.MySql, MariaDatabase, "SELECT GROUP_CONCAT(name ORDER BY id) FROM customer"));
         Assert.Equal(Strings.DbServerSkipNoKey, vm.Outcomes.Single(o => o.Table == "log").Note);
 
         await Run(vm.RunCommand);
         Assert.Equal(string.Format(Strings.DbServerSyncSummary, 1, 1, 1, 1), vm.Summary);
-        Assert.Equal("amy,cy", Scalar(ServerEngine.MySql, server, "SELECT GROUP_CONCAT(name ORDER BY id) FROM customer"));
+        Assert.Equal("amy,cy", Scalar(ServerEngine.MySql, MariaDatabase, "SELECT GROUP_CONCAT(name ORDER BY id) FROM customer"));
     }
 
     public new void Dispose()
