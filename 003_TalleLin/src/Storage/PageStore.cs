@@ -336,9 +336,9 @@ internal sealed class PageStore : IDisposable
         }
     }
 
-    public async ValueTask<CheckpointResult> CheckpointAsync(TimeSpan? timeout = null, CancellationToken cancellationToken = default)
+    public async ValueTask<CheckpointResult> CheckpointAsync(CancellationToken cancellationToken = default)
     {
-        await AcquireWriterAsync(timeout, cancellationToken).ConfigureAwait(false);
+        await AcquireWriterAsync(null, cancellationToken).ConfigureAwait(false);
         try
         {
             return CheckpointCore();
