@@ -32,7 +32,11 @@ public sealed class DesignerWindowTests : IDisposable
     MainWindowViewModel _vm = null!;
     Window? _main;
 
-    public void Dispose() => _vm.Dispose();
+    public void Dispose()
+    {
+        _vm.Dispose();
+        Directory.Delete(_folder, true);
+    }
 
     string PathOf(string name) => Path.Combine(_folder, name);
 

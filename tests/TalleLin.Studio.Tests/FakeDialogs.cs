@@ -11,7 +11,6 @@ public sealed class FakeDialogs : IDialogService
     public List<string> Sql { get; } = [];
     public List<object> Windows { get; } = [];
     public string? Clipboard { get; private set; }
-    public string? Theme { get; private set; }
 
     /// <summary>Queues answers: a path or text (null cancels), a NewDatabaseRequest, or a bool for a confirmation.</summary>
     public FakeDialogs Answer(params object?[] answers)
@@ -50,9 +49,8 @@ public sealed class FakeDialogs : IDialogService
     }
 
     public void ShowWindow(object viewModel) => Windows.Add(viewModel);
-    public void SetTheme(string theme) => Theme = theme;
+    public void SetTheme(string theme) { }
     public void OpenUrl(string url) { }
-    public void OpenFile(string path) { }
 
     public Task SetClipboardAsync(string text)
     {

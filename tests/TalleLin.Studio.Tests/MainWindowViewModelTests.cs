@@ -14,7 +14,11 @@ public sealed class MainWindowViewModelTests : IDisposable
 
     public MainWindowViewModelTests() => _vm = new MainWindowViewModel(_dialogs, new StudioSettings { CheckForUpdates = false });
 
-    public void Dispose() => _vm.Dispose();
+    public void Dispose()
+    {
+        _vm.Dispose();
+        Directory.Delete(_folder, true);
+    }
 
     string File(string name) => Path.Combine(_folder, name);
 

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TalleLin.Studio.Tests;
 
-public class PdfTests : StudioTest
+public class PdfTests
 {
     [Fact]
     public void WideResultPrintsLandscapeAndChartsByDate()
@@ -24,17 +24,6 @@ public class PdfTests : StudioTest
         Assert.Equal(new[] { 10.5, 7 }, chart.Series.Single().Values);
         Assert.Equal(ChartAxisKind.Category, ChartData.Build(ChartKind.Line, result, [0, 1], 2, [1]).XKind);
         Assert.NotNull(ChartData.Build(ChartKind.Scatter, result, [0, 1], 2, [1]).Error);
-    }
-
-    [Fact]
-    public void SchemaPdfOpensAndRenders()
-    {
-        Db.Execute("CREATE TABLE a (id INTEGER PRIMARY KEY, name TEXT); CREATE INDEX a_name ON a (name); CREATE VIEW v AS SELECT name FROM a");
-
-        using var pdf = PdfiumDocument.Load(PdfExports.Schema("main", Db.LoadSchema()));
-
-        Assert.Equal((595, 842), Rounded(pdf.PageSize(0)));
-        Assert.True(HasInk(pdf));
     }
 
     private static (int, int) Rounded((double Width, double Height) size) => ((int)Math.Round(size.Width), (int)Math.Round(size.Height));

@@ -25,7 +25,11 @@ public sealed class QueryTabTests : IDisposable
 
     public QueryTabTests() => _vm = new MainWindowViewModel(_dialogs, new StudioSettings { CheckForUpdates = false });
 
-    public void Dispose() => _vm.Dispose();
+    public void Dispose()
+    {
+        _vm.Dispose();
+        Directory.Delete(_folder, true);
+    }
 
     QueryTabViewModel Tab => _vm.SelectedTab!;
 
@@ -149,20 +153,29 @@ public sealed class QueryTabTests : IDisposable
         var grid = Show(new ResultGrid { Result = await RunAsync("SELECT rowid, * FROM orders", "orders") });
         var data = grid.FindControl<DataGrid>("Grid")!;
 
-        Rows(grid)[0][4] = "30";
+        // Typed key by key: "-" alone does not parse, and must not undo what is being typed.
+        data.SelectedItem = Rows(grid)[0];
+        data.CurrentColumn = data.Columns[4];
+        data.BeginEdit();
+        var window = (Window)grid.GetVisualRoot()!;
+        window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+        foreach (var key in "-30") window.KeyTextInput(key.ToString());
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Rows(grid)[1][4] = "many";
+        Assert.True(grid.FindControl<TextBlock>("ErrorText")!.IsVisible);
         data.SelectedItem = Rows(grid)[2];
         data.CurrentColumn = data.Columns[3];
         Click(grid.FindControl<Button>("DeleteButton")!);
         Click(grid.FindControl<Button>("NewRowButton")!);
         Rows(grid)[5][3] = "lime";
         Dispatcher.UIThread.RunJobs();
-        Assert.Contains(grid.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "30");
+        Assert.Contains(grid.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "-30");
         Assert.Single(grid.GetVisualDescendants().OfType<DataGridRow>(), r => r.Classes.Contains("deleted"));
         _dialogs.Answer(true);
         await Tab.SaveChangesCommand.ExecuteAsync(null);
 
         Assert.Equal(["DELETE", "UPDATE", "INSERT"], _dialogs.Sql.Single().Split('\n').Select(s => s.Split(' ')[0]));
-        Assert.Equal(new string?[][] { ["pear", "30"], ["apple", "10"], ["fig", "7"], ["kiwi", "5"], ["lime", null] },
+        Assert.Equal(new string?[][] { ["pear", "-30"], ["apple", "10"], ["fig", "7"], ["kiwi", "5"], ["lime", null] },
             _vm.Database!.Rows("SELECT product, qty FROM orders ORDER BY rowid"));
 
         grid.Result = Tab.Results[0];

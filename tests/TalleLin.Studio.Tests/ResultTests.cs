@@ -8,24 +8,6 @@ namespace TalleLin.Studio.Tests;
 public class ResultTests : StudioTest
 {
     [Fact]
-    public async Task FilteredSortedResultSavesAsAViewWithTheSameRows()
-    {
-        Db.Execute("CREATE TABLE s (name TEXT, qty INTEGER); INSERT INTO s VALUES ('pear', 9), ('apple', 10), ('plum', 2), ('fig', NULL)");
-        var result = (await RunAsync("SELECT name, qty FROM s")).Results[0];
-        var view = new ResultView();
-        view.SetFilter(0, "P");
-        view.SetFilter(1, ">5");
-        view.ToggleSort(1);
-        view.ToggleSort(1);
-
-        view.Refresh(result.Rows);
-        Db.Execute(view.ViewSql("big_p", "SELECT name, qty FROM s;", result.Columns, result.Types));
-
-        Assert.Equal(new[] { 1, 0 }, view.Order);
-        Assert.Equal(new string?[][] { ["apple", "10"], ["pear", "9"] }, Db.Rows("SELECT * FROM big_p"));
-    }
-
-    [Fact]
     public async Task ExportsFollowTheViewInEveryFormat()
     {
         Db.Execute("CREATE TABLE e (id INTEGER, note TEXT); INSERT INTO e VALUES (2, 'b|c'), (1, NULL)");

@@ -16,11 +16,11 @@ public abstract class StudioTest : IDisposable
     protected string PathOf(string name) => Path.Combine(Folder, name);
 
     /// <summary>Runs a script the way the query tab does, with every callback run at once.</summary>
-    protected async Task<(List<ResultSet> Results, QueryOutcome Outcome)> RunAsync(string sql, long maxRows = 1000, int lineOffset = 0)
+    protected async Task<(List<ResultSet> Results, QueryOutcome Outcome)> RunAsync(string sql)
     {
         var results = new List<ResultSet>();
-        var outcome = await QueryRunner.RunAsync(Db.Connection, sql, lineOffset, results.Add,
-            (result, rows) => result.Rows.AddRange(rows), action => action(), maxRows, CancellationToken.None);
+        var outcome = await QueryRunner.RunAsync(Db.Connection, sql, 0, results.Add,
+            (result, rows) => result.Rows.AddRange(rows), action => action(), 1000, CancellationToken.None);
         return (results, outcome);
     }
 

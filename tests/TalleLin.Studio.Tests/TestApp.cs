@@ -3,6 +3,8 @@ using Avalonia.Headless;
 using TalleLin.Studio.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
+// Tests set process-wide variables (TALLELIN_STUDIO_HOME, PATH, TALLELIN_UPDATE_URL): one class at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TalleLin.Studio.Tests;
 
@@ -11,7 +13,9 @@ public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp()
     {
-        Environment.SetEnvironmentVariable("TALLELIN_STUDIO_HOME", Directory.CreateTempSubdirectory("tallelin-studio-").FullName);
+        var home = Directory.CreateTempSubdirectory("tallelin-studio-").FullName;
+        Environment.SetEnvironmentVariable("TALLELIN_STUDIO_HOME", home);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(home, true);
         return AppBuilder.Configure<App>()
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });

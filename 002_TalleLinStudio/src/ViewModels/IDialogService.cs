@@ -1,6 +1,6 @@
 /*
  * What the view models ask of the windows: file pickers, prompts, confirmations, messages, child
- * windows, the skin, the browser, the shell and the clipboard. Views/DialogService implements it
+ * windows, the skin, the browser and the clipboard. Views/DialogService implements it
  * over the main window; tests can answer it without a screen.
  */
 namespace TalleLin.Studio.ViewModels;
@@ -39,9 +39,6 @@ public interface IDialogService
     void SetTheme(string theme);
 
     void OpenUrl(string url);
-
-    /// <summary>Opens a file with the program the system has for it.</summary>
-    void OpenFile(string path);
 
     Task SetClipboardAsync(string text);
 }
