@@ -2,13 +2,14 @@
  * Names the four collations and orders UTF-8 text under them through sort keys: byte strings whose
  * plain byte order is the collation's order, so comparisons, index keys and hash keys always agree.
  * BINARY's key is the text itself. NOCASE lowers A-Z and À-Þ (× excepted) in place, as LikeMatcher
- * does. The Spanish collations fold each letter with LatinFoldingTable (beyond it, to its lower case)
- * and join n + U+0303 into ñ, which stays a letter of its own between n and o; their key is one
- * weight per letter, and ES_CI_AS then adds a zero byte and each letter's mark, so accents only
- * break ties between texts with the same letters.
+ * does. The Spanish collations fold each letter into LikeMatcher's units (LatinFoldingTable, beyond
+ * it the lower case), joining n + U+0303 into ñ, which stays a letter of its own between n and o;
+ * their key is one weight per letter, and ES_CI_AS then adds a zero byte and each letter's mark, so
+ * accents only break ties between texts with the same letters.
  */
 using System.Buffers;
 using System.Text;
+using TalleLin.Execution;
 
 namespace TalleLin.Collations;
 
@@ -96,48 +97,30 @@ internal static class Collation
                 return source.Length;
         }
 
-        // Each letter is a (base, mark) unit, as in LikeMatcher; marks are kept for ES_CI_AS only.
-        var bases = new List<int>(source.Length);
-        var marks = new List<byte>(source.Length);
-        var previousN = false;
+        // Each letter is one of LikeMatcher's (base << 8 | mark) units, so LIKE and ordering fold
+        // alike; the mark is kept for ES_CI_AS only.
+        var units = new List<int>(source.Length);
+        var previousN = -1;
         while (!source.IsEmpty)
         {
             Rune.DecodeFromUtf8(source, out var rune, out var consumed);
             source = source[consumed..];
-            var cp = rune.Value;
-            if (LatinFoldingTable.IsCombining(cp))
-            {
-                // U+0303 turns a waiting plain n into ñ; any other mark decorates an unmarked letter.
-                if (cp == 0x0303 && previousN)
-                {
-                    bases[^1] = LatinFoldingTable.Enye;
-                    marks[^1] = LatinFoldingTable.Mark.None;
-                    previousN = false;
-                }
-                else if (marks.Count > 0 && marks[^1] == LatinFoldingTable.Mark.None)
-                {
-                    marks[^1] = LatinFoldingTable.CombiningMark(cp);
-                }
-
-                continue;
-            }
-
-            var folded = cp < LatinFoldingTable.Limit ? LatinFoldingTable.Base(cp) : Rune.ToLowerInvariant(rune).Value;
-            var mark = cp < LatinFoldingTable.Limit ? LatinFoldingTable.MarkOf(cp) : LatinFoldingTable.Mark.None;
-            previousN = folded == 'n' && mark == LatinFoldingTable.Mark.None;
-            bases.Add(folded);
-            marks.Add(mark);
+            LikeMatcher.Add(units, rune.Value, kind, ref previousN);
         }
 
         var length = 0;
-        foreach (var b in bases)
+        foreach (var unit in units)
+        {
+            var b = unit >> 8;
             length += WriteWeight(b == LatinFoldingTable.Enye ? 'n' + 2 : b <= 'n' ? b + 1 : b + 2, destination[length..]);
+        }
+
         if (kind == CollationKind.EsCiAs)
         {
             // The zero byte sorts below every weight byte, so a shorter run of letters comes first.
             destination[length++] = 0;
-            foreach (var mark in marks)
-                destination[length++] = mark;
+            foreach (var unit in units)
+                destination[length++] = (byte)unit;
         }
 
         return length;

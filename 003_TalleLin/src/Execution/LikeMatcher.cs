@@ -142,7 +142,7 @@ internal static class LikeMatcher
     /// other collations fold a letter to its base and mark, keeping the mark only under EsCiAs, and
     /// join n + U+0303 into one n~ unit.
     /// </summary>
-    private static void Add(List<int> units, int cp, CollationKind collation, ref int previousN)
+    internal static void Add(List<int> units, int cp, CollationKind collation, ref int previousN)
     {
         switch (collation)
         {
