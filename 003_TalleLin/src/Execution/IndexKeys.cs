@@ -31,13 +31,7 @@ internal static partial class IndexKeys
         if (target.Expressions is null)
             return ForRow(target.Index, target.Ordinals, row, rowId);
         var values = target.Values(row, context);
-        var prefix = Prefix(target.Index.Columns, values);
-        // The eight trailing bytes hold the rowid, the same layout RowIdOf reads back from
-        // key[^8..].
-        var key = new byte[prefix.Length + 8];
-        prefix.CopyTo(key, 0);
-        KeyEncoder.EncodeRowId(rowId, key.AsSpan(prefix.Length));
-        return key;
+        return WithRowId(Prefix(target.Index.Columns, values), rowId);
     }
 
     /// <summary>The encoded column parts of one row's index key, picked from the row by ordinal.</summary>
@@ -53,8 +47,14 @@ internal static partial class IndexKeys
 
     /// <summary>The key of one row of a plain index: its column parts, then the 8-byte rowid.</summary>
     public static byte[] ForRow(IndexInfo index, int[] ordinals, DravonixValue[] row, long rowId)
+        => WithRowId(Prefix(index, ordinals, row), rowId);
+
+    /// <summary>
+    /// The column parts followed by eight bytes holding the rowid, the same layout RowIdOf reads
+    /// back from key[^8..].
+    /// </summary>
+    private static byte[] WithRowId(byte[] prefix, long rowId)
     {
-        var prefix = Prefix(index, ordinals, row);
         var key = new byte[prefix.Length + KeyEncoder.RowIdLength];
         prefix.CopyTo(key, 0);
         KeyEncoder.EncodeRowId(rowId, key.AsSpan(prefix.Length));
