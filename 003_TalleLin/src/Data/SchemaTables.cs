@@ -6,7 +6,6 @@
  */
 using System.Data;
 using System.Data.Common;
-using System.Globalization;
 using TalleLin.Catalog;
 using TalleLin.Engine;
 using TalleLin.Planning.Logical;
@@ -17,21 +16,14 @@ internal static class SchemaTables
 {
     public static DataTable ForResult(DravonixSession session, IReadOnlyList<BoundOutputColumn> columns, TalleLinDataReader reader)
     {
-        var table = new DataTable("SchemaTable") { Locale = CultureInfo.InvariantCulture };
-        table.Columns.Add(SchemaTableColumn.ColumnName, typeof(string));
-        table.Columns.Add(SchemaTableColumn.ColumnOrdinal, typeof(int));
-        table.Columns.Add(SchemaTableColumn.ColumnSize, typeof(int));
-        table.Columns.Add(SchemaTableColumn.NumericPrecision, typeof(short));
-        table.Columns.Add(SchemaTableColumn.NumericScale, typeof(short));
-        table.Columns.Add(SchemaTableColumn.DataType, typeof(Type));
-        table.Columns.Add("DataTypeName", typeof(string));
-        table.Columns.Add(SchemaTableColumn.AllowDBNull, typeof(bool));
-        table.Columns.Add(SchemaTableColumn.IsKey, typeof(bool));
-        table.Columns.Add(SchemaTableOptionalColumn.IsAutoIncrement, typeof(bool));
-        table.Columns.Add(SchemaTableColumn.IsExpression, typeof(bool));
-        table.Columns.Add(SchemaTableColumn.BaseSchemaName, typeof(string));
-        table.Columns.Add(SchemaTableColumn.BaseTableName, typeof(string));
-        table.Columns.Add(SchemaTableColumn.BaseColumnName, typeof(string));
+        var table = TalleLinConnection.NewTable("SchemaTable",
+            (SchemaTableColumn.ColumnName, typeof(string)), (SchemaTableColumn.ColumnOrdinal, typeof(int)),
+            (SchemaTableColumn.ColumnSize, typeof(int)), (SchemaTableColumn.NumericPrecision, typeof(short)),
+            (SchemaTableColumn.NumericScale, typeof(short)), (SchemaTableColumn.DataType, typeof(Type)),
+            ("DataTypeName", typeof(string)), (SchemaTableColumn.AllowDBNull, typeof(bool)),
+            (SchemaTableColumn.IsKey, typeof(bool)), (SchemaTableOptionalColumn.IsAutoIncrement, typeof(bool)),
+            (SchemaTableColumn.IsExpression, typeof(bool)), (SchemaTableColumn.BaseSchemaName, typeof(string)),
+            (SchemaTableColumn.BaseTableName, typeof(string)), (SchemaTableColumn.BaseColumnName, typeof(string)));
         for (var i = 0; i < columns.Count; i++)
         {
             var column = columns[i];

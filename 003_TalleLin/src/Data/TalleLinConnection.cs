@@ -353,7 +353,7 @@ public sealed class TalleLinConnection : DbConnection
     /// t1.
     /// </summary>
     private static string? Restriction(string?[] restrictions, int index) => index >= restrictions.Length || string.IsNullOrEmpty(restrictions[index]) ? null : restrictions[index];
-    private static DataTable NewTable(string name, params (string Name, Type Type)[] columns)
+    internal static DataTable NewTable(string name, params (string Name, Type Type)[] columns)
     {
         // The invariant locale keeps sorting and comparisons in the returned tables independent of
         // the current culture.
