@@ -1,5 +1,5 @@
 /*
- * Defaults of the file format shared by the pager options and the engine's own options.
+ * Defaults of the file format that PagerOptions starts from.
  */
 namespace TalleLin.Storage;
 
@@ -7,5 +7,5 @@ internal static class FormatConstants
 {
     public const int DefaultPageSize = 4096;
     public const int DefaultCacheSize = 2000;
-    public const int DefaultKdfIterations = 600_000;
+    public const int DefaultKdfIterations = PageCipher.DefaultIterations;
 }
