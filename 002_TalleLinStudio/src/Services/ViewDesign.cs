@@ -73,8 +73,9 @@ public sealed class ViewDesign
     }
 
     /// <summary>Adds a box for the table or view with its columns. For a table this also
-    /// suggests ON conditions from foreign keys between it and the boxes already placed.</summary>
-    public DesignTable AddTable(string source, string? alias = null)
+    /// suggests ON conditions from foreign keys between it and the boxes already placed, unless
+    /// <paramref name="suggestJoins"/> is false.</summary>
+    public DesignTable AddTable(string source, string? alias = null, bool suggestJoins = true)
     {
         (var schema, var name) = Split(source);
         // Split gives a null schema for a bare name, which then matches that name in any schema.
@@ -114,7 +115,7 @@ public sealed class ViewDesign
 
         // Only tables carry foreign keys to suggest from, and the box must already be in Tables
         // because SuggestJoins walks that collection.
-        if (table is not null)
+        if (table is not null && suggestJoins)
             SuggestJoins(box, table);
         return box;
     }
@@ -858,15 +859,11 @@ public sealed class ViewDesign
             if (alias is not null && _design.FindTable(alias) is not null)
                 Fail();
             // An unknown source from AddTable is turned into the reader's own failure text. The
-            // text names every link itself, so the links AddTable suggests from foreign keys are
-            // dropped; kept, they would stand in for the text's own, with the wrong join type.
+            // text names every link itself, so AddTable suggests none from foreign keys; suggested,
+            // they would stand in for the text's own, with the wrong join type.
             try
             {
-                var joins = _design.Joins.Count;
-                var box = _design.AddTable(source, alias);
-                while (_design.Joins.Count > joins)
-                    _design.Joins.RemoveAt(_design.Joins.Count - 1);
-                return box;
+                return _design.AddTable(source, alias, suggestJoins: false);
             }
             catch (ViewDesignException)
             {
