@@ -20,41 +20,32 @@ namespace TalleLin.Studio.Tests;
 /// The designer, maintenance and security jobs from the main window's commands: designers in their real windows
 /// over the main window, file and password prompts answered by FakeDialogs.
 /// </summary>
-public sealed class DesignerWindowTests : IDisposable
+public sealed class DesignerWindowTests : StudioTest
 {
     const string Shop = "CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT NOT NULL, city TEXT);"
         + "CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER REFERENCES customers (id), total DECIMAL(10,2));"
         + "INSERT INTO customers (name, city) VALUES ('Ana', 'Lima'), ('Bob', 'Quito'), ('Cid', 'Lima');"
         + "INSERT INTO orders (customer_id, total) VALUES (1, 10.5), (1, 20), (2, 7);";
 
-    readonly string _folder = Directory.CreateTempSubdirectory("tallelin-studio-designers-").FullName;
     readonly FakeDialogs _dialogs = new();
     MainWindowViewModel _vm = null!;
     Window? _main;
 
-    public void Dispose()
+    public override void Dispose()
     {
         _vm.Dispose();
-        Directory.Delete(_folder, true);
+        base.Dispose();
     }
-
-    string PathOf(string name) => Path.Combine(_folder, name);
 
     /// <summary>The shop database opened by the main window's view model, over a real main window or FakeDialogs.</summary>
     async Task<MainWindowViewModel> OpenAsync(bool window = false)
     {
         using (var db = StudioDatabase.Create(PathOf("shop.tallelin"), null))
             db.Execute(Shop);
-        var settings = new StudioSettings { CheckForUpdates = false };
         if (window)
-        {
-            _main = new MainWindow();
-            _vm = new MainWindowViewModel(new DialogService(_main), settings);
-            _main.DataContext = _vm;
-            _main.Show();
-        }
+            (_main, _vm) = MainWindowTests.Open();
         else
-            _vm = new MainWindowViewModel(_dialogs, settings);
+            _vm = new MainWindowViewModel(_dialogs, new StudioSettings { CheckForUpdates = false });
         await _vm.OpenRecentCommand.ExecuteAsync(PathOf("shop.tallelin"));
         return _vm;
     }
@@ -67,11 +58,9 @@ public sealed class DesignerWindowTests : IDisposable
         return (window, (TViewModel)window.DataContext!, shown);
     }
 
-    static IEnumerable<ExplorerNode> All(IEnumerable<ExplorerNode> nodes) => nodes.SelectMany(n => All(n.Children).Prepend(n));
-
     ExplorerNode Node(string text) => All(_vm.Explorer).First(n => n.Text == text);
 
-    SchemaTable Table(string name) => _vm.Database!.LoadSchema().AllTables.Single(t => t.Name == name);
+    new SchemaTable Table(string name) => _vm.Database!.LoadSchema().AllTables.Single(t => t.Name == name);
 
     static bool Shows(Visual window, string? text) => window.GetVisualDescendants()
         .Any(v => v is TextBox box && box.Text == text || v is TextBlock block && block.Text == text);

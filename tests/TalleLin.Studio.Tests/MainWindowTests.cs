@@ -15,7 +15,7 @@ namespace TalleLin.Studio.Tests;
 /// <summary>The main window and its dialogs on the headless platform, joined to their view models as App joins them.</summary>
 public class MainWindowTests
 {
-    static (MainWindow Window, MainWindowViewModel Vm) Open(StudioSettings? settings = null)
+    internal static (MainWindow Window, MainWindowViewModel Vm) Open(StudioSettings? settings = null)
     {
         var window = new MainWindow();
         var vm = new MainWindowViewModel(new DialogService(window), settings ?? new StudioSettings { CheckForUpdates = false });

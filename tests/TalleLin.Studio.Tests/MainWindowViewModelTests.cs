@@ -6,29 +6,24 @@ using Xunit;
 namespace TalleLin.Studio.Tests;
 
 /// <summary>The main window's jobs through MainWindowViewModel, with the prompts answered by FakeDialogs.</summary>
-public sealed class MainWindowViewModelTests : IDisposable
+public sealed class MainWindowViewModelTests : StudioTest
 {
     readonly FakeDialogs _dialogs = new();
     readonly MainWindowViewModel _vm;
-    readonly string _folder = Directory.CreateTempSubdirectory("tallelin-studio-vm-").FullName;
 
     public MainWindowViewModelTests() => _vm = new MainWindowViewModel(_dialogs, new StudioSettings { CheckForUpdates = false });
 
-    public void Dispose()
+    public override void Dispose()
     {
         _vm.Dispose();
-        Directory.Delete(_folder, true);
+        base.Dispose();
     }
-
-    string File(string name) => Path.Combine(_folder, name);
-
-    static IEnumerable<ExplorerNode> All(IEnumerable<ExplorerNode> nodes) => nodes.SelectMany(n => All(n.Children).Prepend(n));
 
     ExplorerNode Node(string text) => All(_vm.Explorer).First(n => n.Text == text);
 
     async Task CreateAsync(string name, string? password = null)
     {
-        _dialogs.Answer(new NewDatabaseRequest(File(name), password));
+        _dialogs.Answer(new NewDatabaseRequest(PathOf(name), password));
         await _vm.NewDatabaseCommand.ExecuteAsync(null);
     }
 
@@ -42,7 +37,7 @@ public sealed class MainWindowViewModelTests : IDisposable
         Assert.True(_vm.IsOpen);
         Assert.Equal(password is not null, _vm.IsEncrypted);
         Assert.Single(_vm.Tabs);
-        Assert.Equal(File("shop.tallelin"), _vm.RecentFiles[0]);
+        Assert.Equal(PathOf("shop.tallelin"), _vm.RecentFiles[0]);
         Assert.Contains("shop.tallelin", _vm.Title);
     }
 
@@ -51,9 +46,9 @@ public sealed class MainWindowViewModelTests : IDisposable
     [InlineData("wrong", false)]
     public async Task OpeningAnEncryptedFileAsksItsPasswordAndRefusesAWrongOne(string typed, bool opens)
     {
-        StudioDatabase.Create(File("locked.tallelin"), "secret").Dispose();
+        StudioDatabase.Create(PathOf("locked.tallelin"), "secret").Dispose();
 
-        _dialogs.Answer(File("locked.tallelin"), typed);
+        _dialogs.Answer(PathOf("locked.tallelin"), typed);
         await _vm.OpenDatabaseCommand.ExecuteAsync(null);
 
         Assert.Equal(opens, _vm.IsOpen);
@@ -63,12 +58,12 @@ public sealed class MainWindowViewModelTests : IDisposable
     [AvaloniaFact]
     public async Task InMemoryStaysOffTheRecentListAndARecentFileReopens()
     {
-        StudioDatabase.Create(File("recent.tallelin"), null).Dispose();
-        await _vm.OpenRecentCommand.ExecuteAsync(File("recent.tallelin"));
+        StudioDatabase.Create(PathOf("recent.tallelin"), null).Dispose();
+        await _vm.OpenRecentCommand.ExecuteAsync(PathOf("recent.tallelin"));
         _vm.OpenMemoryCommand.Execute(null);
 
         Assert.True(_vm.Database!.IsMemory);
-        Assert.Equal([File("recent.tallelin")], _vm.RecentFiles);
+        Assert.Equal([PathOf("recent.tallelin")], _vm.RecentFiles);
     }
 
     [AvaloniaTheory]
@@ -159,10 +154,10 @@ public sealed class MainWindowViewModelTests : IDisposable
     [AvaloniaFact]
     public async Task AttachAddsARootAndDetachRemovesIt()
     {
-        StudioDatabase.Create(File("archive.tallelin"), null).Dispose();
+        StudioDatabase.Create(PathOf("archive.tallelin"), null).Dispose();
         await CreateAsync("main.tallelin");
 
-        _dialogs.Answer(File("archive.tallelin"), "arch");
+        _dialogs.Answer(PathOf("archive.tallelin"), "arch");
         await _vm.AttachCommand.ExecuteAsync(null);
         Assert.Equal(2, _vm.Explorer.Count);
 
@@ -174,18 +169,18 @@ public sealed class MainWindowViewModelTests : IDisposable
     [AvaloniaFact]
     public async Task ProjectReopensItsDatabaseAttachmentsAndTabs()
     {
-        StudioDatabase.Create(File("archive.tallelin"), null).Dispose();
+        StudioDatabase.Create(PathOf("archive.tallelin"), null).Dispose();
         await CreateAsync("project.tallelin");
-        _dialogs.Answer(File("archive.tallelin"), "arch");
+        _dialogs.Answer(PathOf("archive.tallelin"), "arch");
         await _vm.AttachCommand.ExecuteAsync(null);
         _vm.SelectedTab!.Text = "SELECT 42;";
-        _dialogs.Answer(File("work.orionproj"));
+        _dialogs.Answer(PathOf("work.orionproj"));
         await _vm.SaveProjectCommand.ExecuteAsync(null);
 
-        using var reopened = new MainWindowViewModel(new FakeDialogs().Answer(File("work.orionproj")), new StudioSettings());
+        using var reopened = new MainWindowViewModel(new FakeDialogs().Answer(PathOf("work.orionproj")), new StudioSettings());
         await reopened.OpenProjectCommand.ExecuteAsync(null);
 
-        Assert.Equal(File("project.tallelin"), reopened.Database!.Path);
+        Assert.Equal(PathOf("project.tallelin"), reopened.Database!.Path);
         Assert.Equal(2, reopened.Explorer.Count);
         Assert.Contains(reopened.Tabs, t => t.Text == "SELECT 42;");
     }
@@ -195,18 +190,18 @@ public sealed class MainWindowViewModelTests : IDisposable
     {
         _vm.OpenMemoryCommand.Execute(null);
         _vm.SelectedTab!.Text = "CREATE TABLE from_script (x INTEGER);";
-        _dialogs.Answer(File("script.sql"));
+        _dialogs.Answer(PathOf("script.sql"));
         await _vm.SaveSqlFileCommand.ExecuteAsync(null);
         Assert.Equal("script.sql", _vm.SelectedTab.Title);
 
-        _dialogs.Answer(File("script.sql"));
+        _dialogs.Answer(PathOf("script.sql"));
         await _vm.OpenSqlFileCommand.ExecuteAsync(null);
         Assert.Equal(2, _vm.Tabs.Count);
         Assert.Equal(_vm.Tabs[0].Text, _vm.SelectedTab!.Text);
         await _vm.CloseTabCommand.ExecuteAsync(null);
         Assert.Single(_vm.Tabs);
 
-        _dialogs.Answer(File("script.sql"));
+        _dialogs.Answer(PathOf("script.sql"));
         await _vm.RunScriptCommand.ExecuteAsync(null);
         Assert.Equal(ExplorerNodeKind.Table, Node("from_script").Kind);
     }

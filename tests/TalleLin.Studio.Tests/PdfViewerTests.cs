@@ -11,7 +11,7 @@ using Xunit;
 namespace TalleLin.Studio.Tests;
 
 /// <summary>The PDF viewer on the headless platform, printing to the stand-in printer of stubs/, and the schema and result PDFs.</summary>
-public sealed class PdfViewerTests : IDisposable
+public sealed class PdfViewerTests : StudioTest
 {
     /// <summary>The repository's stubs/ folder, found above the test's output.</summary>
     internal static readonly string Stubs = FindStubs();
@@ -26,18 +26,14 @@ public sealed class PdfViewerTests : IDisposable
 
     static readonly string Guide = Path.Combine(AppContext.BaseDirectory, "Docs", "TalleLin-DLL-Guide.pdf");
 
-    readonly string _folder = Directory.CreateTempSubdirectory("tallelin-pdf-").FullName;
-
     public PdfViewerTests()
     {
         // The stand-in lp/lpstat first on PATH, with its jobs filed in this test's folder.
         var path = Environment.GetEnvironmentVariable("PATH")!;
         if (!path.StartsWith(Stubs + ":", StringComparison.Ordinal))
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + path);
-        Environment.SetEnvironmentVariable("TALLELIN_PRINT_SPOOL", _folder);
+        Environment.SetEnvironmentVariable("TALLELIN_PRINT_SPOOL", Folder);
     }
-
-    public void Dispose() => Directory.Delete(_folder, true);
 
     static void Pump(Func<bool> done)
     {
@@ -54,10 +50,8 @@ public sealed class PdfViewerTests : IDisposable
     [AvaloniaFact]
     public async Task GuideOpensInTheViewerThatRendersZoomsTurnsPagesAndSavesACopy()
     {
-        var owner = new MainWindow();
-        owner.DataContext = new MainWindowViewModel(new DialogService(owner), new StudioSettings { CheckForUpdates = false });
-        owner.Show();
-        await ((MainWindowViewModel)owner.DataContext).OpenDllGuideCommand.ExecuteAsync(null);
+        var (owner, main) = MainWindowTests.Open();
+        await main.OpenDllGuideCommand.ExecuteAsync(null);
 
         var viewer = Assert.IsType<PdfViewerWindow>(Assert.Single(owner.OwnedWindows));
         var pdf = (PdfViewerViewModel)viewer.DataContext!;
@@ -77,7 +71,7 @@ public sealed class PdfViewerTests : IDisposable
         viewer.Close();
         Assert.All(pdf.Pages, p => Assert.Null(p.Image));
 
-        var copy = Path.Combine(_folder, "copy.pdf");
+        var copy = PathOf("copy.pdf");
         using (var english = new PdfViewerViewModel(new FakeDialogs().Answer(copy), Guide, "Guide"))
             await english.SaveCopyCommand.ExecuteAsync(null);
         Assert.Equal(File.ReadAllBytes(Guide), File.ReadAllBytes(copy));
@@ -104,11 +98,9 @@ public sealed class PdfViewerTests : IDisposable
         await printing;
 
         var pages = choice switch { "all" => $"1-{pdf.PageCount}", "current" => "1-1", _ => "2-2" };
-        Assert.Equal($"printer=TalleLin-Printer\ncopies=1\npages={pages}\n", File.ReadAllText(Path.Combine(_folder, "1.txt")));
-        Assert.Equal(File.ReadAllBytes(Guide), File.ReadAllBytes(Path.Combine(_folder, "1.pdf")));
+        Assert.Equal($"printer=TalleLin-Printer\ncopies=1\npages={pages}\n", File.ReadAllText(PathOf("1.txt")));
+        Assert.Equal(File.ReadAllBytes(Guide), File.ReadAllBytes(PathOf("1.pdf")));
     }
-
-    static IEnumerable<ExplorerNode> All(IEnumerable<ExplorerNode> nodes) => nodes.SelectMany(n => All(n.Children).Prepend(n));
 
     [AvaloniaFact]
     public async Task SchemaAndResultPdfsAreSavedAndPrintedThroughTheViewer()
@@ -121,14 +113,14 @@ public sealed class PdfViewerTests : IDisposable
         main.SelectedNode = All(main.Explorer).First(n => n.Text == "fruit");
         await main.SelectTopCommand.ExecuteAsync(null);
 
-        dialogs.Answer(Path.Combine(_folder, "schema.pdf"), Path.Combine(_folder, "result.pdf"));
+        dialogs.Answer(PathOf("schema.pdf"), PathOf("result.pdf"));
         await main.SchemaPdfCommand.ExecuteAsync(null);
         await main.ResultPdfCommand.ExecuteAsync(null);
         await main.PrintSchemaCommand.ExecuteAsync(null);
         await main.PrintResultCommand.ExecuteAsync(null);
 
-        using (var schema = PdfiumDocument.Open(Path.Combine(_folder, "schema.pdf")))
-        using (var result = PdfiumDocument.Open(Path.Combine(_folder, "result.pdf")))
+        using (var schema = PdfiumDocument.Open(PathOf("schema.pdf")))
+        using (var result = PdfiumDocument.Open(PathOf("result.pdf")))
             Assert.Equal((1, 1), (schema.PageCount, result.PageCount));
         var viewers = dialogs.Windows.OfType<PdfViewerViewModel>().ToList();
         Assert.Equal(2, viewers.Count(v => v.PageCount == 1));

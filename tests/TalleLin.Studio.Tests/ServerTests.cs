@@ -32,7 +32,7 @@ public sealed class ServerFactAttribute : FactAttribute
 }
 
 /// <summary>The server windows' jobs through their view models, against the MariaDB and PostgreSQL servers .ci/run starts.</summary>
-public sealed class ServerTests : StudioTest, IDisposable
+public sealed class ServerTests : StudioTest
 {
     public static readonly string? Maria = Environment.GetEnvironmentVariable("TALLELIN_TEST_MARIADB");
     public static readonly string? Postgres = Environment.GetEnvironmentVariable("TALLELIN_TEST_POSTGRES");
@@ -190,7 +190,7 @@ public sealed class ServerTests : StudioTest, IDisposable
         Assert.Equal("amy,cy", Scalar(ServerEngine.MySql, MariaDatabase, "SELECT GROUP_CONCAT(name ORDER BY id) FROM customer"));
     }
 
-    public new void Dispose()
+    public override void Dispose()
     {
         if (_dropDatabase) Scalar(ServerEngine.MySql, Maria!, "DROP DATABASE IF EXISTS " + _name);
         base.Dispose();

@@ -1,4 +1,5 @@
 using TalleLin.Studio.Services;
+using TalleLin.Studio.ViewModels;
 
 namespace TalleLin.Studio.Tests;
 
@@ -26,7 +27,10 @@ public abstract class StudioTest : IDisposable
 
     protected SchemaTable Table(string name) => Db.LoadSchema().AllTables.Single(t => t.Name == name);
 
-    public void Dispose()
+    /// <summary>Every explorer node under <paramref name="nodes"/>, each before its children.</summary>
+    protected static IEnumerable<ExplorerNode> All(IEnumerable<ExplorerNode> nodes) => nodes.SelectMany(n => All(n.Children).Prepend(n));
+
+    public virtual void Dispose()
     {
         _db?.Dispose();
         Directory.Delete(Folder, true);

@@ -11,19 +11,18 @@ using Xunit;
 namespace TalleLin.Studio.Tests;
 
 /// <summary>The update check and download against the stand-in version service of stubs/, started by each test.</summary>
-public sealed class UpdateTests : IDisposable
+public sealed class UpdateTests : StudioTest
 {
-    readonly string _folder = Directory.CreateTempSubdirectory("tallelin-update-").FullName;
     Process? _service;
     HttpClient _client = new();
 
-    string Package => Path.Combine(_folder, "tallelin.deb");
+    string Package => PathOf("tallelin.deb");
 
-    public void Dispose()
+    public override void Dispose()
     {
         _service?.Kill();
         _service?.Dispose();
-        Directory.Delete(_folder, true);
+        base.Dispose();
     }
 
     /// <summary>Starts the service publishing a version and the package; the client trusts the service's certificate alone.</summary>
@@ -32,7 +31,7 @@ public sealed class UpdateTests : IDisposable
         File.WriteAllBytes(Package, RandomNumberGenerator.GetBytes(50_000));
         var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
         foreach (var argument in new[] { Path.Combine(PdfViewerTests.Stubs, "version-service.py"), "--version", version,
-                     "--note", "en=Faster imports", "--note", "es=Importación más rápida", "--port", "0", "--dir", _folder, Package })
+                     "--note", "en=Faster imports", "--note", "es=Importación más rápida", "--port", "0", "--dir", Folder, Package })
             start.ArgumentList.Add(argument);
         _service = Process.Start(start)!;
         Environment.SetEnvironmentVariable("TALLELIN_UPDATE_URL", _service.StandardOutput.ReadLine()!.Split('=', 2)[1]);
@@ -45,7 +44,7 @@ public sealed class UpdateTests : IDisposable
 
     UpdateViewModel Model(Func<string, UpdatePackage, bool> install) => new(new FakeDialogs(),
         ct => UpdateChecker.FetchAsync(ct, _client),
-        (package, progress, ct) => UpdateChecker.DownloadAsync(package, Path.Combine(_folder, "download"), progress, ct, _client),
+        (package, progress, ct) => UpdateChecker.DownloadAsync(package, PathOf("download"), progress, ct, _client),
         install, "linux", true);
 
     [Theory]
@@ -85,7 +84,7 @@ public sealed class UpdateTests : IDisposable
 
         await update.InstallCommand.ExecuteAsync(null);
 
-        var downloaded = Path.Combine(_folder, "download", "tallelin.deb");
+        var downloaded = Path.Combine(Folder, "download", "tallelin.deb");
         Assert.Equal(tampered ? null : downloaded, installed);
         Assert.Equal(!tampered, File.Exists(downloaded));
         Assert.Equal(tampered ? Strings.UpdateBadHash : Strings.UpdateStarting, update.Message);

@@ -1,5 +1,6 @@
 using TalleLin.Data;
 using TalleLin.Tests.Provider;
+using TalleLin.Tests.Sql;
 using Xunit;
 
 namespace TalleLin.Tests.Execution;
@@ -34,29 +35,13 @@ public class QueryTests
     [Fact]
     public void CreatedAndDroppedTablesSurviveAReopen()
     {
-        var folder = Directory.CreateTempSubdirectory();
-        var source = "Data Source=" + Path.Combine(folder.FullName, "db.tl");
-        try
-        {
-            using (var connection = new TalleLinConnection(source))
-            {
-                connection.Open();
-                connection.Run("CREATE TABLE kept (id INTEGER PRIMARY KEY, name TEXT UNIQUE); CREATE TABLE gone (x INTEGER);"
-                    + "CREATE INDEX gone_x ON gone (x); INSERT INTO kept (name) VALUES ('a'); DROP TABLE gone");
-            }
-            using (var connection = new TalleLinConnection(source))
-            {
-                connection.Open();
-                Assert.Equal("a", connection.Scalar("SELECT name FROM kept WHERE name = 'a'"));
-                Assert.Equal(["kept"], Rows(connection, "SELECT name FROM dravonix_schema WHERE type = 'table' AND name NOT LIKE 'dravonix%'"));
-                Assert.Equal(0L, connection.Scalar("SELECT COUNT(*) FROM dravonix_schema WHERE tbl_name = 'gone'"));
-                connection.Run("CREATE TABLE gone (y TEXT)");
-            }
-        }
-        finally
-        {
-            folder.Delete(true);
-        }
+        using var db = new FileDb("CREATE TABLE kept (id INTEGER PRIMARY KEY, name TEXT UNIQUE); CREATE TABLE gone (x INTEGER);"
+            + "CREATE INDEX gone_x ON gone (x); INSERT INTO kept (name) VALUES ('a'); DROP TABLE gone");
+        db.Reopen();
+        Assert.Equal("a", db.Connection.Scalar("SELECT name FROM kept WHERE name = 'a'"));
+        Assert.Equal(["kept"], Rows(db.Connection, "SELECT name FROM dravonix_schema WHERE type = 'table' AND name NOT LIKE 'dravonix%'"));
+        Assert.Equal(0L, db.Connection.Scalar("SELECT COUNT(*) FROM dravonix_schema WHERE tbl_name = 'gone'"));
+        db.Connection.Run("CREATE TABLE gone (y TEXT)");
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using TalleLin.Data;
 using TalleLin.Engine;
 using TalleLin.Resources;
 using TalleLin.Storage;
+using TalleLin.Tests.Provider;
 using TalleLin.Transactions;
 using Xunit;
 
@@ -25,12 +26,12 @@ public sealed class StorageJobTests : IDisposable
         var path = Path.Combine(_dir, "a.db");
         using (var connection = Open($"Data Source={path};Synchronous={synchronous}"))
         {
-            Execute(connection, "CREATE TABLE t (id INTEGER PRIMARY KEY, name TEXT); INSERT INTO t VALUES (1, 'uno'), (2, 'dos')");
+            connection.Run("CREATE TABLE t (id INTEGER PRIMARY KEY, name TEXT); INSERT INTO t VALUES (1, 'uno'), (2, 'dos')");
             // The lock sidecar keeps any other process out while the file is open.
             Assert.Equal(EngineErrorKind.Locked, Assert.Throws<EngineException>(() => LockFile.Acquire(path, false, TimeSpan.Zero)).Kind);
         }
         using (var connection = Open($"Data Source={path}"))
-            Assert.Equal("dos", Scalar(connection, "SELECT name FROM t WHERE id = 2"));
+            Assert.Equal("dos", connection.Scalar("SELECT name FROM t WHERE id = 2"));
     }
 
     [Fact]
@@ -39,19 +40,19 @@ public sealed class StorageJobTests : IDisposable
         using (var first = Open("Data Source=:memory:"))
         using (var second = Open("Data Source=:memory:"))
         {
-            Execute(first, "CREATE TABLE t (id INTEGER)");
-            Assert.Throws<SqlException>(() => Scalar(second, "SELECT COUNT(*) FROM t"));
+            first.Run("CREATE TABLE t (id INTEGER)");
+            Assert.Throws<SqlException>(() => second.Scalar("SELECT COUNT(*) FROM t"));
         }
         const string shared = "Data Source=jobs-shared;Mode=Memory;Cache=Shared";
         var one = Open(shared);
         using (var two = Open(shared))
         {
-            Execute(one, "CREATE TABLE t (id INTEGER); INSERT INTO t VALUES (7)");
+            one.Run("CREATE TABLE t (id INTEGER); INSERT INTO t VALUES (7)");
             one.Dispose();
-            Assert.Equal(7L, Scalar(two, "SELECT id FROM t"));
+            Assert.Equal(7L, two.Scalar("SELECT id FROM t"));
         }
         using var again = Open(shared);
-        Assert.Throws<SqlException>(() => Scalar(again, "SELECT id FROM t"));
+        Assert.Throws<SqlException>(() => again.Scalar("SELECT id FROM t"));
     }
 
     [Fact]
@@ -60,7 +61,7 @@ public sealed class StorageJobTests : IDisposable
         var path = Path.Combine(_dir, "secret.db");
         using (var connection = Open($"Data Source={path};Password=uno"))
         {
-            Execute(connection, "CREATE TABLE t (name TEXT); INSERT INTO t VALUES ('oculto')");
+            connection.Run("CREATE TABLE t (name TEXT); INSERT INTO t VALUES ('oculto')");
             // A second connection to the open file must bring the same password.
             AssertRefused(EngineMessages.WrongPassword, $"Data Source={path};Password=dos");
         }
@@ -69,18 +70,18 @@ public sealed class StorageJobTests : IDisposable
         AssertRefused(EngineMessages.PasswordRequired, $"Data Source={path}");
         using (var connection = Open($"Data Source={path};Password=uno"))
         {
-            Execute(connection, "PRAGMA rekey = 'dos'");
+            connection.Run("PRAGMA rekey = 'dos'");
             Open($"Data Source={path};Password=dos").Dispose();
         }
         AssertRefused(EngineMessages.WrongPassword, $"Data Source={path};Password=uno");
         using (var connection = Open($"Data Source={path};Password=dos"))
         {
-            Assert.Equal("oculto", Scalar(connection, "SELECT name FROM t"));
-            Execute(connection, "PRAGMA rekey = ''");
+            Assert.Equal("oculto", connection.Scalar("SELECT name FROM t"));
+            connection.Run("PRAGMA rekey = ''");
         }
         AssertRefused(EngineMessages.DatabaseNotEncrypted, $"Data Source={path};Password=dos");
         using (var connection = Open($"Data Source={path}"))
-            Assert.Equal("oculto", Scalar(connection, "SELECT name FROM t"));
+            Assert.Equal("oculto", connection.Scalar("SELECT name FROM t"));
     }
 
     [Fact]
@@ -89,16 +90,16 @@ public sealed class StorageJobTests : IDisposable
         var path = Path.Combine(_dir, "wal.db");
         var crash = Path.Combine(_dir, "crash.db");
         using var connection = Open($"Data Source={path}");
-        Execute(connection, "CREATE TABLE t (id INTEGER); INSERT INTO t VALUES (1); INSERT INTO t VALUES (2)");
+        connection.Run("CREATE TABLE t (id INTEGER); INSERT INTO t VALUES (1); INSERT INTO t VALUES (2)");
         Assert.True(new FileInfo(path + "-wal").Length > Wal.HeaderSize);
         // The files as a process that died now would leave them, before any checkpoint.
         File.Copy(path, crash);
         File.Copy(path + "-wal", crash + "-wal");
-        Execute(connection, "CHECKPOINT");
+        connection.Run("CHECKPOINT");
         Assert.Equal(Wal.HeaderSize, new FileInfo(path + "-wal").Length);
-        Assert.Equal(2L, Scalar(connection, "SELECT COUNT(*) FROM t"));
+        Assert.Equal(2L, connection.Scalar("SELECT COUNT(*) FROM t"));
         using var recovered = Open($"Data Source={crash}");
-        Assert.Equal(2L, Scalar(recovered, "SELECT COUNT(*) FROM t"));
+        Assert.Equal(2L, recovered.Scalar("SELECT COUNT(*) FROM t"));
     }
 
     [Fact]
@@ -113,17 +114,17 @@ public sealed class StorageJobTests : IDisposable
             attach.Parameters.AddWithValue("@file", other);
             attach.ExecuteNonQuery();
         }
-        Execute(connection, "CREATE TABLE t (id INTEGER); CREATE TABLE other.t (id INTEGER)");
+        connection.Run("CREATE TABLE t (id INTEGER); CREATE TABLE other.t (id INTEGER)");
         const string both = "BEGIN; INSERT INTO t VALUES (1); INSERT INTO other.t VALUES (1); COMMIT";
         // The commit fails once the first file is prepared.
         var prepared = 0;
         MultiFileCommit.AfterPrepare = _ => { prepared++; throw new IOException(); };
-        Assert.ThrowsAny<Exception>(() => Execute(connection, both));
+        Assert.ThrowsAny<Exception>(() => connection.Run(both));
         MultiFileCommit.AfterPrepare = null;
         Assert.Equal(1, prepared);
-        Assert.Equal(0L, Scalar(connection, "SELECT (SELECT COUNT(*) FROM t) + (SELECT COUNT(*) FROM other.t)"));
-        Execute(connection, both);
-        Assert.Equal(2L, Scalar(connection, "SELECT (SELECT COUNT(*) FROM t) + (SELECT COUNT(*) FROM other.t)"));
+        Assert.Equal(0L, connection.Scalar("SELECT (SELECT COUNT(*) FROM t) + (SELECT COUNT(*) FROM other.t)"));
+        connection.Run(both);
+        Assert.Equal(2L, connection.Scalar("SELECT (SELECT COUNT(*) FROM t) + (SELECT COUNT(*) FROM other.t)"));
     }
 
     private static TalleLinConnection Open(string connectionString)
@@ -135,18 +136,4 @@ public sealed class StorageJobTests : IDisposable
 
     private static void AssertRefused(string message, string connectionString)
         => Assert.Equal(message, Assert.ThrowsAny<TalleLinException>(() => Open(connectionString)).Message);
-
-    private static void Execute(TalleLinConnection connection, string sql)
-    {
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
-
-    private static object? Scalar(TalleLinConnection connection, string sql)
-    {
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return command.ExecuteScalar();
-    }
 }

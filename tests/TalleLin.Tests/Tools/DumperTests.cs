@@ -1,3 +1,4 @@
+using TalleLin.Tests.Provider;
 using TalleLin.Tools;
 using Xunit;
 
@@ -19,8 +20,8 @@ public class DumperTests : ToolsTest
         var dump = new StringWriter();
         Dumper.Dump(Db, null, dump);
 
-        using var copy = Open();
-        Exec(copy, dump.ToString());
+        using var copy = Provider.Db.Memory();
+        copy.Run(dump.ToString());
         var again = new StringWriter();
         Dumper.Dump(copy, null, again);
 

@@ -1,5 +1,6 @@
 using System.Globalization;
 using TalleLin.Data;
+using TalleLin.Tests.Provider;
 
 namespace TalleLin.Tests.Tools;
 
@@ -10,7 +11,7 @@ public abstract class ToolsTest : IDisposable
 
     protected ToolsTest()
     {
-        Db = Open();
+        Db = Provider.Db.Memory();
         Directory.CreateDirectory(Folder);
     }
 
@@ -18,21 +19,7 @@ public abstract class ToolsTest : IDisposable
 
     protected string Folder { get; } = Path.Combine(Path.GetTempPath(), "tallelin-tools-" + Guid.NewGuid().ToString("N"));
 
-    protected static TalleLinConnection Open()
-    {
-        var connection = new TalleLinConnection("Data Source=:memory:");
-        connection.Open();
-        return connection;
-    }
-
-    protected static void Exec(TalleLinConnection connection, string sql)
-    {
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
-
-    protected void Exec(string sql) => Exec(Db, sql);
+    protected void Exec(string sql) => Db.Run(sql);
 
     protected List<object[]> Rows(string sql)
     {

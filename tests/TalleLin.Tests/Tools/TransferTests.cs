@@ -120,31 +120,21 @@ public class TransferTests : ToolsTest
         }
     }
 
-    /// <summary>DataTransfer.Export: the extension picks the writer.</summary>
+    /// <summary>DataTransfer.Export: the extension picks the writer; CSV runs the same header-and-rows loop in DataViewer.ExportCsv.</summary>
     private long Export(string sql, string table, string file)
     {
+        string extension = Path.GetExtension(file);
+        if (extension == ".csv")
+            using (var csv = new StreamWriter(file, false, new UTF8Encoding(false)))
+                return DataViewer.ExportCsv(Db, sql, csv);
         using var command = Db.CreateCommand();
         command.CommandText = sql;
         using TalleLinDataReader reader = command.ExecuteReader();
-        string extension = Path.GetExtension(file);
         if (extension == ".xlsx")
             return XlsxWriter.Write(reader, file, table, default);
         using var writer = new StreamWriter(file, false, new UTF8Encoding(false));
         if (extension == ".json")
             return JsonExporter.Write(reader, writer, default);
-        if (extension == ".sql")
-            return InsertScriptWriter.Write(reader, table, writer, default);
-        writer.NewLine = "\r\n";
-        var line = new StringBuilder();
-        CsvWriter.WriteHeader(reader, line);
-        writer.WriteLine(line.ToString());
-        long rows = 0;
-        while (reader.Read())
-        {
-            CsvWriter.WriteRow(reader, line);
-            writer.WriteLine(line.ToString());
-            rows++;
-        }
-        return rows;
+        return InsertScriptWriter.Write(reader, table, writer, default);
     }
 }
