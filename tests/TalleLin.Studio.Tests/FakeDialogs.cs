@@ -10,6 +10,7 @@ public sealed class FakeDialogs : IDialogService
     public List<string> Messages { get; } = [];
     public List<string> Sql { get; } = [];
     public List<object> Windows { get; } = [];
+    public List<string> Opened { get; } = [];
     public string? Clipboard { get; private set; }
 
     /// <summary>Queues answers: a path or text (null cancels), a NewDatabaseRequest, or a bool for a confirmation.</summary>
@@ -51,6 +52,7 @@ public sealed class FakeDialogs : IDialogService
     public void ShowWindow(object viewModel) => Windows.Add(viewModel);
     public void SetTheme(string theme) { }
     public void OpenUrl(string url) { }
+    public void OpenFile(string path) => Opened.Add(path);
 
     public Task SetClipboardAsync(string text)
     {

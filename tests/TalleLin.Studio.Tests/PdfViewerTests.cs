@@ -103,7 +103,7 @@ public sealed class PdfViewerTests : StudioTest
     }
 
     [AvaloniaFact]
-    public async Task SchemaAndResultPdfsAreSavedAndPrintedThroughTheViewer()
+    public async Task SchemaAndResultPdfsAreSavedAndPrintedThroughTheSystem()
     {
         var dialogs = new FakeDialogs();
         using var main = new MainWindowViewModel(dialogs, new StudioSettings { CheckForUpdates = false });
@@ -122,9 +122,13 @@ public sealed class PdfViewerTests : StudioTest
         using (var schema = PdfiumDocument.Open(PathOf("schema.pdf")))
         using (var result = PdfiumDocument.Open(PathOf("result.pdf")))
             Assert.Equal((1, 1), (schema.PageCount, result.PageCount));
-        var viewers = dialogs.Windows.OfType<PdfViewerViewModel>().ToList();
-        Assert.Equal(2, viewers.Count(v => v.PageCount == 1));
-        viewers.ForEach(v => v.Dispose());
+        // Each printed PDF is handed to the system to open: the schema first, then the result.
+        Assert.Equal(2, dialogs.Opened.Count);
+        var printed = dialogs.Opened.Select(File.ReadAllText).ToList();
+        Assert.Contains("/Title (Schema of ", printed[0], StringComparison.Ordinal);
+        Assert.DoesNotContain("(fig)", printed[0], StringComparison.Ordinal);
+        Assert.Contains("(fig)", printed[1], StringComparison.Ordinal);
+        Assert.Empty(dialogs.Windows);
         Assert.Empty(dialogs.Messages);
     }
 }

@@ -40,5 +40,8 @@ public interface IDialogService
 
     void OpenUrl(string url);
 
+    /// <summary>Hands an existing file to the system to open.</summary>
+    void OpenFile(string path);
+
     Task SetClipboardAsync(string text);
 }

@@ -1922,10 +1922,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // A printed copy is the file in the Studio's PDF viewer, where Print works like any report.
+        // A printed copy is the file in the right program, where Print works like any report.
         if (print)
         {
-            Dialogs.ShowWindow(new PdfViewerViewModel(Dialogs, path, title));
+            // The file is handed to the system to open, and printing is left to that program.
+            Dialogs.OpenFile(path);
             Status = Strings.PdfPrintOpened;
         }
         else
