@@ -58,4 +58,14 @@ public class DialectTests
         Assert.Equal(expected, map.TargetType);
         Assert.Equal(warns, map.HasWarning);
     }
+
+    [Fact]
+    public void OracleSyncStatementsCarryColonMarkers()
+    {
+        // DatabaseSync writes Marker(i) into its UPDATE, INSERT and DELETE and adds each parameter
+        // under MarkerName(i).
+        var oracle = (DatabaseDialect)Dialects.For(ServerEngine.Oracle);
+
+        Assert.Equal((":p0", ":p3", "p3"), (oracle.Marker(0), oracle.Marker(3), oracle.MarkerName(3)));
+    }
 }

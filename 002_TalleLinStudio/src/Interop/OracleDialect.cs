@@ -49,6 +49,11 @@ public sealed class OracleDialect : DatabaseDialect
     /// </summary>
     public override string SuggestName(string name) => name.ToUpperInvariant();
 
+    /// <summary>Oracle binds by ':' and the name, as the bulk insert's :pN markers do.</summary>
+    protected override string ParameterMarker(int index) => ":p" + index.ToString(Invariant);
+
+    protected override string ParameterName(int index) => "p" + index.ToString(Invariant);
+
     /// <summary>
     /// Oracle no tiene bulk copy gestionado, asi que se usa <c>INSERT ... VALUES</c> con
     /// <b>array binding</b>: una sola ida y vuelta por lote en vez de una por fila.

@@ -469,6 +469,14 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                 writer.Insert(values);
             }
         }
+
+        // Views and triggers follow the tables they read and fire on, in the same transaction.
+        copy.EnsureWrite(copy._databases[0]);
+        var copied = copy.GetCatalog(copy._databases[0]);
+        foreach (var view in catalog.Views)
+            copied.CreateView(view);
+        foreach (var trigger in catalog.Triggers)
+            copied.CreateTrigger(trigger);
         copy.Execute("COMMIT", null, default);
     }
 

@@ -280,8 +280,13 @@ internal sealed class SqlParser
                 return ParsePragma();
             case "EXPLAIN":
                 Advance();
-                // EXPLAIN wraps whatever statement follows by recursing into this dispatcher; the
-                // node keeps the EXPLAIN keyword's position.
+                // EXPLAIN [QUERY PLAN] wraps whatever statement follows by recursing into this
+                // dispatcher; the node keeps the EXPLAIN keyword's position.
+                if (AcceptKeyword("QUERY"))
+                {
+                    ExpectKeyword("PLAN");
+                }
+
                 return new ExplainStatement(start.Position, ParseStatementCore());
             case "VACUUM":
                 return ParseVacuum();

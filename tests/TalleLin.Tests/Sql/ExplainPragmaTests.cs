@@ -24,6 +24,7 @@ public sealed class ExplainPragmaTests : IClassFixture<ExplainPragmaTests.Shop>
 
     [Theory]
     [InlineData("EXPLAIN SELECT name FROM p WHERE id = 1", "1|0|PROJECT;2|1|SEARCH p USING ROWID (rowid=?) FILTER (id = 1)")]
+    [InlineData("EXPLAIN QUERY PLAN SELECT name FROM p WHERE id = 1", "1|0|PROJECT;2|1|SEARCH p USING ROWID (rowid=?) FILTER (id = 1)")]
     [InlineData("EXPLAIN DELETE FROM c WHERE pid = 1", "1|0|DELETE FROM c;2|1|PROJECT;3|2|SEARCH c USING COVERING INDEX cpv (pid=?) FILTER (pid = 1)")]
     [InlineData("EXPLAIN PRAGMA page_size", "1|0|PRAGMA page_size")]
     [InlineData("PRAGMA table_info(c)", "0|id|INTEGER|1|NULL|1|NULL;1|pid|INTEGER|0|NULL|0|NULL;2|v|REAL|1|1.5|0|NULL")]

@@ -42,4 +42,20 @@ public class MaintenanceTests
         Assert.Equal(2L, opened.Scalar("SELECT COUNT(*) FROM t WHERE b = 7"));
         Assert.True((long)opened.Scalar("PRAGMA page_count")! < (long)db.Connection.Scalar("PRAGMA page_count")!);
     }
+
+    [Fact]
+    public void VacuumIntoCopiesViewsAndTriggers()
+    {
+        using var db = new FileDb("CREATE TABLE t (a INTEGER); CREATE TABLE log (a INTEGER); INSERT INTO t VALUES (1), (2);"
+            + "CREATE VIEW big AS SELECT a FROM t WHERE a > 1;"
+            + "CREATE TRIGGER tlog AFTER INSERT ON t BEGIN INSERT INTO log VALUES (NEW.a); END");
+        var copy = Path.Combine(Path.GetDirectoryName(db.Connection.DataSource)!, "copy.tl");
+        db.Connection.Run($"VACUUM INTO '{copy}'");
+
+        using var opened = new TalleLinConnection("Data Source=" + copy);
+        opened.Open();
+        opened.Run("INSERT INTO t VALUES (3)");
+        Assert.Equal(2L, opened.Scalar("SELECT COUNT(*) FROM big"));
+        Assert.Equal(3L, opened.Scalar("SELECT a FROM log"));
+    }
 }
