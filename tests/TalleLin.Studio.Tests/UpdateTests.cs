@@ -57,7 +57,10 @@ public sealed class UpdateTests : StudioTest
         CultureInfo.CurrentUICulture = new CultureInfo("en");
         Publish(version is "" ? ProductInfo.Version : version ?? "99.0.0");
         if (version is null)
+        {
             _service!.Kill(true);
+            _service.WaitForExit();
+        }
         var update = Model((_, _) => true);
 
         // The start-up banner's check and the dialog's.
