@@ -230,15 +230,19 @@ public sealed class XlsxRecordSource : IRecordSource
         using var reader = XmlReader.Create(entry.Open());
         var item = new StringBuilder();
         var inItem = false;
+        var inPhonetic = false;
         while (reader.Read())
         {
             // Every si element adds exactly one entry, even a self-closing one, so list positions
             // keep matching shared string ids.
             if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "si") { item.Clear(); inItem = !reader.IsEmptyElement; if (!inItem) _sharedStrings.Add(string.Empty); continue; }
-            if (inItem && reader.NodeType == XmlNodeType.Element && reader.LocalName == "t")
+            if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "rPh") { inPhonetic = !reader.IsEmptyElement; continue; }
+            if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "rPh") { inPhonetic = false; continue; }
+            if (inItem && !inPhonetic && reader.NodeType == XmlNodeType.Element && reader.LocalName == "t")
             {
                 // Rich text splits a string across runs, so all t elements in one si are joined.
                 item.Append(reader.ReadElementContentAsString());
+                if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "rPh") inPhonetic = !reader.IsEmptyElement;
                 // Reading the t content can leave the reader on </si>. The item is stored here
                 // because the loop's next Read would skip that end element.
                 if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "si") { _sharedStrings.Add(item.ToString()); inItem = false; }
@@ -287,10 +291,16 @@ public sealed class XlsxRecordSource : IRecordSource
         // Text inside double quotes is skipped, so "day" does not count, while yyyy-mm-dd does. A
         // code whose only such letters are m or s is not counted.
         var quoted = false;
+        var bracketed = false;
+        var previous = '\0';
         foreach (var ch in code)
         {
             if (ch == '"') { quoted = !quoted; continue; }
-            if (!quoted && ch is 'y' or 'Y' or 'd' or 'D' or 'h' or 'H') return true;
+            if (!quoted && ch == '[') bracketed = true;
+            else if (!quoted && ch == ']') bracketed = false;
+            else if (!quoted && bracketed && ch is 'h' or 'H' && previous == '[') return true;
+            else if (!quoted && !bracketed && ch is 'y' or 'Y' or 'd' or 'D' or 'h' or 'H') return true;
+            previous = ch;
         }
         return false;
     }
