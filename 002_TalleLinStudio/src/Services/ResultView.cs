@@ -80,7 +80,7 @@ public sealed class ResultView
     }
 
     /// <summary>Number of rows the view displays.</summary>
-    public int Count(int rows) => _order?.Length ?? rows;
+    public int Count(int rows) => _order is null ? rows : _order.Length + Math.Max(0, rows - _rows);
 
     /// <summary>
     /// The cached row a view row shows. The pending insert rows ride along behind the
