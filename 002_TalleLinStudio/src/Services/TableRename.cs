@@ -162,10 +162,11 @@ internal static class TableRename
     public static string Sql(SchemaView view, string newName)
     {
         // The drop and the create are wrapped in BEGIN and COMMIT, so the script applies both or
-        // neither. The new view reuses the old select taken through ViewBody.
+        // neither. The new view reuses the old select taken through ViewBody, in the old view's
+        // database.
         return "BEGIN;\n"
             + "DROP VIEW " + view.QualifiedName + ";\n"
-            + "CREATE VIEW " + ValueText.Identifier(newName.Trim()) + " AS\n"
+            + "CREATE VIEW " + ValueText.Identifier(view.Schema) + "." + ValueText.Identifier(newName.Trim()) + " AS\n"
             + ViewBody(view.Sql) + ";\n"
             + "COMMIT;";
     }
