@@ -1192,7 +1192,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         // The script is loaded, shown with its file path, run at once, and then the tree is
         // rebuilt.
-        var text = await File.ReadAllTextAsync(path);
+        string text;
+        try
+        {
+            text = await File.ReadAllTextAsync(path);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            await Dialogs.ShowMessageAsync(Strings.ErrorTitle, e.Message, isError: true);
+            return;
+        }
         var tab = NewQuery(text, Path.GetFileName(path));
         tab.FilePath = path;
         tab.IsDirty = false;
