@@ -224,9 +224,10 @@ public sealed partial class PdfViewerViewModel : ObservableObject, IDisposable
             // a later render is not skipped.
             if (index >= firstVisible - 1 && index <= lastVisible + 1)
                 Render(page);
-            else if (page.Image is not null)
+            else if (page.Image is { } dropped)
             {
                 page.Image = null;
+                dropped.Dispose();
                 page.RenderedScale = 0;
             }
         }
