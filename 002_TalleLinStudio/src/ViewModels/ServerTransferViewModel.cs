@@ -319,7 +319,16 @@ public sealed partial class ServerTransferViewModel : ObservableObject
         // do not change what is copied.
         Summary = null;
         var dialect = SelectedDialect;
-        var sql = SourceQuery();
+        string sql;
+        try
+        {
+            sql = SourceQuery();
+        }
+        catch (InvalidOperationException e)
+        {
+            Error = e.Message;
+            return;
+        }
         var target = TargetTable.Trim();
         var maps = Columns.ToList();
         // A batch size of zero or below becomes 1.
