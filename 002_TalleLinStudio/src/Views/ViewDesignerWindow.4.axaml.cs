@@ -5,6 +5,6 @@ using Avalonia.Controls;
 
 namespace TalleLin.Studio.Views;
 
-public sealed class ViewDesignerWindow : Window
+public sealed partial class ViewDesignerWindow : Window
 {
 }
