@@ -424,7 +424,10 @@ public sealed class ViewDiagram : Canvas
         {
             if (row.IsEffectivelyVisible
                 && row.TranslatePoint(default, this) is { } at
-                && new Rect(at, row.Bounds.Size).Contains(point))
+                && new Rect(at, row.Bounds.Size).Contains(point)
+                && row.FindAncestorOfType<ScrollViewer>() is { } scroll
+                && scroll.TranslatePoint(default, this) is { } view
+                && new Rect(view, scroll.Bounds.Size).Contains(point))
             {
                 return column;
             }
