@@ -80,11 +80,25 @@ internal sealed class DatabaseRegistry
         }
         // The lock is not held here, so other acquires and releases can proceed during the open.
         var database = await DravonixDatabase.OpenFileAsync(fullPath, options, this, cancellationToken).ConfigureAwait(false);
+        DravonixDatabase reusable;
         lock (_lock)
         {
-            _open.Add(fullPath, new Entry(database));
+            // Another acquire may have registered this path while the open ran.
+            bool reused;
+            try { reused = TryReuse(fullPath, options, out reusable); }
+            catch
+            {
+                database.Close();
+                throw;
+            }
+            if (!reused)
+            {
+                _open.Add(fullPath, new Entry(database));
+                return database;
+            }
         }
-        return database;
+        database.Close();
+        return reusable;
     }
 
     /// <summary>The in-memory database for a name.</summary>
