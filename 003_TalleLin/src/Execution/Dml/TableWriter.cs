@@ -390,8 +390,8 @@ internal sealed class TableWriter
       if (target.Includes(row, _context))
         _indexes[IndexPosition(target.Index)].Insert(IndexKeys.ForRow(target, row, rowId, _context), [], overwrite: false);
 
-    // With no cached max, long.MinValue makes this rowid the new cached value.
-    _maxRowId = Math.Max(_maxRowId ?? long.MinValue, rowId);
+    // With no cached max, the cache stays empty so NextRowId reads the true maximum from the tree.
+    if (_maxRowId is not null) _maxRowId = Math.Max(_maxRowId.Value, rowId);
     if (_target.Table.IsAutoincrement) _scope.Sequences.Raise(_target.Database, _target.Table.Name, rowId);
     _scope.Observer?.Inserted(_target.Table, row);
 
@@ -424,6 +424,7 @@ internal sealed class TableWriter
       _table.Delete(_key);
       KeyEncoder.EncodeRowId(newId, _key);
       _table.Insert(_key, payload, overwrite: false);
+      if (_maxRowId is not null) _maxRowId = Math.Max(_maxRowId.Value, newId);
     }
     else
     {
