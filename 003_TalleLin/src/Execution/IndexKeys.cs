@@ -158,7 +158,16 @@ internal static partial class IndexKeys
                 // the converted value is close rather than exact.
                 if (!double.IsFinite(real) || real > (double)decimal.MaxValue || real < (double)decimal.MinValue)
                     return SeekValue.Fallback; // no sound bound, fall back to a scan
-                converted = DravonixValue.FromDecimal((decimal)real);
+                var rounded = (decimal)real;
+                if (role is not SeekRole.Equal)
+                {
+                    // The rounding can land on either side of the bound, so a range bound steps one
+                    // unit of its last place outward and is included, keeping the scan a superset.
+                    var step = new decimal(1, 0, 0, false, (byte)((decimal.GetBits(rounded)[3] >> 16) & 0xFF));
+                    rounded = role is SeekRole.Lower ? rounded - step : rounded + step;
+                    inclusive = true;
+                }
+                converted = DravonixValue.FromDecimal(rounded);
                 return SeekValue.Exact;
             }
 
