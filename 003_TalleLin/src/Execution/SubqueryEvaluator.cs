@@ -150,12 +150,6 @@ internal static class SubqueryEvaluator
             return (row, context) =>
             {
                 DravonixValue probe = operand(row, context);
-                // A NULL probe yields NULL for both IN and NOT IN. It returns before the cache
-                // check, so the subplan never runs while only NULL probes arrive.
-                if (probe.IsNull)
-                {
-                    return probe;
-                }
 
                 if (!context.TryGetCached(id, out object? cached))
                 {
@@ -185,6 +179,12 @@ internal static class SubqueryEvaluator
                 }
 
                 InSet sets = (InSet)cached!;
+                // A NULL probe yields NULL for both IN and NOT IN, unless the result is empty.
+                if (probe.IsNull)
+                {
+                    return sets.Values.Count == 0 && !sets.HasNull ? SqlBoolean.From(negated) : probe;
+                }
+
                 if (sets.Values.Contains(HashKey.Encode(in probe, key)))
                 {
                     return SqlBoolean.From(!negated);
@@ -201,10 +201,6 @@ internal static class SubqueryEvaluator
         return (row, context) =>
         {
             DravonixValue probe = operand(row, context);
-            if (probe.IsNull)
-            {
-                return probe;
-            }
 
             bool found = false;
             bool sawNull = false;
@@ -214,7 +210,7 @@ internal static class SubqueryEvaluator
                 for (int i = 0; i < batch.Count; i++)
                 {
                     DravonixValue value = batch[i][0];
-                    if (value.IsNull)
+                    if (value.IsNull || probe.IsNull)
                     {
                         sawNull = true;
                     }
