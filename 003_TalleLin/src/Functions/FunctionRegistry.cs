@@ -175,7 +175,8 @@ internal static partial class FunctionRegistry
             {
                 DravonixType.Null => "NULL", DravonixType.Integer => "INTEGER", DravonixType.Decimal => "DECIMAL",
                 DravonixType.Real => "REAL", DravonixType.Text => "TEXT", DravonixType.Blob => "BLOB",
-                DravonixType.Date => "DATE", DravonixType.DateTime => "DATETIME", _ => "GUID",
+                DravonixType.Date => "DATE", DravonixType.DateTime => "DATETIME",
+                DravonixType.Boolean => "BOOLEAN", _ => "GUID",
             })) { PropagatesNull = false });
         // The current time comes from the execution context's Now rather than from the system
         // clock.
