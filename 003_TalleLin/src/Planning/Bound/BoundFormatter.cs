@@ -117,6 +117,11 @@ internal static class BoundFormatter
                 Write(text, like.Operand, signer);
                 text.Append(like.Negated ? " NOT LIKE " : " LIKE ");
                 Write(text, like.Pattern, signer);
+                if (like.Escape is not null)
+                {
+                    text.Append(" ESCAPE ");
+                    Write(text, like.Escape, signer);
+                }
                 break;
             case BoundBetween between:
                 Write(text, between.Operand, signer);
