@@ -190,9 +190,12 @@ internal static class BoundWalker
                 // identically.
                 return ReferenceEquals(call.Function, ((BoundCall)b).Function) && call.Function.Deterministic &&
                        SameChildren(a, b);
-            // CASE and COLLATE compare no extra fields beyond the shared checks above; their
-            // children decide.
-            case BoundCase or BoundCollate:
+            // CASE also requires matching presence of operand and ELSE; COLLATE compares no extra
+            // fields beyond the shared checks above; their children decide.
+            case BoundCase caseExpression:
+                return (caseExpression.Operand is null) == (((BoundCase)b).Operand is null) &&
+                       (caseExpression.Else is null) == (((BoundCase)b).Else is null) && SameChildren(a, b);
+            case BoundCollate:
                 return SameChildren(a, b);
             default:
                 // Every other node, including any subquery, is unequal to everything, even itself.
