@@ -177,7 +177,7 @@ internal sealed class AggregateNode : PlanNode
                 // Argument is non-null for every kind except COUNT(*), which has already been
                 // handled above.
                 var value = spec.Argument!(row, _context);
-                if (value.IsNull) continue; // aggregates skip NULL inputs
+                if (value.IsNull && spec.Kind != AggregateKind.JsonGroupArray) continue; // aggregates other than the JSON array skip NULL inputs
 
                 // The separator is evaluated only for rows with a non-NULL value, and the latest
                 // one overwrites the last, with a NULL separator becoming an empty string; a
