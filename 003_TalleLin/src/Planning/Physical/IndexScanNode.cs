@@ -187,12 +187,14 @@ internal sealed class IndexScanNode : SourceNode
             {
                 _ranges.Reverse();
             }
-            // An unbounded range visits every key beneath its prefix. A later range repeating
-            // that prefix would trace the same rows a second time.
+            // A later range repeating the prefix and bounds of the one before it would trace the
+            // same rows a second time.
             for (var index = _ranges.Count - 1; index > 0; index--)
             {
                 if (_ranges[index].Prefix.AsSpan().SequenceEqual(_ranges[index - 1].Prefix)
-                    && _ranges[index].Low is null && _ranges[index - 1].Low is null)
+                    && SameKey(_ranges[index].Low, _ranges[index - 1].Low) && SameKey(_ranges[index].High, _ranges[index - 1].High)
+                    && _ranges[index].LowInclusive == _ranges[index - 1].LowInclusive
+                    && _ranges[index].HighInclusive == _ranges[index - 1].HighInclusive)
                 {
                     _ranges.RemoveAt(index);
                 }
@@ -238,6 +240,8 @@ internal sealed class IndexScanNode : SourceNode
         }
 
         private DravonixType ColumnType(int indexColumn) => _node.KeyTypes[indexColumn];
+
+        private static bool SameKey(byte[]? a, byte[]? b) => a is null ? b is null : b is not null && a.AsSpan().SequenceEqual(b);
 
         /// <summary>Appends the range for one combination of equality values.</summary>
         private void AddRange(int equalities, DravonixValue[] row)
@@ -367,9 +371,15 @@ internal sealed class IndexScanNode : SourceNode
             {
                 return false;
             }
+            if (_node.Reverse)
+            {
+                // For a reverse scan, a key beginning with the low bound is within range only if
+                // the bound is inclusive; otherwise it must sort strictly after it.
+                return range.Low is null || (key.StartsWith(range.Low) ? range.LowInclusive : key.SequenceCompareTo(range.Low) > 0);
+            }
             // For a forward scan, a key beginning with the high bound is within range only if the
             // bound is inclusive; otherwise it must sort strictly before it.
-            return range.High is null || _node.Reverse
+            return range.High is null
                 ? true
                 : key.StartsWith(range.High) ? range.HighInclusive : key.SequenceCompareTo(range.High) < 0;
         }
@@ -403,9 +413,9 @@ internal sealed class IndexScanNode : SourceNode
 
         private bool StartReverse(KeyRange range)
         {
-            // A reverse scan starts just before the first key past the prefix, which is the last
-            // key under it.
-            var successor = Successor(range.Prefix);
+            // A reverse scan starts just before the first key past the prefix, or past the high
+            // bound when there is one, which is the last key in the range.
+            var successor = range.High is null ? Successor(range.Prefix) : range.HighInclusive ? Successor(range.High) : range.High;
             if (successor is null)
             {
                 return _index.Last();
