@@ -482,11 +482,12 @@ internal sealed class WindowNode : PlanNode
 
             void Feed(Aggregates.AggregateState state, int y)
             {
-                // A window aggregate has no FILTER clause, so only NULL input is skipped.
+                // A window aggregate has no FILTER clause, so only NULL input is skipped, and the
+                // JSON array keeps even that as a null element.
                 if (countStar) { state.Step(DravonixValue.Null, _spec.Position); return; }
 
                 DravonixValue value = values[y];
-                if (value.IsNull) { return; }
+                if (value.IsNull && _spec.Aggregate != AggregateKind.JsonGroupArray) { return; }
 
                 // Each row's separator is set just before its Step, so rows may carry different
                 // separators.
@@ -521,9 +522,9 @@ internal sealed class WindowNode : PlanNode
                 return;
             }
 
-            // The suffix walk feeds rows backwards, which would reverse GROUP_CONCAT's output,
-            // so it is off for that aggregate.
-            if (_spec.EndKind == FrameBoundKind.UnboundedFollowing && _spec.Aggregate != AggregateKind.GroupConcat)
+            // The suffix walk feeds rows backwards, which would reverse GROUP_CONCAT's and the
+            // JSON group array's output, so it is off for those aggregates.
+            if (_spec.EndKind == FrameBoundKind.UnboundedFollowing && _spec.Aggregate != AggregateKind.GroupConcat && _spec.Aggregate != AggregateKind.JsonGroupArray)
             {
                 Aggregates.AggregateState state = NewState();
                 // Walks from the partition's end toward row 0, feeding rows down to each frame
