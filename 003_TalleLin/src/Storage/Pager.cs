@@ -358,7 +358,7 @@ internal sealed class Pager : IDisposable
         {
             await _store.MaybeAutoCheckpointAsync(cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is IOException or EngineException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or EngineException or UnauthorizedAccessException or OperationCanceledException)
         {
             // El checkpoint es mantenimiento posterior; su fallo no invalida el commit.
         }
