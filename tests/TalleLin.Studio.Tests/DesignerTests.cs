@@ -36,5 +36,10 @@ public class DesignerTests : StudioTest
         Db.Execute(TableRename.Sql(schema.AllTables.Single(t => t.Name == "o"), "orders"));
         Assert.Equal(new[] { "client_names" }, Db.LoadSchema().AllViews.Select(v => v.Name));
         Assert.Equal("c", Table("orders").ForeignKeys.Single().Table);
+
+        // A view renamed in an attached database stays in that database.
+        Db.Execute("ATTACH DATABASE '" + PathOf("aux.tallelin") + "' AS aux; CREATE TABLE aux.p (x INTEGER); CREATE VIEW aux.px AS SELECT x FROM p");
+        Db.Execute(TableRename.Sql(Db.LoadSchema().AllViews.Single(v => v.Schema == "aux"), "xs"));
+        Assert.Equal("aux", Db.LoadSchema().AllViews.Single(v => v.Name == "xs").Schema);
     }
 }

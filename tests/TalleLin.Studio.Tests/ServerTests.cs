@@ -105,6 +105,8 @@ public sealed class ServerTests : StudioTest
         await RunAsync("CREATE TABLE sale (id INTEGER PRIMARY KEY, name TEXT, price DECIMAL(10,2)); INSERT INTO sale VALUES (1, 'a', 1.5), (2, 'b', 2.5), (3, 'c', 3.5)");
         var imported = 0;
         var vm = new ServerTransferViewModel(Db, _settings, _dialogs, null, () => imported++) { SelectedDialect = Dialects.For(engine), IsExport = true };
+        await Run(vm.RunCommand);
+        Assert.Equal(Strings.InteropChooseSource, vm.Error);
         vm.SelectedSourceTable = "sale";
         vm.ConnectionString = Server(engine);
         try

@@ -26,6 +26,7 @@ public class QueryTests
         const string seek = "SELECT name FROM a WHERE k = 2 AND name > 'a'";
         Assert.Contains(Rows(connection, "EXPLAIN " + seek), detail => detail.Contains("INDEX a_k"));
         Assert.Equal(["y", "w"], Rows(connection, seek));
+        Assert.Equal(["y", "w"], Rows(connection, "SELECT name FROM a WHERE k IN (2, 2) AND name < 'z'"));
 
         const string join = "SELECT a.id, b.v FROM b JOIN a ON a.k = b.k AND a.name = b.v ORDER BY a.id";
         Assert.Contains(Rows(connection, "EXPLAIN " + join), detail => detail.Contains("HASH JOIN"));

@@ -10,6 +10,7 @@ public class DmlTests
     [InlineData("INSERT INTO t (name, n) SELECT name || '2', n + 10 FROM t RETURNING *", "3|a2|11;4|b2|12", "2|4", "1|a|1;2|b|2;3|a2|11;4|b2|12")]
     [InlineData("INSERT INTO t DEFAULT VALUES RETURNING id, n", "3|7", "1|3", "1|a|1;2|b|2;3|NULL|7")]
     [InlineData("INSERT OR IGNORE INTO t (name) VALUES ('a'), ('z') RETURNING id", "3", "1|3", "1|a|1;2|b|2;3|z|7")]
+    [InlineData("INSERT INTO t (id, name) VALUES (0, 'z'), (NULL, 'y') RETURNING id", "0;3", "2|3", "0|z|7;1|a|1;2|b|2;3|y|7")]
     [InlineData("INSERT OR REPLACE INTO t (id, name, n) VALUES (1, 'b', 5) RETURNING id, name, n", "1|b|5", "1|1", "1|b|5")]
     [InlineData("REPLACE INTO t (name, n) VALUES ('a', 9) RETURNING id, n", "3|9", "1|3", "2|b|2;3|a|9")]
     [InlineData("INSERT INTO t (name, n) VALUES ('a', 5), ('c', 6) ON CONFLICT DO NOTHING RETURNING id", "3", "1|3", "1|a|1;2|b|2;3|c|6")]
