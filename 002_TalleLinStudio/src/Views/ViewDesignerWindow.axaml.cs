@@ -30,7 +30,7 @@ public sealed partial class ViewDesignerWindow : Window
     private Avalonia.Point _dragStart;
     private bool _dragging;
 
-    // Set by the pane builders of InitializeComponent (ViewDesignerWindow.2).
+    // Set by the pane builders of InitializeComponent (ViewDesignerWindow.Layout).
     private ListBox SourceList = null!;
     private ViewDiagram Diagram = null!;
     private ScrollViewer DiagramScroller = null!;
