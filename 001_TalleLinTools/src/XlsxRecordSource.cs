@@ -50,8 +50,7 @@ public sealed class XlsxRecordSource : IRecordSource
             // conversion can use them while rows stream.
             LoadSharedStrings();
             LoadDateStyles();
-            var sheetEntry = _zip.GetEntry(sheetPath) ?? throw new FormatException(sheetPath);
-            _sheetStream = sheetEntry.Open();
+            _sheetStream = Open(sheetPath);
             _sheet = XmlReader.Create(_sheetStream, new XmlReaderSettings { IgnoreWhitespace = true, DtdProcessing = DtdProcessing.Prohibit });
             // A missing or self-closing sheetData means there are no rows, so TryRead returns
             // false at once.
