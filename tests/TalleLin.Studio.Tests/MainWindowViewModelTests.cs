@@ -174,10 +174,10 @@ public sealed class MainWindowViewModelTests : StudioTest
         _dialogs.Answer(PathOf("archive.tallelin"), "arch");
         await _vm.AttachCommand.ExecuteAsync(null);
         _vm.SelectedTab!.Text = "SELECT 42;";
-        _dialogs.Answer(PathOf("work.orionproj"));
+        _dialogs.Answer(PathOf("work" + StudioProject.Extension));
         await _vm.SaveProjectCommand.ExecuteAsync(null);
 
-        using var reopened = new MainWindowViewModel(new FakeDialogs().Answer(PathOf("work.orionproj")), new StudioSettings());
+        using var reopened = new MainWindowViewModel(new FakeDialogs().Answer(PathOf("work" + StudioProject.Extension)), new StudioSettings());
         await reopened.OpenProjectCommand.ExecuteAsync(null);
 
         Assert.Equal(PathOf("project.tallelin"), reopened.Database!.Path);

@@ -41,7 +41,7 @@ public sealed class ServerTests : StudioTest
     readonly StudioSettings _settings = new() { CheckForUpdates = false };
     readonly string _name = "t" + Guid.NewGuid().ToString("N")[..10];
 
-    static string Server(ServerEngine engine) => engine == ServerEngine.MySql ? Maria! : Postgres!;
+    static string ConnectionStringOf(ServerEngine engine) => engine == ServerEngine.MySql ? Maria! : Postgres!;
 
     static object? Scalar(ServerEngine engine, string connectionString, string sql)
     {
@@ -77,9 +77,9 @@ public sealed class ServerTests : StudioTest
     [InlineData(ServerEngine.PostgreSql, "password authentication failed")]
     public async Task ASavedConnectionIsTestedStoredWithoutItsPasswordAndRemoved(ServerEngine engine, string refusal)
     {
-        var password = (string)new DbConnectionStringBuilder { ConnectionString = Server(engine) }["Password"];
+        var password = (string)new DbConnectionStringBuilder { ConnectionString = ConnectionStringOf(engine) }["Password"];
         var vm = new ServerTransferViewModel(Db, _settings, _dialogs, null, () => { }) { SelectedDialect = Dialects.For(engine) };
-        vm.ConnectionString = ConnectionStrings.WithoutPassword(Server(engine));
+        vm.ConnectionString = ConnectionStrings.WithoutPassword(ConnectionStringOf(engine));
         vm.Password = "wrong";
         await Run(vm.TestConnectionCommand);
         Assert.Contains(refusal, vm.Error);
@@ -108,7 +108,7 @@ public sealed class ServerTests : StudioTest
         await Run(vm.RunCommand);
         Assert.Equal(Strings.InteropChooseSource, vm.Error);
         vm.SelectedSourceTable = "sale";
-        vm.ConnectionString = Server(engine);
+        vm.ConnectionString = ConnectionStringOf(engine);
         try
         {
             await Run(vm.MapColumnsCommand);
@@ -119,7 +119,7 @@ public sealed class ServerTests : StudioTest
             await Run(vm.RunCommand);
             Assert.Null(vm.Error);
             Assert.NotNull(vm.Progress);
-            Assert.Equal(3L, Convert.ToInt64(Scalar(engine, Server(engine), "SELECT COUNT(*) FROM " + _name)));
+            Assert.Equal(3L, Convert.ToInt64(Scalar(engine, ConnectionStringOf(engine), "SELECT COUNT(*) FROM " + _name)));
 
             vm.IsImport = true;
             await Run(vm.LoadTablesCommand);
@@ -142,7 +142,7 @@ public sealed class ServerTests : StudioTest
         }
         finally
         {
-            Scalar(engine, Server(engine), "DROP TABLE IF EXISTS " + _name);
+            Scalar(engine, ConnectionStringOf(engine), "DROP TABLE IF EXISTS " + _name);
         }
     }
 

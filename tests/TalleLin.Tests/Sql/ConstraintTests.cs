@@ -6,14 +6,14 @@ namespace TalleLin.Tests.Sql;
 
 public class ConstraintTests
 {
-    private const string Items = "CREATE TABLE c (id INTEGER PRIMARY KEY, name TEXT NOT NULL, age INTEGER CHECK (age >= 0), code TEXT UNIQUE,"
+    private const string Setup = "CREATE TABLE c (id INTEGER PRIMARY KEY, name TEXT NOT NULL, age INTEGER CHECK (age >= 0), code TEXT UNIQUE,"
         + " d TEXT DEFAULT 'x', at DATETIME DEFAULT CURRENT_TIMESTAMP, twice INTEGER GENERATED ALWAYS AS (age * 2) STORED,"
         + " up TEXT GENERATED ALWAYS AS (upper(name)) VIRTUAL, CONSTRAINT named CHECK (length(name) > 0)); INSERT INTO c (name, age, code) VALUES ('ann', 3, 'A')";
 
     [Fact]
     public void DefaultsAndGeneratedColumnsFillTheRow()
     {
-        using var db = new FileDb(Items);
+        using var db = new FileDb(Setup);
         Assert.Equal("2|x|True|8|BO", db.Rows("INSERT INTO c (name, age) VALUES ('bo', 4) RETURNING id, d, at IS NOT NULL, twice, up"));
         Assert.Equal("20|ANN", db.Rows("UPDATE c SET age = 10 WHERE id = 1 RETURNING twice, up"));
         Assert.Equal("ann", db.Rows("SELECT name FROM c WHERE up = 'ANN' AND twice = 20"));
@@ -27,7 +27,7 @@ public class ConstraintTests
     [InlineData("INSERT INTO c (id, name) VALUES (1, 'bo')", "Duplicate primary key in table 'c': (id) = (1).")]
     public void ViolationIsRefusedAndChangesNothing(string sql, string message)
     {
-        using var db = new FileDb(Items);
+        using var db = new FileDb(Setup);
         Assert.Equal(message, Assert.Throws<ConstraintViolationException>(() => db.Connection.Run(sql)).Message);
         Assert.Equal("1|ann|3|A", db.Rows("SELECT id, name, age, code FROM c"));
     }

@@ -6,7 +6,7 @@ namespace TalleLin.Tests.Sql;
 
 public class MaintenanceTests
 {
-    private const string Rows = "CREATE TABLE t (id INTEGER PRIMARY KEY, b INTEGER); CREATE INDEX tb ON t(b);"
+    private const string Setup = "CREATE TABLE t (id INTEGER PRIMARY KEY, b INTEGER); CREATE INDEX tb ON t(b);"
         + "INSERT INTO t (b) WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 1000) SELECT i % 50 FROM n;"
         + "DELETE FROM t WHERE id > 100";
 
@@ -18,7 +18,7 @@ public class MaintenanceTests
     [InlineData("CHECKPOINT")]
     public void MaintenanceKeepsRowsAndIndexes(string sql)
     {
-        using var db = new FileDb(Rows);
+        using var db = new FileDb(Setup);
         db.Connection.Run(sql);
         db.Reopen();
         Assert.Equal("100|2", db.Rows("SELECT COUNT(*), (SELECT COUNT(*) FROM t WHERE b = 7) FROM t"));
@@ -28,7 +28,7 @@ public class MaintenanceTests
     [Fact]
     public void AnalyzeWritesStatisticsAndVacuumIntoWritesAFileThatOpens()
     {
-        using var db = new FileDb(Rows);
+        using var db = new FileDb(Setup);
         var version = (long)db.Connection.Scalar("PRAGMA schema_version")!;
         db.Connection.Run("ANALYZE");
         Assert.Equal("t|NULL|100;t|tb|100 2", db.Rows("SELECT * FROM dravonix_stat"));

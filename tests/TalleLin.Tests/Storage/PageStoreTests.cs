@@ -150,7 +150,7 @@ public sealed class PageStoreTests : IDisposable
 
     private static byte[] Key(long row)
     {
-        var key = new byte[8];
+        var key = new byte[KeyEncoder.RowIdLength];
         KeyEncoder.EncodeRowId(row, key);
         return key;
     }
