@@ -23,8 +23,8 @@ namespace TalleLin.Sql;
 
 /// <summary>
 /// Recursive-descent parser from SQL text to the syntactic <see cref="SqlStatement"/> tree: the grammar of
-/// the spec R8 (statements, expressions, SELECT with aliases/wildcards/joins/grouping/ordering/limits/
-/// compounds/CTEs, window functions, DDL, DML, transactions, PRAGMA, ATTACH and VACUUM). Nesting is limited
+/// statements, expressions, SELECT with aliases/wildcards/joins/grouping/ordering/limits/
+/// compounds/CTEs, window functions, DDL, DML, transactions, PRAGMA, ATTACH and VACUUM. Nesting is limited
 /// to ParserDepthLimit = 1000 levels; when the current thread's stack runs short, the whole parse is retried
 /// on its own thread with a 64 MB stack, so a deeply nested expression returns SQL 1202 instead of a native
 /// overflow. Grammar that the engine does not support (RIGHT/FULL/NATURAL joins, JOIN ... USING, UPDATE OR,
@@ -82,7 +82,7 @@ internal sealed class SqlParser
     }
 
     /// <summary>
-    /// Parses a script of SQL statements separated by ';' (spec R8.2).
+    /// Parses a script of SQL statements separated by ';'.
     /// </summary>
     /// <exception cref="EngineException">Invalid SQL text.</exception>
     public static IReadOnlyList<SqlStatement> ParseScript(string sql) => Run(sql, static parser => parser.ParseAll());
@@ -514,7 +514,7 @@ internal sealed class SqlParser
         return expression;
     }
 
-    // ------------------------------------------------------------------------- DDL (spec R8.2)
+    // ------------------------------------------------------------------------- DDL
 
     private SqlStatement ParseCreate()
     {
@@ -856,7 +856,7 @@ internal sealed class SqlParser
     /// </summary>
     private SqlExpression ParseDefaultValue()
     {
-        // DEFAULT accepts "signed-number, literal-value or (expression)" (spec R8.4).
+        // DEFAULT accepts "signed-number, literal-value or (expression)".
         TokenKind kind = Current.Kind;
         if (kind is TokenKind.Plus or TokenKind.Minus)
         {
@@ -1462,7 +1462,7 @@ internal sealed class SqlParser
         throw Unexpected(EngineMessages.SqlWhatAlterColumnAction);
     }
 
-    // ------------------------------------------------------------------------- expressions (spec R8.3)
+    // ------------------------------------------------------------------------- expressions
 
     private SqlExpression ParseExpression()
     {
@@ -2493,7 +2493,7 @@ internal sealed class SqlParser
         return kind;
     }
 
-    // ------------------------------------------------------------------------- SELECT (spec R8.3, §5.2)
+    // ------------------------------------------------------------------------- SELECT
 
     private SelectStatement ParseSelectStatement()
     {
@@ -2909,7 +2909,7 @@ internal sealed class SqlParser
         return new TableReference(token.Position, table, ParseOptionalAlias());
     }
 
-    // ------------------------------------------------------------------------- DML (spec R8.2)
+    // ------------------------------------------------------------------------- DML
 
     private InsertStatement ParseInsert()
     {
@@ -3011,7 +3011,7 @@ internal sealed class SqlParser
 
     private UpsertClause ParseUpsert()
     {
-        // ON CONFLICT [(col, ...)] DO NOTHING | DO UPDATE SET ... [WHERE pred] (spec catalogue R8.3).
+        // ON CONFLICT [(col, ...)] DO NOTHING | DO UPDATE SET ... [WHERE pred].
         SourcePosition position = ExpectKeyword("ON").Position;
         ExpectKeyword("CONFLICT");
         IReadOnlyList<string> target = Current.Kind == TokenKind.LeftParen ? ParseNameList(EngineMessages.SqlWhatColumn) : new List<string>();
@@ -3043,7 +3043,7 @@ internal sealed class SqlParser
 
     private IReadOnlyList<SelectItem> ParseReturning()
     {
-        // RETURNING <projection> with the same item grammar as the select-list (spec catalogue R8.3).
+        // RETURNING <projection> with the same item grammar as the select-list.
         return AcceptKeyword("RETURNING") ? ParseSelectItems() : new List<SelectItem>();
     }
 
@@ -3110,7 +3110,7 @@ internal sealed class SqlParser
         return new DeleteStatement(position) { Table = table, Alias = alias, Where = where, Returning = ParseReturning() };
     }
 
-    // ------------------------------------------------------------------------- transaction, PRAGMA, diagnosis (catalogue §R8.2)
+    // ------------------------------------------------------------------------- transaction, PRAGMA, diagnosis
 
     private RollbackStatement ParseRollback()
     {

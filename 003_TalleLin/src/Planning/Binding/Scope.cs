@@ -10,7 +10,7 @@ using TalleLin.Records;
 
 namespace TalleLin.Planning.Binding;
 
-/// <summary>Name-resolution scope (spec section 30.2.2).</summary>
+/// <summary>Name-resolution scope.</summary>
 internal sealed class Scope
 {
     public Scope(Scope? parent = null)

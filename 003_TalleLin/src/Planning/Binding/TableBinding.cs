@@ -17,7 +17,7 @@ internal sealed record TableBinding(IReadOnlyList<BoundExpression> Generated,
     IReadOnlyList<BoundExpression> Defaults,
     IReadOnlyList<(CheckConstraintInfo Meta, BoundExpression Expr)> Checks)
 {
-    /// <summary>Pre-bound indexes of the table (spec section 14.E). They and
+    /// <summary>Pre-bound indexes of the table. They and
     /// the predicate forms referenced by frozen batch plans are recorded on
     /// the plan for teardown.</summary>
     public IReadOnlyList<IndexBinding> Indexes { get; init; }
@@ -25,9 +25,9 @@ internal sealed record TableBinding(IReadOnlyList<BoundExpression> Generated,
 }
 
 /// <summary>One index maintained by a write statement: the catalog entry
-/// (also storing the DDL creation triple — spec section 14.J), its
+/// (also storing the DDL creation triple), its
 /// column expressions bound against the table layout, its partial
-/// predicate (section 15.B.5, null for a full index), and the canonical
+/// predicate (null for a full index), and the canonical
 /// literal-neutral signature of each for plan-cache predicate recording.</summary>
 internal sealed record IndexBinding(IndexInfo Index,
     IReadOnlyList<BoundExpression> Columns, BoundExpression? Predicate)
