@@ -61,11 +61,7 @@ internal static class ExpressionCompiler
         // The position of the whole expression is captured so that a non-BOOLEAN result is
         // reported where the predicate starts.
         var position = expression.Position;
-        return (row, context) =>
-        {
-            var result = evaluator(row, context);
-            return SqlBoolean.IsTrue(result, position);
-        };
+        return (row, context) => SqlBoolean.IsTrue(evaluator(row, context), position);
     }
 
     /// <summary>
@@ -357,12 +353,12 @@ internal static class ExpressionCompiler
                 return value;
             }
 
-            var cmpLow = low(row, context);
-            var cmpHigh = high(row, context);
+            var lowValue = low(row, context);
+            var highValue = high(row, context);
             // Each half is kept as a three-valued result, and a NULL bound leaves its half unknown
             // instead of failing.
-            bool? ge = cmpLow.IsNull ? null : ValueOps.Compare(value, cmpLow, collation, betweenPosition) >= 0;
-            bool? le = cmpHigh.IsNull ? null : ValueOps.Compare(value, cmpHigh, collation, betweenPosition) <= 0;
+            bool? ge = lowValue.IsNull ? null : ValueOps.Compare(value, lowValue, collation, betweenPosition) >= 0;
+            bool? le = highValue.IsNull ? null : ValueOps.Compare(value, highValue, collation, betweenPosition) <= 0;
             // A definite FALSE on either half decides the result, because the value lies outside
             // the range whatever the other bound is. Only two TRUE halves give TRUE, and anything
             // else is NULL. For example, 5 BETWEEN NULL AND 3 is FALSE because 5 <= 3 fails, while
@@ -538,7 +534,7 @@ internal static class ExpressionCompiler
         }
 
         // Without an ELSE, the result is NULL when no branch is chosen, and that NULL is returned
-        // directly without passing through FunctionsCommon.
+        // directly without passing through ToCommonType.
         var elseResult = @case.Else is null ? null : Compile(@case.Else);
         var resultType = @case.Type;
         var casePosition = @case.Position;
@@ -555,11 +551,11 @@ internal static class ExpressionCompiler
                     var condition = when(row, context);
                     if (SqlBoolean.IsTrue(condition, whenPosition))
                     {
-                        return FunctionsCommon(then(row, context), resultType, casePosition);
+                        return ToCommonType(then(row, context), resultType, casePosition);
                     }
                 }
 
-                return elseResult is null ? DravonixValue.Null : FunctionsCommon(elseResult(row, context), resultType, casePosition);
+                return elseResult is null ? DravonixValue.Null : ToCommonType(elseResult(row, context), resultType, casePosition);
             };
         }
 
@@ -581,19 +577,19 @@ internal static class ExpressionCompiler
                     // its branch.
                     if (!branch.IsNull && ValueOps.AreEqual(value, branch, collation, whenPosition))
                     {
-                        return FunctionsCommon(then(row, context), resultType, casePosition);
+                        return ToCommonType(then(row, context), resultType, casePosition);
                     }
                 }
             }
 
-            return elseResult is null ? DravonixValue.Null : FunctionsCommon(elseResult(row, context), resultType, casePosition);
+            return elseResult is null ? DravonixValue.Null : ToCommonType(elseResult(row, context), resultType, casePosition);
         };
     }
 
     /// <summary>
     /// Coerces a branch so that every CASE result has exactly the analyser's agreed common type. A NULL branch stays NULL.
     /// </summary>
-    private static DravonixValue FunctionsCommon(in DravonixValue value, DravonixType type, SourcePosition position) => TalleLin.Functions.FunctionTypes.ToCommon(value, type, position);
+    private static DravonixValue ToCommonType(in DravonixValue value, DravonixType type, SourcePosition position) => TalleLin.Functions.FunctionTypes.ToCommon(value, type, position);
 
     private static Evaluator Cast(BoundCast cast)
     {

@@ -736,8 +736,7 @@ internal sealed class Planner
                                 Dictionary<string, (int Column, DravonixType Type)> keys)
     {
         // Conditions other than the three cases below yield no term.
-        BoundExpression expression = condition;
-        switch (expression)
+        switch (condition)
         {
             // NotEqual gives no seek. The column side is tried on the left first, and only when
             // that fails is the comparison read the other way round.

@@ -58,12 +58,12 @@ internal static class SqlDependencies
                 case SelectStatement select:
                     // Each CTE body is walked like any other statement, so tables it reads are
                     // recorded. Only the CTE's own name is set aside.
-                    if (select.With is { } scope)
+                    if (select.With is { } withClause)
                     {
-                        foreach (var bound in scope.Tables)
+                        foreach (var cte in withClause.Tables)
                         {
-                            cteNames.Add(bound.Name);
-                            statements.Push(bound.Select);
+                            cteNames.Add(cte.Name);
+                            statements.Push(cte.Select);
                         }
                     }
 

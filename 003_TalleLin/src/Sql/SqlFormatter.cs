@@ -1101,10 +1101,10 @@ internal static class SqlFormatter
             // Matches only calls named exactly RAISE whose first argument is a text literal; any
             // other RAISE call falls through to the general call case below.
             case FunctionCallExpression { Name: "RAISE", Arguments.Count: >= 1 } raise
-            when raise.Arguments[0] is LiteralExpression { Value.Type: DravonixType.Text } issue:
+            when raise.Arguments[0] is LiteralExpression { Value.Type: DravonixType.Text } action:
                 // RAISE(IGNORE) / RAISE(ABORT, 'msg') compiles to a call, but it must print back
                 // as keywords : the argument is a name, not an expression.
-                sb.Append("RAISE(").Append(issue.Value.AsString());
+                sb.Append("RAISE(").Append(action.Value.AsString());
                 // Arguments after the first, such as a message, are ordinary expressions and keep
                 // their literal quoting.
                 for (var i = 1; i < raise.Arguments.Count; i++)

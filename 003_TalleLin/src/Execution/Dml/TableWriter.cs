@@ -645,11 +645,11 @@ internal sealed class TableWriter
 
       default:
         // NO ACTION: the check is deferred to the write scope.
-        var seen = new DravonixValue[link.ParentOrdinals.Length];
+        var oldKey = new DravonixValue[link.ParentOrdinals.Length];
         // Records the old parent key values, so the write scope can look up referencing rows later
         // through FindByKey.
-        for (var i = 0; i < seen.Length; i++) seen[i] = oldRow[link.ParentOrdinals[i]];
-        _scope.Defer(this, link, seen);
+        for (var i = 0; i < oldKey.Length; i++) oldKey[i] = oldRow[link.ParentOrdinals[i]];
+        _scope.Defer(this, link, oldKey);
         break;
     }
   }

@@ -361,8 +361,8 @@ internal sealed partial class Binder
             var bound = BindQuery(entry.Definition.Select, new Scope(null));
             // A column list renames only the outputs the enclosing scope sees. The plan is built
             // from the query as bound.
-            var columns0 = Rename(entry.Definition, bound.Columns);
-            return AddDerived(alias, _planner.PlanQuery(bound), columns0, reference.Position, scope, sources, ref offset);
+            var renamedColumns = Rename(entry.Definition, bound.Columns);
+            return AddDerived(alias, _planner.PlanQuery(bound), renamedColumns, reference.Position, scope, sources, ref offset);
         }
         finally { _ctes = outer; }
     }
@@ -801,7 +801,7 @@ internal sealed partial class Binder
         return new BoundColumn(call.Position, slot, resultType, call.Name)
         {
             Collation = kind is AggregateKind.Min or AggregateKind.Max ? aggregate.Collation : CollationKind.Binary,
-            CollationStrength = (CollationStrength)(kind is AggregateKind.Min or AggregateKind.Max ? (int)argument!.CollationStrength : 0),
+            CollationStrength = kind is AggregateKind.Min or AggregateKind.Max ? argument!.CollationStrength : CollationStrength.None,
             DeclaredType = declared
         };
     }
@@ -1610,12 +1610,11 @@ internal sealed partial class Binder
                 // An unaliased subquery is named by its place among the sources.
                 var rangeName = derived.Alias ?? string.Create(CultureInfo.InvariantCulture, $"(subconsulta {sources.Count + 1})");
                 RequireUniqueName(scope, rangeName, derived.Position);
-                var name = rangeName;
-                var source = new BoundDerivedSource { Name = name, Plan = plan, Columns = outputs, Offset = offset };
+                var source = new BoundDerivedSource { Name = rangeName, Plan = plan, Columns = outputs, Offset = offset };
                 var scoped = new List<ScopeColumn>(outputs.Count);
                 foreach (var output in outputs)
                     scoped.Add(new ScopeColumn(output.Name, output.ValueType, output.Type, output.Collation, false) { BaseTable = output.BaseTable });
-                scope.Sources.Add(new ScopeSource(name, null, scoped, offset, -1, source));
+                scope.Sources.Add(new ScopeSource(rangeName, null, scoped, offset, -1, source));
                 sources.Add(source);
                 offset += source.Width;
                 return source;

@@ -514,7 +514,7 @@ internal sealed class TableScanNode : SourceNode
         /// <summary>
         /// Position in the sorted _rowIds list.
         /// </summary>
-        private int _nextRowId;
+        private int _rowIdIndex;
         private bool _started;
         private bool _done;
         /// <summary>
@@ -536,7 +536,7 @@ internal sealed class TableScanNode : SourceNode
         {
             _started = false;
             _done = false;
-            _nextRowId = 0;
+            _rowIdIndex = 0;
             _low = long.MinValue;
             _high = long.MaxValue;
             // Each RowIds value goes through an integer equality seek, and only results of kind
@@ -592,16 +592,16 @@ internal sealed class TableScanNode : SourceNode
                 // Checks for cancellation once every 1024 visited rows, including rows the
                 // predicate rejects.
                 if ((++_count & 1023) == 0) context.ThrowIfCancelled();
-                bool hasKey = _cursor.TryGetCurrent(out var key, out var storedValue);
-                long rowIdBound = KeyEncoder.DecodeRowId(key);
+                bool hasLocalValue = _cursor.TryGetCurrent(out var key, out var storedValue);
+                long rowId = KeyEncoder.DecodeRowId(key);
                 // Only the far end of the range is tested here, because Advance applied the near
                 // end when it first positioned the cursor. In row-id mode both limits stay
                 // unbounded, so this never stops early.
-                if (node.Reverse ? rowIdBound < _low : rowIdBound > _high) break;
+                if (node.Reverse ? rowId < _low : rowId > _high) break;
                 // Decodes the value returned with the key when there is one; otherwise reads the
                 // value from the cursor.
-                if (hasKey) _decoder.Decode(storedValue, rowIdBound, row, context);
-                else _decoder.Decode(_cursor.GetValue(), rowIdBound, row, context);
+                if (hasLocalValue) _decoder.Decode(storedValue, rowId, row, context);
+                else _decoder.Decode(_cursor.GetValue(), rowId, row, context);
                 if (node.Predicate is null || node.Predicate(row, context))
                     return true;
             }
@@ -616,10 +616,10 @@ internal sealed class TableScanNode : SourceNode
             // with no row in the table.
             if (node.RowIds is not null)
             {
-                while (_nextRowId < _rowIds.Count)
+                while (_rowIdIndex < _rowIds.Count)
                 {
-                    long value = _rowIds[_nextRowId++];
-                    if (_nextRowId > 1 && _rowIds[_nextRowId - 2] == value) continue;
+                    long value = _rowIds[_rowIdIndex++];
+                    if (_rowIdIndex > 1 && _rowIds[_rowIdIndex - 2] == value) continue;
                     KeyEncoder.EncodeRowId(value, _key);
                     if (_cursor.SeekExact(_key))
                         return true;

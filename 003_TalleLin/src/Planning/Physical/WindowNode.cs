@@ -94,13 +94,11 @@ internal sealed class WindowNode : PlanNode
             // makes the node blocking.
             if (_rows == null) { Compute(); }
 
-            bool hasRows;
             batch.Clear();
             // Fills the batch with references to the row arrays until it is full or all rows are
             // out; once _index reaches the end, every later call returns false.
             while (_index < _order.Length && !batch.IsFull) { batch.Set(batch.Count++, _rows![_order[_index++]]); }
-            hasRows = batch.Count > 0;
-            return hasRows;
+            return batch.Count > 0;
         }
 
         public override void Dispose() { _child.Dispose(); }
