@@ -498,8 +498,7 @@ internal sealed partial class SchemaCatalog
             }
             else
             {
-                var assembled = cursor.GetValue();
-                entry = ParseEntry(rowId, assembled);
+                entry = ParseEntry(rowId, cursor.GetValue());
             }
 
             // Two rows whose names differ only in case count as a repeated name and mark the

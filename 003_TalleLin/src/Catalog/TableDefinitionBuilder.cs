@@ -45,10 +45,10 @@ internal static class TableDefinitionBuilder
         var tableName = statement.Table.Name;
         // The column limit is fixed at 2000 and is checked before any other work, so an oversized
         // statement fails without scanning its columns.
-        if (statement.Columns.Count > 2000)
+        if (statement.Columns.Count > Engine.EngineLimits.MaxColumns)
         {
             throw SqlErrors.At(statement.Position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlTooManyColumns,
-                tableName, statement.Columns.Count, 2000);
+                tableName, statement.Columns.Count, Engine.EngineLimits.MaxColumns);
         }
 
         SqlNode? primaryKey = null;
@@ -153,7 +153,7 @@ internal static class TableDefinitionBuilder
         var uniqueDefinitions = new List<(string? Name, List<IndexColumn> Columns, SourcePosition Position)>();
         // GENERATED columns, checked in a second pass once all columns are known; one left untyped
         // is typed there from its expression.
-        var untyped = new List<int>();
+        var generatedColumns = new List<int>();
 
         for (var index = 0; index < statement.Columns.Count; index++)
         {
@@ -243,13 +243,13 @@ internal static class TableDefinitionBuilder
             {
                 // Every generated column is queued here, typed or not. The next pass validates all
                 // of them and retypes only those whose statement column has no type.
-                untyped.Add(index);
+                generatedColumns.Add(index);
             }
         }
 
         // Checks the GENERATED columns and types those that declared none from their expressions.
         // A generated column may only name the ordinary columns of this table.
-        foreach (var index in untyped)
+        foreach (var index in generatedColumns)
         {
             // The columns list is complete at this point, so a reference to a later column can be
             // checked.

@@ -248,17 +248,17 @@ public sealed class TalleLinConnection : DbConnection
             var table = NewTable(TriggersCollection, ("TABLE_CATALOG", typeof(string)), ("TABLE_NAME", typeof(string)), ("TRIGGER_NAME", typeof(string)), ("TIMING", typeof(string)), ("EVENT", typeof(string)), ("TRIGGER_DEFINITION", typeof(string)));
             // The third tuple element is the tbl_name the trigger is attached to; restrictions are
             // schema, table and trigger name.
-            foreach (var (schema, name, table0, sql) in SchemaObjects("trigger", Restriction(restrictionValues, 0)))
+            foreach (var (schema, name, tableName, sql) in SchemaObjects("trigger", Restriction(restrictionValues, 0)))
             {
                 var tableRestriction = Restriction(restrictionValues, 1); var triggerRestriction = Restriction(restrictionValues, 2);
-                if (tableRestriction is not null && !table0.Equals(tableRestriction, StringComparison.OrdinalIgnoreCase)) continue;
+                if (tableRestriction is not null && !tableName.Equals(tableRestriction, StringComparison.OrdinalIgnoreCase)) continue;
                 if (triggerRestriction is not null && !name.Equals(triggerRestriction, StringComparison.OrdinalIgnoreCase)) continue;
                 // Each stored definition is parsed again to extract timing and event, and the cast
                 // requires the stored SQL to parse as CREATE TRIGGER.
                 var trigger = (CreateTriggerStatement)SqlParser.ParseStatement(sql);
                 // Any timing other than Before is reported as AFTER, and any event other than
                 // Insert or Update as DELETE.
-                table.Rows.Add(schema, table0, name, trigger.Timing == TriggerTiming.Before ? "BEFORE" : "AFTER", trigger.Event switch { TriggerEvent.Insert => "INSERT", TriggerEvent.Update => "UPDATE", _ => "DELETE" }, sql);
+                table.Rows.Add(schema, tableName, name, trigger.Timing == TriggerTiming.Before ? "BEFORE" : "AFTER", trigger.Event switch { TriggerEvent.Insert => "INSERT", TriggerEvent.Update => "UPDATE", _ => "DELETE" }, sql);
             }
             return table;
         }

@@ -78,14 +78,14 @@ internal sealed partial class DravonixSession
                 {
                     throw SqlErrors.At(insert.Position, SqlErrorCode.ColumnCountMismatch, EngineMessages.SqlInsertValueCount, table.Name, targets.Count, row.Count);
                 }
-                var row2 = new Evaluator[row.Count];
+                var compiledRow = new Evaluator[row.Count];
                 for (int i = 0; i < row.Count; i++)
                 {
                     BoundExpression value = binder.Bind(row[i], scope);
                     RequireAssignable(value, table, targets[i]);
-                    row2[i] = Planner.Compile(value);
+                    compiledRow[i] = Planner.Compile(value);
                 }
-                values.Add(row2);
+                values.Add(compiledRow);
             }
         }
         else if (insert.Select is not null)
@@ -478,10 +478,9 @@ internal sealed partial class DravonixSession
             affected += InsertOne(prepared, writer, Array.Empty<DravonixValue>(), context, returned);
             return affected;
         }
-        PreparedDml mutable = prepared;
         // The buffer is cached on the prepared statement and sized to the target count. Every
         // VALUES row overwrites all of its slots before use.
-        DravonixValue[] values = mutable.ValueBuffer ?? (mutable.ValueBuffer = new DravonixValue[prepared.Targets.Length]);
+        DravonixValue[] values = prepared.ValueBuffer ??= new DravonixValue[prepared.Targets.Length];
         foreach (Evaluator[] row in prepared.Values)
         {
             for (int i = 0; i < row.Length; i++) values[i] = row[i](Array.Empty<DravonixValue>(), context);

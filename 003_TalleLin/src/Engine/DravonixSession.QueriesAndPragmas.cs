@@ -77,7 +77,7 @@ internal sealed partial class DravonixSession : IStatementDatabases
         if (parsed.Count == 0) throw SqlErrors.At(SourcePosition.Start, SqlErrorCode.EmptyStatement, EngineMessages.SqlEmptyStatement);
         // The cache has no eviction order; once 256 scripts are held, the next new script clears
         // all of them, along with their prepared plans.
-        if (_scripts.Count >= 256) _scripts.Clear();
+        if (_scripts.Count >= MaxCachedScripts) _scripts.Clear();
         cached = new CachedScript(parsed);
         _scripts[sql] = cached;
         return cached;

@@ -320,10 +320,10 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
             // ReadAll returns a full list first, so the deletes never disturb the rows being
             // iterated.
-            TableWriter dependents = validationScope.Writer(GetWriteTarget(owner.Alias, resolved));
-            foreach (DravonixValue[] stored in dependents.ReadAll())
+            TableWriter writer = validationScope.Writer(GetWriteTarget(owner.Alias, resolved));
+            foreach (DravonixValue[] stored in writer.ReadAll())
             {
-                dependents.Delete(stored);
+                writer.Delete(stored);
             }
 
             validationScope.Finish();
@@ -495,10 +495,9 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
             if (table == null)
             {
                 // The view lookup runs only after the table lookup misses.
-                EngineException diagnostic = FindView(null, target.Name, target.Position) != null
+                throw FindView(null, target.Name, target.Position) != null
                     ? SqlErrors.At(target.Position, SqlErrorCode.NotAllowedHere, EngineMessages.SqlViewReadOnly, target.Name)
                     : SqlErrors.At(target.Position, SqlErrorCode.UnknownObject, EngineMessages.SqlTableNotFound, target.Name);
-                throw diagnostic;
             }
 
             owner = GetDatabase(table.DatabaseAlias, target.Position);

@@ -820,10 +820,10 @@ internal sealed partial class DravonixSession : IDisposable, IStatementDatabases
                 user++;
             }
         }
-        if (user >= 10)
+        if (user >= EngineLimits.MaxAttached)
         {
             throw SqlErrors.At(attach.Position, SqlErrorCode.InvalidArgument,
-                EngineMessages.SqlTooManyAttached, 10);
+                EngineMessages.SqlTooManyAttached, EngineLimits.MaxAttached);
         }
         DravonixValue file = EvaluateConstant(attach.File, context);
         // The file operand must evaluate to text, whatever expression produces it.

@@ -476,7 +476,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
         // The cache is bounded by clearing it entirely once it holds 256 programs, rather than
         // evicting single entries.
-        if (_triggerPrograms.Count >= 256)
+        if (_triggerPrograms.Count >= MaxTriggerPrograms)
         {
             _triggerPrograms.Clear();
         }

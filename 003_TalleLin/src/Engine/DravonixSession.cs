@@ -85,9 +85,9 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         var action = alter.Action;
         // The catalog keeps a table's definition as SQL text, so it is parsed back into a CREATE
         // TABLE tree to be edited. The cast expects that text to be a CREATE TABLE statement.
-        var originalSql = (CreateTableStatement)SqlParser.ParseStatement(table.Sql);
-        var columns = new List<ColumnDefinition>(originalSql.Columns);
-        var constraints = new List<TableConstraint>(originalSql.Constraints);
+        var originalStatement = (CreateTableStatement)SqlParser.ParseStatement(table.Sql);
+        var columns = new List<ColumnDefinition>(originalStatement.Columns);
+        var constraints = new List<TableConstraint>(originalStatement.Constraints);
         string renamedTable = table.Name;
         var indexes = new List<CreateIndexStatement>();
         // Only indexes that are not automatic are carried over as parsed statements.
@@ -280,9 +280,9 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
         // The new name has no schema qualifier. Self-referencing foreign keys follow the rename,
         // so a table that refers to itself still points at itself.
-        var newSql = new CreateTableStatement(originalSql.Position)
+        var newStatement = new CreateTableStatement(originalStatement.Position)
         {
-            Table = new ObjectName(originalSql.Table.Position, null, renamedTable),
+            Table = new ObjectName(originalStatement.Table.Position, null, renamedTable),
             Columns = RenameSelfReferences(columns, table.Name, renamedTable),
             Constraints = RenameSelfReferences(constraints, table.Name, renamedTable),
         };
@@ -293,7 +293,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
             indexes[indexIndex] = WithColumns(indexes[indexIndex], indexes[indexIndex].Columns, renamedTable);
         }
 
-        Rebuild(db, table, newSql, indexes, mapping, context);
+        Rebuild(db, table, newStatement, indexes, mapping, context);
     }
 
     private void Rebuild(SessionDatabase db, TableInfo table, CreateTableStatement statement, List<CreateIndexStatement> indexes, Dictionary<string, string?> mapping, ExecutionContext context)

@@ -47,12 +47,12 @@ internal static class MultiFileCommit
 
     private static void CommitFiles(List<SessionDatabase> files)
     {
-        var files_paths = new List<string>(files.Count);
+        var paths = new List<string>(files.Count);
         foreach (var participant in files)
-            files_paths.Add(participant.Transaction.Pager.Store.FilePath!);
+            paths.Add(participant.Transaction.Pager.Store.FilePath!);
 
         // The super-journal listing every path exists before any file is marked or prepared.
-        var takeover = SuperJournal.Create(files_paths);
+        var superJournal = SuperJournal.Create(paths);
         var prepared = new List<(SessionDatabase Participant, PreparedCommit? Prep)>(files.Count);
         try
         {
@@ -60,7 +60,7 @@ internal static class MultiFileCommit
             {
                 var transaction = files[index].Transaction;
                 // This file's marker goes first, then its prepared commit.
-                SuperJournal.WriteMarker(files_paths[index], takeover, transaction.Pager.Store.WalState);
+                SuperJournal.WriteMarker(paths[index], superJournal, transaction.Pager.Store.WalState);
                 // The marker is written before Prepare, so any prepared file already points at the
                 // super-journal.
                 prepared.Add((files[index], transaction.Prepare()));
@@ -68,7 +68,7 @@ internal static class MultiFileCommit
             }
             // The journal is deleted only after every file is prepared, and before any prepared
             // commit is applied.
-            File.Delete(takeover);
+            File.Delete(superJournal);
         }
         catch
         {
@@ -76,21 +76,21 @@ internal static class MultiFileCommit
             // is left in place and the loop moves on.
             for (var undo = prepared.Count - 1; undo >= 0; undo--)
             {
-                if (prepared[undo].Prep is { } invalid)
+                if (prepared[undo].Prep is { } preparedCommit)
                 {
-                    try { prepared[undo].Participant.Transaction.AbortPrepared(invalid); }
+                    try { prepared[undo].Participant.Transaction.AbortPrepared(preparedCommit); }
                     catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or EngineException) { continue; }
                 }
-                SuperJournal.DeleteMarker(files_paths[undo]);
+                SuperJournal.DeleteMarker(paths[undo]);
             }
-            SuperJournal.CleanUp(takeover);
+            SuperJournal.CleanUp(superJournal);
             throw;
         }
         // Each prepared commit is applied, then that file's marker is removed.
         for (var i = 0; i < prepared.Count; i++)
         {
             prepared[i].Participant.Transaction.CommitPrepared(prepared[i].Prep!);
-            SuperJournal.DeleteMarker(files_paths[i]);
+            SuperJournal.DeleteMarker(paths[i]);
         }
     }
 }

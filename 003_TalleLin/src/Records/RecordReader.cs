@@ -38,13 +38,13 @@ internal ref struct RecordReader
         // three one-byte descriptors, headerLength becomes 2 and values start at offset 5. Each
         // descriptor varint takes at least one byte, which is why a column count above the
         // descriptor byte count is rejected.
-        headerLength += Varint.ReadInt32(record[headerLength..], out int dataLength);
+        headerLength += Varint.ReadInt32(record[headerLength..], out int descriptorLength);
 
         // Dos comprobaciones con la misma frase: más columnas que bytes de descriptores,
         // o descriptores que se salen del registro.
-        if (columns > dataLength)
+        if (columns > descriptorLength)
             throw Corrupt("descriptores fuera del registro");
-        if (dataLength > record.Length - headerLength)
+        if (descriptorLength > record.Length - headerLength)
             throw Corrupt("descriptores fuera del registro");
         // The caller owns the scratch span, which becomes the descriptor cache, so it needs at
         // least one slot per column.
@@ -54,7 +54,7 @@ internal ref struct RecordReader
         ColumnCount = columns;
         _columns = scratch;
         _headerPosition = headerLength;
-        _headerEnd = headerLength + dataLength;
+        _headerEnd = headerLength + descriptorLength;
         _dataPosition = _headerEnd;
         _parsed = 0;
     }

@@ -515,7 +515,7 @@ internal sealed class TableWriter
 
     // Uses the test override when set, otherwise 1,073,741,824 bytes (2^30). The size is measured
     // before encoding, so an oversized row is rejected without building it.
-    var limit = RowSizeLimitForTests ?? 1_073_741_824;
+    var limit = RowSizeLimitForTests ?? Engine.EngineLimits.MaxRowSize;
     var size = RecordEncoder.GetSize(buffer);
     if (size > limit) throw EngineException.Constraint(EngineMessages.RowTooLarge, [_target.Table.Name, size, limit]);
 
