@@ -219,13 +219,13 @@ public abstract class DatabaseDialect : IDatabaseDialect
     /// </summary>
     protected static TypeMapping Decimal(RemoteColumn column)
         => column is { Precision: > 0 } && column.Scale is null or >= 0
-            ? column.Precision <= 28
+            ? column.Precision <= DravonixTypeName.MaxDecimalPrecision
                 ? new(string.Create(Invariant, $"DECIMAL({column.Precision},{column.Scale ?? 0})"), null)
 
                 // Past .NET's fixed point the declared scale is honoured and digits are given up.
                 // Losing them entirely would be worse than losing the range.
                 : new TypeMapping(
-                    string.Create(Invariant, $"DECIMAL({28},{Math.Min(column.Scale ?? 0, 28)})"),
+                    string.Create(Invariant, $"DECIMAL({DravonixTypeName.MaxDecimalPrecision},{Math.Min(column.Scale ?? 0, DravonixTypeName.MaxDecimalPrecision)})"),
                     string.Format(Invariant, Resources.Strings.InteropDecimalPrecision, column.DataType))
             : new("DECIMAL", string.Format(Invariant, Resources.Strings.InteropDecimalPrecision, column.DataType));
 

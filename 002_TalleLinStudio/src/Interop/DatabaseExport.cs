@@ -285,9 +285,9 @@ public static class DatabaseExport
                 // resume keeps the key index, with -1 raised to 0. Otherwise -1 marks a resume of
                 // the row phase. Example: failing on the second key of the third of three tables
                 // gives ExportResume(2, 1, three results) and table number 3.
-                bool sizes = results.Count == tables.Count;
-                var resume2 = new ExportResume(last, sizes ? Math.Max(0, foreignKey) : -1, results.ToArray());
-                throw new ServerRunException(tables[last].Name, last + 1, tables.Count, resume2, exception);
+                bool rowPhaseDone = results.Count == tables.Count;
+                var nextResume = new ExportResume(last, rowPhaseDone ? Math.Max(0, foreignKey) : -1, results.ToArray());
+                throw new ServerRunException(tables[last].Name, last + 1, tables.Count, nextResume, exception);
             }
             return results;
         }

@@ -192,8 +192,8 @@ public static class DatabaseSync
         var warnings = new List<string>();
 
         // The primary key defines identity and must exist on both sides.
-        var keyColumns = new List<string>();
-        // keyColumns holds Dravonix names and targets holds the matching server columns at the same
+        var columnNames = new List<string>();
+        // columnNames holds Dravonix names and targets holds the matching server columns at the same
         // index. The first PrimaryKey.Count entries of both are the key, in PrimaryKey order, and
         // every SQL statement and value array below depends on that layout.
         var targets = new List<RemoteColumn>();
@@ -203,7 +203,7 @@ public static class DatabaseSync
             var column = Find(serverColumns, dialect.SuggestName(keyName));
             if (column is null)
                 return Skip(table, SyncSkipReason.KeyColumnMissingOnServer);
-            keyColumns.Add(keyName);
+            columnNames.Add(keyName);
             targets.Add(column);
         }
 
@@ -223,7 +223,7 @@ public static class DatabaseSync
                     Resources.Strings.InteropSyncColumnMissing, column.Name));
                 continue;
             }
-            keyColumns.Add(column.Name);
+            columnNames.Add(column.Name);
             targets.Add(remote);
         }
 
@@ -232,7 +232,7 @@ public static class DatabaseSync
         await using (var command = server.CreateCommand())
         {
             // Columns are selected in targets order, so each array read here lines up with
-            // keyColumns. The whole server table is held in memory.
+            // columnNames. The whole server table is held in memory.
             command.CommandText = "SELECT " + ColumnList(dialect, targets) + " FROM " + dialect.QualifiedName(target);
             // A timeout of 0 lets long reads and writes run without a limit.
             command.CommandTimeout = 0;
@@ -257,15 +257,15 @@ public static class DatabaseSync
         using (var command = dravonix.CreateCommand())
         {
             var sql = new StringBuilder("SELECT ");
-            for (var i = 0; i < keyColumns.Count; i++)
-                sql.Append(i == 0 ? string.Empty : ", ").Append(TalleLin.Tools.ValueText.Identifier(keyColumns[i]));
-            // Dravonix columns are read in keyColumns order, so each value matches the server array
+            for (var i = 0; i < columnNames.Count; i++)
+                sql.Append(i == 0 ? string.Empty : ", ").Append(TalleLin.Tools.ValueText.Identifier(columnNames[i]));
+            // Dravonix columns are read in columnNames order, so each value matches the server array
             // position for position.
             command.CommandText = sql.Append(" FROM ").Append(TalleLin.Tools.ValueText.Identifier(table.Name)).ToString();
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
-                var values = new object[keyColumns.Count];
+                var values = new object[columnNames.Count];
                 reader.GetValues(values);
                 var key = KeyOf(values, table.PrimaryKey.Count);
                 // Remove both looks up the entry and takes it out, so after the loop only server
@@ -298,7 +298,7 @@ public static class DatabaseSync
         // counted and written. Updates also need at least one non-key column, since the SET list
         // would otherwise be empty.
         var insertCount = options.Insert ? inserts.Count : 0;
-        var updateCount = options.Update && keyColumns.Count > table.PrimaryKey.Count ? updates.Count : 0;
+        var updateCount = options.Update && columnNames.Count > table.PrimaryKey.Count ? updates.Count : 0;
         var deleteCount = (long)deletes.Count;
 
         // Dry runs, and tables with nothing to write, return the counts without opening a

@@ -118,9 +118,9 @@ public static class DravonixSchema
             group.To.Add(row[4] ?? string.Empty);
         }
 
-        var keys2 = new List<DravonixForeignKeyInfo>();
-        foreach (var key in foreign.Values) keys2.Add(new DravonixForeignKeyInfo(key.Table, key.From, key.To, key.OnUpdate, key.OnDelete));
-        return new DravonixTableInfo(table, columns, indexes, keys2);
+        var foreignKeys = new List<DravonixForeignKeyInfo>();
+        foreach (var key in foreign.Values) foreignKeys.Add(new DravonixForeignKeyInfo(key.Table, key.From, key.To, key.OnUpdate, key.OnDelete));
+        return new DravonixTableInfo(table, columns, indexes, foreignKeys);
     }
 
     /// <summary>

@@ -90,7 +90,7 @@ public static class DravonixValues
         DateTimeOffset date => date.ToString("o", Invariant),
         TimeSpan time => time.ToString("c", Invariant),
         byte[] bytes => Convert.ToHexString(bytes),
-        IFormattable value2 => value2.ToString(null, Invariant),
+        IFormattable formattable => formattable.ToString(null, Invariant),
         _ => value.ToString() ?? string.Empty
     };
 }

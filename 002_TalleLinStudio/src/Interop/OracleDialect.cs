@@ -63,7 +63,7 @@ public sealed class OracleDialect : DatabaseDialect
     {
         // Builds INSERT INTO <table> (c0, c1, ...) VALUES (:p0, :p1, ...), with one :pN
         // placeholder for each target column.
-        var columns = new StringBuilder("INSERT INTO ").Append(QualifiedName(table)).Append(" (");
+        var insert = new StringBuilder("INSERT INTO ").Append(QualifiedName(table)).Append(" (");
         var types = new OracleDbType[targetColumns.Count];
         // The buffers are column-major: buffers[i][r] holds column i of batch row r, and each
         // array is reused for every batch.
@@ -71,7 +71,7 @@ public sealed class OracleDialect : DatabaseDialect
 
         for (int i = 0; i < targetColumns.Count; i++)
         {
-            columns.Append(i == 0 ? string.Empty : ", ").Append(QuoteIdentifier(targetColumns[i].Name));
+            insert.Append(i == 0 ? string.Empty : ", ").Append(QuoteIdentifier(targetColumns[i].Name));
             // OracleType reads the target column's DataType. A NUMBER with scale 0 and precision 1
             // to 18 binds as Int64, precision 19 or a non-zero scale binds as Decimal, and any
             // name it does not list binds as Varchar2.
@@ -81,17 +81,17 @@ public sealed class OracleDialect : DatabaseDialect
             buffers[i] = new object[batchSize];
         }
 
-        columns.Append(") VALUES (");
+        insert.Append(") VALUES (");
 
         for (int i = 0; i < targetColumns.Count; i++)
         {
-            columns.Append(i == 0 ? ":p" : ", :p").Append(i.ToString(Invariant));
+            insert.Append(i == 0 ? ":p" : ", :p").Append(i.ToString(Invariant));
         }
 
-        columns.Append(')');
+        insert.Append(')');
 
         await using OracleCommand command = ((OracleConnection)connection).CreateCommand();
-        command.CommandText = columns.ToString();
+        command.CommandText = insert.ToString();
         // A CommandTimeout of 0 removes the time limit, and BindByName matches each :pN
         // placeholder to the parameter named pN that FlushAsync adds.
         command.CommandTimeout = 0;

@@ -61,7 +61,7 @@ public static class ServerTransfer
     {
         // Holds the names of the table's columns whose fourth table_info field is nonzero,
         // compared case-insensitively, so those columns can be marked not-nullable below.
-        var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var notNullColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (table is not null)
         {
             using var pragma = connection.CreateCommand();
@@ -69,7 +69,7 @@ public static class ServerTransfer
             using var reader = pragma.ExecuteReader();
             while (reader.Read())
                 if (Convert.ToInt64(reader.GetValue(3), CultureInfo.InvariantCulture) != 0)
-                    keys.Add(reader.GetString(1));
+                    notNullColumns.Add(reader.GetString(1));
         }
 
         using var command = connection.CreateCommand();
@@ -93,7 +93,7 @@ public static class ServerTransfer
                 parsed.Base == "VARCHAR" ? parsed.First : null,
                 parsed.Base == "DECIMAL" ? parsed.First : null,
                 parsed.Base == "DECIMAL" ? parsed.Second : null,
-                keys.Contains(result.GetName(i)) ? false : null));
+                notNullColumns.Contains(result.GetName(i)) ? false : null));
         }
         return columns;
     }

@@ -157,21 +157,21 @@ public sealed class PdfDocument
         for (var i = 0; i < _pages.Count; i++)
         {
             var content = _pages[i].ToString();
-            var contentNumber = 7 + i * 2;
-            Object(contentNumber, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + Number(Width) + " " +
+            var pageObject = 7 + i * 2;
+            Object(pageObject, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + Number(Width) + " " +
                 Number(Height) + "] /Resources << /Font << /F1 3 0 R /F2 4 0 R /F3 5 0 R >> >> /Contents " +
-                (contentNumber + 1).ToString(CultureInfo.InvariantCulture) + " 0 R >>", output, offsets);
-            Object(contentNumber + 1, "<< /Length " + Encoding.ASCII.GetByteCount(content)
+                (pageObject + 1).ToString(CultureInfo.InvariantCulture) + " 0 R >>", output, offsets);
+            Object(pageObject + 1, "<< /Length " + Encoding.ASCII.GetByteCount(content)
                 .ToString(CultureInfo.InvariantCulture) + " >>\nstream\n" + content + "endstream", output, offsets);
         }
         // The xref lists the free entry for object 0, then each object's byte offset in ten
         // digits. startxref points back to where this table begins.
         var xref = output.Position;
-        var xml = new StringBuilder("xref\n0 ").Append(offsets.Count + 1).Append("\n0000000000 65535 f \n");
-        foreach (var offset in offsets) xml.Append(offset.ToString("D10", CultureInfo.InvariantCulture)).Append(" 00000 n \n");
-        xml.Append("trailer\n<< /Size ").Append(offsets.Count + 1).Append(" /Root 1 0 R /Info 6 0 R >>\nstartxref\n")
+        var xrefTable = new StringBuilder("xref\n0 ").Append(offsets.Count + 1).Append("\n0000000000 65535 f \n");
+        foreach (var offset in offsets) xrefTable.Append(offset.ToString("D10", CultureInfo.InvariantCulture)).Append(" 00000 n \n");
+        xrefTable.Append("trailer\n<< /Size ").Append(offsets.Count + 1).Append(" /Root 1 0 R /Info 6 0 R >>\nstartxref\n")
             .Append(xref).Append("\n%%EOF\n");
-        Write(output, xml.ToString());
+        Write(output, xrefTable.ToString());
         return output.ToArray();
     }
 

@@ -39,8 +39,8 @@ public sealed class PdfReport
     {
         // A4 in points, with width and height swapped for landscape.
         _pdf = landscape
-            ? new PdfDocument(841.89, 595.28)
-            : new PdfDocument(595.28, 841.89);
+            ? new PdfDocument(PdfDocument.A4Height, PdfDocument.A4Width)
+            : new PdfDocument(PdfDocument.A4Width, PdfDocument.A4Height);
         _pdf.Title = title;
         Title = title;
         // The first page exists from construction, so content can be added straight away.
@@ -57,7 +57,7 @@ public sealed class PdfReport
     /// The width of a portrait A4 page's text area, for preparing wrapped lines before the
     /// report's orientation is known.
     /// </summary>
-    public static double PortraitContentWidth => 595.28 - Margin * 2;
+    public static double PortraitContentWidth => PdfDocument.A4Width - Margin * 2;
 
     /// <summary>
     /// Lowest point body content may reach; on a portrait page, 841.89 − 40 − 24 = 777.89.
@@ -94,19 +94,19 @@ public sealed class PdfReport
     {
         // Characters per row, assuming each monospace glyph is 0.6 × size wide; at size 8 on a
         // portrait page, (515.28 − 12) / 4.8 gives 104, and never fewer than 10.
-        int cell = Math.Max(10, (int)((ContentWidth - CellPadding * 4) / (0.6 * size)));
+        int charsPerRow = Math.Max(10, (int)((ContentWidth - CellPadding * 4) / (0.6 * size)));
         var lines = new List<string>();
         foreach (string raw in text.Replace("\r\n", "\n", StringComparison.Ordinal)
                                    .Replace('\t', ' ').Split('\n'))
         {
             // Cut hard at the printable width rather than wrapping, so column alignment
             // within the block is kept.
-            for (int i = 0; i < raw.Length || i == 0; i += cell)
+            for (int i = 0; i < raw.Length || i == 0; i += charsPerRow)
             {
                 // The i == 0 condition lets an empty source line through once as a blank row, and
                 // the break stops it there; a 250-character line at 104 per row yields pieces of
                 // 104, 104 and 42.
-                lines.Add(raw.Length == 0 ? string.Empty : raw.Substring(i, Math.Min(cell, raw.Length - i)));
+                lines.Add(raw.Length == 0 ? string.Empty : raw.Substring(i, Math.Min(charsPerRow, raw.Length - i)));
                 if (raw.Length == 0)
                 {
                     break;

@@ -32,7 +32,7 @@ public sealed class ResultView
     /// The cached row count at the last `Refresh`. `DataRow` uses it to place rows added later:
     /// with 10 cached rows and an order of [3, 1, 7], view row 3 maps to cached row 10.
     /// </summary>
-    private int _rows;
+    private int _rowCount;
 
     /// <summary>
     /// -1 means unsorted.
@@ -80,14 +80,14 @@ public sealed class ResultView
     }
 
     /// <summary>Number of rows the view displays.</summary>
-    public int Count(int rows) => _order is null ? rows : _order.Length + Math.Max(0, rows - _rows);
+    public int Count(int rows) => _order is null ? rows : _order.Length + Math.Max(0, rows - _rowCount);
 
     /// <summary>
     /// The cached row a view row shows. The pending insert rows ride along behind the
     /// displayed ones while a view is applied, like they do with none.
     /// </summary>
     public int DataRow(int viewRow) => _order is null ? viewRow
-        : viewRow < _order.Length ? _order[viewRow] : _rows + (viewRow - _order.Length);
+        : viewRow < _order.Length ? _order[viewRow] : _rowCount + (viewRow - _order.Length);
 
     public IReadOnlyList<int>? Order => _order;
 
@@ -101,7 +101,7 @@ public sealed class ResultView
     {
         // The row count is recorded even when the view is inactive, so `DataRow` stays consistent
         // whichever branch returns.
-        _rows = rows.Count;
+        _rowCount = rows.Count;
         // With no sort and no non-blank filter the order is dropped entirely rather than kept as
         // an identity list.
         if (!IsActive) { _order = null; return; }
@@ -167,7 +167,7 @@ public sealed class ResultView
         // Any two numbers compare as doubles whatever their storage type, so a long 9 sorts before
         // a decimal 10.5.
         if (ValueText.IsNumber(a) && ValueText.IsNumber(b))
-            return ToDecimalOrDouble(a).CompareTo(ToDecimalOrDouble(b));
+            return ToDouble(a).CompareTo(ToDouble(b));
 
         // Values of different kinds order by rank, so any string sorts before any date.
         var rank = Rank(a).CompareTo(Rank(b));
@@ -189,7 +189,7 @@ public sealed class ResultView
     /// <summary>
     /// Folds each numeric storage type to a double so mixed numbers compare on one scale.
     /// </summary>
-    private static double ToDecimalOrDouble(object value) => value switch
+    private static double ToDouble(object value) => value switch
     {
         long v => v,
         decimal v => (double)v,

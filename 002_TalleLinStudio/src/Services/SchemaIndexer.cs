@@ -84,10 +84,10 @@ public sealed record SchemaDatabase(
     /// </summary>
     public List<SchemaTrigger> TriggersOf(string table)
     {
-        var out_ = new List<SchemaTrigger>();
+        var matching = new List<SchemaTrigger>();
         foreach (var tr in Triggers)    /* every trigger whose subject table matches */
             if (tr.Table.Equals(table, StringComparison.OrdinalIgnoreCase))
-                out_.Add(tr);
-        return out_;
+                matching.Add(tr);
+        return matching;
     }
 }

@@ -124,7 +124,7 @@ internal static class SchemaLoader
         }
 
         // A composite key reports one row per column, sharing an id. Gathered in order.
-        var keys = new SortedDictionary<int, (string Target, List<string> From, List<string> To, string OnDelete, string OnUpdate)>();
+        var keys = new SortedDictionary<int, (string Target, List<string> From, List<string> To, string OnUpdate, string OnDelete)>();
         foreach (var row in Safe(database, pragma + "foreign_key_list" + argument))
         {
             var id = int.Parse(row[0] ?? "0", System.Globalization.CultureInfo.InvariantCulture);
@@ -139,7 +139,7 @@ internal static class SchemaLoader
         }
         var foreignKeys = new List<SchemaForeignKey>();
         foreach (var (id, key) in keys)
-            foreignKeys.Add(new SchemaForeignKey(id, key.Target, key.From, key.To, key.OnDelete, key.OnUpdate));
+            foreignKeys.Add(new SchemaForeignKey(id, key.Target, key.From, key.To, key.OnUpdate, key.OnDelete));
 
         return new SchemaTable(schema, name, isSystem, columns, indexes, foreignKeys, tableSql);
     }

@@ -3,7 +3,7 @@
  * settings.json. Every method that edits one of the recent or saved lists saves the whole object
  * immediately, so callers need no separate save afterwards. OpenOptions turns the stored string
  * and numbers into the DatabaseOpenOptions that StudioDatabase.Open and Create take, with
- * fallbacks for bad values. ReportProxyError shows a failed server transfer through the dialogs.
+ * fallbacks for bad values. ReportTransferError shows a failed server transfer through the dialogs.
  */
 using TalleLin.Data;
 using TalleLin.Studio.ViewModels;
@@ -110,7 +110,7 @@ public sealed class StudioSettings
     /// Shows a failed server transfer's error under what it was doing, e.g. "MySQL · orders →
     /// orders"; the error is only shown, never sent anywhere.
     /// </summary>
-    public void ReportProxyError(IDialogService dialogs, string title, Exception error, string context)
+    public void ReportTransferError(IDialogService dialogs, string title, Exception error, string context)
         => _ = dialogs.ShowMessageAsync(title, context + "\n\n" + error.Message, isError: true);
 
     public void RemoveRecent(string path)

@@ -279,7 +279,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    public void OpenMemory() => SetDatabase(StudioDatabase.Open(":memory:", null, Settings.OpenOptions()));
+    public void OpenMemory() => SetDatabase(StudioDatabase.Open(StudioDatabase.MemoryPath, null, Settings.OpenOptions()));
 
     /// <summary>
     /// A null parameter from the menu binding does nothing.
@@ -749,12 +749,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         var schema = Schema ?? database.LoadSchema();
         // ReferencedBy lists what refers to this table. If anything does, the rename is refused
         // before a name is even asked for.
-        var haulers = TableRename.ReferencedBy(schema, table);
-        if (haulers.Count > 0)
+        var dependents = TableRename.ReferencedBy(schema, table);
+        if (dependents.Count > 0)
         {
             await Dialogs.ShowMessageAsync(Strings.RenameTableTitle, string.Format(
                 System.Globalization.CultureInfo.CurrentCulture, Strings.RenameReferenced,
-                table.Name, string.Join(", ", haulers)), isError: true);
+                table.Name, string.Join(", ", dependents)), isError: true);
             return;
         }
 
@@ -797,12 +797,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // Same flow as the table rename, but the blocking check is UsedBy, and validation goes by
         // name within the view's schema.
         var schema = Schema ?? database.LoadSchema();
-        var haulers = TableRename.UsedBy(schema, view.Schema, view.Name);
-        if (haulers.Count > 0)
+        var dependents = TableRename.UsedBy(schema, view.Schema, view.Name);
+        if (dependents.Count > 0)
         {
             await Dialogs.ShowMessageAsync(Strings.RenameViewTitle, string.Format(
                 System.Globalization.CultureInfo.CurrentCulture, Strings.RenameViewUsed,
-                view.Name, string.Join(", ", haulers)), isError: true);
+                view.Name, string.Join(", ", dependents)), isError: true);
             return;
         }
 
@@ -1284,12 +1284,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         var created = false;
         // Progress callbacks arrive on the worker thread, so each status update is posted to the
         // UI thread. Rows and created are assigned inside the lambda and read once it completes.
-        var started = await RunAsync(() => rows = DataTransfer.Import(connection, path, target, out created,
+        var succeeded = await RunAsync(() => rows = DataTransfer.Import(connection, path, target, out created,
             n => Ui.Post(() => Status = string.Format(
                 System.Globalization.CultureInfo.CurrentCulture, Strings.StatusImporting, n))));
 
         // A failed import has already been reported by RunAsync.
-        if (!started)
+        if (!succeeded)
             return;
 
         // The message says whether the import created the table or added rows to an existing one.
@@ -1343,9 +1343,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         var connection = database.Connection;
         var rows = 0L;
         // The row count is assigned in the worker and only read when it succeeded.
-        var started = await RunAsync(() => rows = DataTransfer.Export(connection, sql, name, path));
+        var succeeded = await RunAsync(() => rows = DataTransfer.Export(connection, sql, name, path));
 
-        if (started)
+        if (succeeded)
             Status = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 Strings.ExportDone, rows, Path.GetFileName(path));
     }
@@ -1370,7 +1370,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             return;
 
         var connection = database.Connection;
-        var started = await RunAsync(() =>
+        var succeeded = await RunAsync(() =>
         {
             // The writer is created and disposed inside the worker, so the file is closed before
             // RunAsync reports success. The existing file is overwritten, not appended.
@@ -1378,7 +1378,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             Dumper.Dump(connection, null, writer);
         });
 
-        if (started)
+        if (succeeded)
             Status = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 Strings.DumpDone, Path.GetFileName(path));
     }
@@ -1400,8 +1400,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             return;
 
         // The status says when the backup was taken of an encrypted database.
-        var started = await RunAsync(() => database.Backup(path));
-        if (started)
+        var succeeded = await RunAsync(() => database.Backup(path));
+        if (succeeded)
             Status = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 database.IsEncrypted ? Strings.BackupDoneEncrypted : Strings.BackupDone, Path.GetFileName(path));
     }
@@ -1410,9 +1410,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     public async Task VacuumAsync()
     {
         var database = Database;
-        // The && skips RunAsync when nothing is open, and started is then false.
-        var started = database is not null && await RunAsync(() => database.Execute("VACUUM"));
-        if (started)
+        // The && skips RunAsync when nothing is open, and succeeded is then false.
+        var succeeded = database is not null && await RunAsync(() => database.Execute("VACUUM"));
+        if (succeeded)
             Status = Strings.VacuumDone;
     }
 
@@ -1421,8 +1421,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         var database = Database;
         // Same pattern as VacuumAsync, sending a different statement to the engine.
-        var started = database is not null && await RunAsync(() => database.Execute("CHECKPOINT"));
-        if (started)
+        var succeeded = database is not null && await RunAsync(() => database.Execute("CHECKPOINT"));
+        if (succeeded)
             Status = Strings.CheckpointDone;
     }
 
@@ -1476,8 +1476,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         var database = Database;
         // After a successful ANALYZE, the statistics report opens straight away.
-        var started = database is not null && await RunAsync(() => database.Execute("ANALYZE"));
-        if (started)
+        var succeeded = database is not null && await RunAsync(() => database.Execute("ANALYZE"));
+        if (succeeded)
         {
             Status = Strings.AnalyzeDone;
             await StatisticsAsync();
@@ -1749,13 +1749,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             // A tab with results exports its selected result, or else its first. The format
             // defaults to csv.
             if ((tab.SelectedResult ?? (tab.Results.Count > 0 ? tab.Results[0] : null)) is { } result)
-                return ExportResultAsync(result, format ?? "csv");
+                return ExportResultAsync(result, format ?? ResultExport.Csv);
         }
 
         // Without a result, a table node is exported only for csv, xlsx, json or sql. Pdf, print
         // and markdown need a result.
         if (SelectedNode?.Table is { } table
-            && (format == "csv" || format == "xlsx" || format == "json" || format == "sql"))
+            && (format == ResultExport.Csv || format == ResultExport.Excel || format == ResultExport.Json || format == ResultExport.Sql))
             return ExportAsync("SELECT * FROM " + table.QualifiedName, table.Name, "." + format);
 
         // The message tells apart nothing selected from a table chosen with a format that needs a
@@ -1772,14 +1772,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         var tab = OwnerOf(result) ?? SelectedTab;
 
         // Pdf and print both need a tab, for the title. With no tab, nothing happens.
-        if (format == "pdf")
+        if (format == ResultExport.Pdf)
         {
             if (tab is not null)
                 await ResultPdfAsync(tab, result, print: false);
             return;
         }
 
-        if (format == "print")
+        if (format == ResultExport.Print)
         {
             if (tab is not null)
                 await ResultPdfAsync(tab, result, print: true);
@@ -1787,7 +1787,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
 
         // A Markdown table, copied to the clipboard.
-        if (format == "markdown")
+        if (format == ResultExport.Markdown)
         {
             // Copies the rows as currently shown, and the status gives the visible row count.
             await Dialogs.SetClipboardAsync(ResultExport.ToMarkdown(result.Result, result.View,
@@ -1798,7 +1798,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
 
         // CSV unless another known format was asked for.
-        var flavour = format is "xlsx" or "json" or "sql" ? format : "csv";
+        var flavour = format is ResultExport.Excel or ResultExport.Json or ResultExport.Sql ? format : ResultExport.Csv;
         // The file name comes from the result's source table, or a default name for results
         // without one.
         var name = result.SourceTable?.Name ?? Strings.ExportDefaultName;
@@ -1810,9 +1810,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         long rows = 0;
         // Writes the rows through View and ViewFirstColumn, so filters and sort order carry into
         // the file.
-        bool started = await RunAsync(() => rows = ResultExport.Write(
+        bool succeeded = await RunAsync(() => rows = ResultExport.Write(
             result.Result, result.View, result.ViewFirstColumn, name, path));
-        if (started)
+        if (succeeded)
             Status = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 Strings.ExportDone, rows, Path.GetFileName(path));
     }
@@ -1989,16 +1989,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // without extension.
         var suggestion = (ProjectPath is not null
             ? Path.GetFileNameWithoutExtension(ProjectPath)
-            : Path.GetFileNameWithoutExtension(database.DisplayName)) + ".orionproj";
+            : Path.GetFileNameWithoutExtension(database.DisplayName)) + StudioProject.Extension;
         var path = await Dialogs.SaveFileAsync(Strings.ProjectSaveTitle, FileKind.Project, suggestion);
         if (path is null)
             return;
 
         // The project extension is added only when the name has no extension at all. A name with
         // another extension is kept.
-        if (!path.EndsWith(".orionproj", StringComparison.OrdinalIgnoreCase)
+        if (!path.EndsWith(StudioProject.Extension, StringComparison.OrdinalIgnoreCase)
             && Path.GetExtension(path).Length == 0)
-            path += ".orionproj";
+            path += StudioProject.Extension;
 
         try
         {

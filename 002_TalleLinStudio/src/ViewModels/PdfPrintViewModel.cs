@@ -71,10 +71,8 @@ public sealed partial class PdfPrintViewModel : ObservableObject
         {
             // A reversed range is accepted by ordering its two ends, e.g. from 7 to 3 prints 3 to
             // 7; the decimal casts drop any fraction.
-            var from = (int)Math.Min(FromPage, ToPage);
-            var to = (int)Math.Max(FromPage, ToPage);
-            first = from;
-            last = to;
+            first = (int)Math.Min(FromPage, ToPage);
+            last = (int)Math.Max(FromPage, ToPage);
         }
         else
         {

@@ -299,16 +299,14 @@ public sealed partial class QueryTabViewModel : ObservableObject
 			_cancellation.Token);
 
 		// zakończenie trafia do GUI przez Ui.Post — po wynikach, które
-		// zostały tam przekazane wcześniej
-		QueryOutcome output = outcome;
-
+		// zostały tam przekazane wcześniej.
 		// RunAsync completes only after Finish has run, so callers awaiting it, such as
 		// ReloadAsync, see the final Messages and IsRunning.
 		TaskCompletionSource finished = new();
 
 		Ui.Post(() =>
 		{
-			Finish(output, sql);
+			Finish(outcome, sql);
 			finished.SetResult();
 		});
 
@@ -526,21 +524,21 @@ public sealed partial class QueryTabViewModel : ObservableObject
 
 		DatabaseSchema schema = _owner.Schema ?? db.LoadSchema();
 
-		StringBuilder fileName = new("v_");
+		StringBuilder suggestedName = new("v_");
 
 		// Builds the suggested name from the title without its extension, lowercased, with every
 		// non-alphanumeric character turned into '_': "Query 1.sql" gives "v_query_1".
 		foreach (char c in Path.GetFileNameWithoutExtension(Title))
-			fileName.Append(char.IsLetterOrDigit(c)
+			suggestedName.Append(char.IsLetterOrDigit(c)
 				? char.ToLowerInvariant(c) : '_');
 
-		string name = fileName.ToString();
+		string name = suggestedName.ToString();
 
-		string? valid = null;
+		string? viewSql = null;
 
 		// Asks again after each rejected name; cancelling the dialog leaves the method with
 		// nothing executed.
-		while (valid is null)
+		while (viewSql is null)
 		{
 			string? chosen = await _owner.Dialogs.AskTextAsync(
 				Strings.SaveAsViewTitle, Strings.SaveAsViewLabel, name);
@@ -553,7 +551,7 @@ public sealed partial class QueryTabViewModel : ObservableObject
 			string? issue = TableRename.ValidateName(schema, "main", null, name);
 
 			if (issue is null)
-				valid = result!.View.ViewSql(
+				viewSql = result!.View.ViewSql(
 					name,
 					sql,
 					result.Result.Columns,
@@ -571,13 +569,13 @@ public sealed partial class QueryTabViewModel : ObservableObject
 				System.Globalization.CultureInfo.CurrentCulture,
 				Strings.SaveAsViewMessage,
 				name),
-			valid);
+			viewSql);
 
 		if (!confirmed) return;
 
 		try
 		{
-			db.Execute(valid);
+			db.Execute(viewSql);
 			// Refreshes the explorer so the new view appears there.
 			_owner.RefreshExplorer();
 			_owner.Status = string.Format(

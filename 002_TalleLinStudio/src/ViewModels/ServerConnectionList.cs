@@ -239,7 +239,7 @@ public sealed partial class ServerConnectionList : ObservableObject
             // with true, yes and sspi; Integrated Security=SSPI returns false, while Integrated
             // Security=False falls through to true.
             if (builder.TryGetValue(key, out var flag) &&
-                (string?)System.Convert.ToString(flag,
+                System.Convert.ToString(flag,
                     System.Globalization.CultureInfo.InvariantCulture) is { } s &&
                 s.Trim().ToLowerInvariant() is "true" or "yes" or "sspi")
             {

@@ -570,7 +570,7 @@ public sealed partial class ServerTransferViewModel : ObservableObject
             // For a PostgresException only its MessageText is shown; any other exception shows its
             // Message.
             Error = e is Npgsql.PostgresException pg ? pg.MessageText : e.Message;
-            _settings.ReportProxyError(_dialogs, Strings.ServerTransferTitle, e, $"{SelectedDialect.DisplayName} · {SelectedSourceTable} → {TargetTable}");
+            _settings.ReportTransferError(_dialogs, Strings.ServerTransferTitle, e, $"{SelectedDialect.DisplayName} · {SelectedSourceTable} → {TargetTable}");
         }
         finally
         {

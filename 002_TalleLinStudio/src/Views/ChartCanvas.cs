@@ -599,7 +599,7 @@ public sealed class ChartCanvas : Control
 	private static Color SliceColor(ChartData data, Palette theme, int index)
 	{
 		// The grouped "Other" slice is neutral, not another data colour.
-		return index == 7 && data.Count == 8 && data.Labels[index] == Strings.ChartOthers
+		return index == ChartData.MaxPieSlices - 1 && data.Count == ChartData.MaxPieSlices && data.Labels[index] == Strings.ChartOthers
 			? (theme.Colors == DarkPalette ? Color.Parse("#6b6b6b") : Color.Parse("#a3a3a3"))
 			: theme.Colors[index % theme.Colors.Length];
 	}

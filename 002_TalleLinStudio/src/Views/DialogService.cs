@@ -196,7 +196,7 @@ public sealed class DialogService : IDialogService
             FileKind.Sql => [new FilePickerFileType(Strings.FilterSql) { Patterns = ["*.sql"] }, all],
             FileKind.Any => [all],
             FileKind.Image => [new FilePickerFileType(Strings.FilterImage) { Patterns = ["*.png"] }],
-            FileKind.Project => [new FilePickerFileType(Strings.FilterProject) { Patterns = ["*.orionproj"] }, all],
+            FileKind.Project => [new FilePickerFileType(Strings.FilterProject) { Patterns = ["*" + Services.StudioProject.Extension] }, all],
             FileKind.Pdf => [new FilePickerFileType(Strings.FilterPdf) { Patterns = ["*.pdf"] }],
             FileKind.ImportData => [new FilePickerFileType(Strings.FilterData) { Patterns = ["*.csv", "*.json", "*.xlsx", "*.txt"] }, all],
             _ => [

@@ -162,11 +162,11 @@ public sealed partial class MainWindow : Window
         }
 
         // ProcessPath can be null; then no new process is started and the app only closes.
-        var process = Environment.ProcessPath;
-        if (process is not null)
+        var executablePath = Environment.ProcessPath;
+        if (executablePath is not null)
         {
             // UseShellExecute false starts the executable directly rather than through the shell.
-            Process.Start(new ProcessStartInfo(process) { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(executablePath) { UseShellExecute = false });
         }
     }
 
