@@ -200,7 +200,7 @@ internal sealed class BTreeCursor : IDisposable
             // depth counts interior levels already passed, so the 65th interior page in a row
             // counts as corruption, which also ends a cycle of interior pages; the page is
             // released before throwing so nothing stays pinned.
-            if (depth++ >= 64)
+            if (depth++ >= BTree.MaxDepth)
             {
                 _tree.Pager.Release(page);
                 throw EngineException.Corrupt(
@@ -238,7 +238,7 @@ internal sealed class BTreeCursor : IDisposable
         {
             var node = new Node(page);
             if (node.IsLeaf) break;
-            if (depth++ >= 64)
+            if (depth++ >= BTree.MaxDepth)
             {
                 _tree.Pager.Release(page);
                 throw EngineException.Corrupt(

@@ -46,7 +46,7 @@ internal sealed class BTreeVerifier(BTree tree)
     private void VerifyNode(
         uint pageNumber, int depth, byte[]? lower, byte[]? upper, bool parentHasKeys)
     {
-        if (depth > 64)
+        if (depth > BTree.MaxDepth)
             throw Fail(pageNumber, "profundidad excesiva");
         if (!_visited.Add(pageNumber))
             throw Fail(pageNumber, EngineMessages.DetailPageTwice);

@@ -196,7 +196,7 @@ public sealed class TalleLinConnection : DbConnection
         // becomes null, and Synchronous is cast straight from the setting's value.
         var options = new DravonixOptions { CreateIfMissing = mode is TalleLinOpenMode.ReadWriteCreate or TalleLinOpenMode.Memory, ReadOnly = mode == TalleLinOpenMode.ReadOnly, CacheSize = _settings.CacheSize, DefaultTimeoutSeconds = _settings.DefaultTimeout, ForeignKeys = _settings.ForeignKeys, Synchronous = (SynchronousMode)_settings.Synchronous, Password = string.IsNullOrEmpty(_settings.Password) ? null : _settings.Password };
         // The data source :memory: always yields a private database, whatever Mode or Cache say.
-        if (string.Equals(data, ":memory:", StringComparison.OrdinalIgnoreCase)) return (data, options, OpenKind.PrivateMemory);
+        if (string.Equals(data, DravonixDatabase.MemoryPath, StringComparison.OrdinalIgnoreCase)) return (data, options, OpenKind.PrivateMemory);
         // For example, a data source of orders in Memory mode with shared cache resolves to
         // (orders, options, SharedMemory); without shared cache each connection gets its own
         // database.

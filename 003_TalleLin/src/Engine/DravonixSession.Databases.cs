@@ -106,7 +106,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         // The temp database copies main's page size and foreign key option, so both databases
         // behave alike.
         var options = new DravonixOptions { CreateIfMissing = true, PageSize = Main.Options.PageSize, ForeignKeys = Main.Options.ForeignKeys };
-        var db = new SessionDatabase(TempAlias, DravonixDatabase.OpenMemory(options, path: ":memory:"), true) { IsMemory = true };
+        var db = new SessionDatabase(TempAlias, DravonixDatabase.OpenMemory(options, path: DravonixDatabase.MemoryPath), true) { IsMemory = true };
         // Index 1 keeps temp right after main, ahead of any other databases in later scans.
         _databases.Insert(1, db);
         // Incremented because the database list has just changed.
@@ -337,11 +337,11 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
             var name = string.IsNullOrWhiteSpace(column.Name) ? "columna" : column.Name;
             var unique = name;
             for (var suffix = 2; !used.Add(unique); suffix++) unique = name + "_" + suffix.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            // A column whose type code is zero is created as text.
-            var type = (byte)column.Type.Type == 0 ? Records.ColumnType.Text : column.Type;
+            // A column whose type is NULL is created as text.
+            var type = column.Type.Type == Records.DravonixType.Null ? Records.ColumnType.Text : column.Type;
             var constraints = new List<ColumnConstraint>();
-            // A collation is carried over only for text columns with a nonzero collation value.
-            if (type.Type == Records.DravonixType.Text && (ushort)column.Collation != 0)
+            // A collation is carried over only for text columns with a collation other than BINARY.
+            if (type.Type == Records.DravonixType.Text && column.Collation != Collations.CollationKind.Binary)
                 constraints.Add(new ColumnConstraint(position, ColumnConstraintKind.Collate) { Collation = column.Collation });
             result.Add(new ColumnDefinition(position, unique, type, constraints));
         }
@@ -408,7 +408,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
     private void CopyInto(SessionDatabase source, string path, ExecutionContext context)
     {
         // The target must be a file that does not yet exist.
-        if (path == ":memory:" || File.Exists(path))
+        if (path == DravonixDatabase.MemoryPath || File.Exists(path))
             throw EngineException.General(EngineMessages.VacuumTargetExists, path);
         var catalog = GetCatalog(source);
         // The new file copies the source's page size and password.

@@ -51,7 +51,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
         {
             var db = _databases[i];
             // In-memory databases report an empty file column instead of a path.
-            rows.Add(new DravonixValue[] { Int(i), Text(db.Alias), Text(db.IsMemory || db.Database.Path == ":memory:" ? "" : db.Database.Path) });
+            rows.Add(new DravonixValue[] { Int(i), Text(db.Alias), Text(db.IsMemory || db.Database.Path == DravonixDatabase.MemoryPath ? "" : db.Database.Path) });
         }
         return Rows(new[] { Column("seq", DravonixType.Integer), Column("name", DravonixType.Text), Column("file", DravonixType.Text) }, rows);
     }

@@ -206,7 +206,7 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
             // The rowid comes from the row's RowIdSlot and is encoded into the entry.
             byte[] entry = IndexKeys.ForRow(indexTarget, row, row[target.RowIdSlot].AsInt64(), context);
-            entries.Add((entry, entry.Length - 8, keyHasNull));
+            entries.Add((entry, entry.Length - KeyEncoder.RowIdLength, keyHasNull));
         }
 
         entries.Sort((a, b) => a.Bytes.AsSpan().SequenceCompareTo(b.Bytes)); // rowid is the suffix, so this orders by key then rowid

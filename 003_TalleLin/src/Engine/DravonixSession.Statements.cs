@@ -859,10 +859,10 @@ internal sealed partial class DravonixSession : IDisposable, IStatementDatabases
         string fileName = file.AsString();
         // ":memory:" opens a new in-memory database; any other name is acquired through the shared
         // registry.
-        DravonixDatabase database = fileName == ":memory:"
+        DravonixDatabase database = fileName == DravonixDatabase.MemoryPath
             ? DravonixDatabase.OpenMemory(options)
             : _registry.Acquire(fileName, options);
-        _databases.Add(new SessionDatabase(name, database, true) { IsMemory = fileName == ":memory:" });
+        _databases.Add(new SessionDatabase(name, database, true) { IsMemory = fileName == DravonixDatabase.MemoryPath });
         // The epoch changes on every attach and detach, each time the set of databases changes.
         _attachEpoch++;
     }

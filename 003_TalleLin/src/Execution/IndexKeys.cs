@@ -311,9 +311,9 @@ internal static partial class IndexKeys
     {
         // A key shorter than the rowid suffix cannot hold one, so it is reported as a corrupt
         // record instead of being sliced.
-        if (key.Length < 8)
+        if (key.Length < KeyEncoder.RowIdLength)
             throw EngineException.Corrupt(
                 EngineMessages.RecordCorrupt, EngineMessages.DetailIndexKeyShort);
-        return KeyEncoder.DecodeRowId(key[^8..]);
+        return KeyEncoder.DecodeRowId(key[^KeyEncoder.RowIdLength..]);
     }
 }

@@ -58,7 +58,7 @@ internal sealed class TableWriter
   /// Serves as a scratch buffer for the encoded rowid key, shared by Read, FindConflict,
   /// ContainsRowId and the writes; any nested call through this writer overwrites it.
   /// </summary>
-  private readonly byte[] _key = new byte[8];
+  private readonly byte[] _key = new byte[KeyEncoder.RowIdLength];
 
   /// <summary>Opens the trees of the target and evaluates the defaults.</summary>
   /// <param name="target">What is written.</param>

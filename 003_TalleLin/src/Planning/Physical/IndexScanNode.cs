@@ -122,7 +122,7 @@ internal sealed class IndexScanNode : SourceNode
         /// <summary>
         /// Reused buffer for the 8-byte encoded row id sent to the table B-tree.
         /// </summary>
-        private readonly byte[] _rowIdKey = new byte[8];
+        private readonly byte[] _rowIdKey = new byte[KeyEncoder.RowIdLength];
         private bool _fallback;
         /// <summary>
         /// Index into _ranges of the range being walked: -1 before the first MoveNext, and

@@ -530,7 +530,7 @@ internal sealed class TableScanNode : SourceNode
         /// <summary>
         /// Reused buffer for the 8-byte encoded row-id seek key.
         /// </summary>
-        private readonly byte[] _key = new byte[8];
+        private readonly byte[] _key = new byte[KeyEncoder.RowIdLength];
 
         public override void Reset(DravonixValue[] row)
         {
