@@ -76,7 +76,7 @@ internal static partial class FunctionRegistry
     private static DravonixValue Power(ReadOnlySpan<DravonixValue> a, SourcePosition position)
         => Real(Math.Pow(ValueOps.ToDouble(a[0]), ValueOps.ToDouble(a[1])));
 
-    private static DravonixValue Root(ReadOnlySpan<DravonixValue> a, SourcePosition position, Func<double, double> function)
+    private static DravonixValue ApplyReal(ReadOnlySpan<DravonixValue> a, SourcePosition position, Func<double, double> function)
         => Real(function(ValueOps.ToDouble(a[0])));
 
     /// <summary>

@@ -425,24 +425,24 @@ internal static partial class FunctionRegistry
     {
         list.Add(new ScalarFunction("POWER", 2, 2, AllNumericToReal, static (a, _, p) => Power(a, p)));
         list.Add(new ScalarFunction("POW", 2, 2, AllNumericToReal, static (a, _, p) => Power(a, p)));
-        list.Add(new ScalarFunction("SQRT", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Sqrt)));
-        list.Add(new ScalarFunction("EXP", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Exp)));
-        list.Add(new ScalarFunction("LN", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Log)));
+        list.Add(new ScalarFunction("SQRT", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Sqrt)));
+        list.Add(new ScalarFunction("EXP", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Exp)));
+        list.Add(new ScalarFunction("LN", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Log)));
         list.Add(new ScalarFunction("LOG", 1, 2, AllNumericToReal, Log));
-        list.Add(new ScalarFunction("LOG10", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Log10)));
-        list.Add(new ScalarFunction("LOG2", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Log2)));
+        list.Add(new ScalarFunction("LOG10", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Log10)));
+        list.Add(new ScalarFunction("LOG2", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Log2)));
         list.Add(new ScalarFunction("PI", 0, 0, static (_, _, _) => DravonixType.Real, static (_, _, _) => DravonixValue.FromDouble(Math.PI)));
-        list.Add(new ScalarFunction("SIN", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Sin)));
-        list.Add(new ScalarFunction("COS", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Cos)));
-        list.Add(new ScalarFunction("TAN", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Tan)));
-        list.Add(new ScalarFunction("ASIN", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Asin)));
-        list.Add(new ScalarFunction("ACOS", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Acos)));
-        list.Add(new ScalarFunction("ATAN", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, Math.Atan)));
+        list.Add(new ScalarFunction("SIN", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Sin)));
+        list.Add(new ScalarFunction("COS", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Cos)));
+        list.Add(new ScalarFunction("TAN", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Tan)));
+        list.Add(new ScalarFunction("ASIN", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Asin)));
+        list.Add(new ScalarFunction("ACOS", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Acos)));
+        list.Add(new ScalarFunction("ATAN", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, Math.Atan)));
         list.Add(new ScalarFunction("ATAN2", 2, 2, AllNumericToReal, static (a, _, p) => Atan2(a, p)));
         // The conversion factor is computed once per call. For example, an input of Math.PI gives
         // 180.
-        list.Add(new ScalarFunction("DEGREES", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, d => d * (180 / Math.PI))));
-        list.Add(new ScalarFunction("RADIANS", 1, 1, AllNumericToReal, static (a, _, p) => Root(a, p, d => d * (Math.PI / 180))));
+        list.Add(new ScalarFunction("DEGREES", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, d => d * (180 / Math.PI))));
+        list.Add(new ScalarFunction("RADIANS", 1, 1, AllNumericToReal, static (a, _, p) => ApplyReal(a, p, d => d * (Math.PI / 180))));
         // MOD keeps a common numeric type rather than forcing real; see ModType.
         list.Add(new ScalarFunction("MOD", 2, 2, ModType, Mod));
         // TRUNC and TRUNCATE reuse ROUND's checker: a numeric value plus an optional integer

@@ -674,9 +674,9 @@ internal sealed class Planner
 
                 // The columns read by the virtual definition are added, again leaving out the
                 // rowid.
-                var over = new HashSet<int>();
-                BoundWalker.CollectColumns(definition, over);
-                foreach (int column in over)
+                var readColumns = new HashSet<int>();
+                BoundWalker.CollectColumns(definition, readColumns);
+                foreach (int column in readColumns)
                 {
                     if (column != source.RowIdSlot && column != table.RowIdOrdinal)
                     {

@@ -287,16 +287,16 @@ internal sealed class WindowNode : PlanNode
             int[] peerStart = new int[n];
             int[] peerEnd = new int[n];
             int[] denseRank = new int[n];
-            int id = 0;
+            int runStart = 0;
             int dense = 1;
             // i == n closes the final run. For order keys 10, 10, 20 this gives peerStart 0,0,2,
             // peerEnd 1,1,2 and denseRank 1,1,2. With no ORDER BY (k = 0), all rows are peers.
             for (int i = 1; i <= n; i++)
             {
-                if (i != n && CompareRange(_keys[index[start + id]], _keys[index[start + i]], p, k) == 0) { continue; }
+                if (i != n && CompareRange(_keys[index[start + runStart]], _keys[index[start + i]], p, k) == 0) { continue; }
 
-                for (int j = id; j < i; j++) { peerStart[j] = id; peerEnd[j] = i - 1; denseRank[j] = dense; }
-                id = i; dense++;
+                for (int j = runStart; j < i; j++) { peerStart[j] = runStart; peerEnd[j] = i - 1; denseRank[j] = dense; }
+                runStart = i; dense++;
             }
 
             switch (_spec.Function)
@@ -375,8 +375,8 @@ internal sealed class WindowNode : PlanNode
                         // Inside the partition, the value expression runs on the source row;
                         // outside it, the third argument (evaluated on the current row) is used,
                         // or NULL if there is none.
-                        DravonixValue defaults = source >= 0 && source < n ? _spec.Arguments[0](Row((int)source), _context) : _spec.Arguments.Length > 2 ? _spec.Arguments[2](row, _context) : DravonixValue.Null;
-                        row[_column] = Convert(in defaults);
+                        DravonixValue shifted = source >= 0 && source < n ? _spec.Arguments[0](Row((int)source), _context) : _spec.Arguments.Length > 2 ? _spec.Arguments[2](row, _context) : DravonixValue.Null;
+                        row[_column] = Convert(in shifted);
                     }
 
                     break;
