@@ -192,7 +192,8 @@ internal sealed class IndexScanNode : SourceNode
             for (var index = _ranges.Count - 1; index > 0; index--)
             {
                 if (_ranges[index].Prefix.AsSpan().SequenceEqual(_ranges[index - 1].Prefix)
-                    && SameKey(_ranges[index].Low, _ranges[index - 1].Low) && SameKey(_ranges[index].High, _ranges[index - 1].High)
+                    && ByteArrayComparer.Instance.Equals(_ranges[index].Low, _ranges[index - 1].Low)
+                    && ByteArrayComparer.Instance.Equals(_ranges[index].High, _ranges[index - 1].High)
                     && _ranges[index].LowInclusive == _ranges[index - 1].LowInclusive
                     && _ranges[index].HighInclusive == _ranges[index - 1].HighInclusive)
                 {
@@ -240,8 +241,6 @@ internal sealed class IndexScanNode : SourceNode
         }
 
         private DravonixType ColumnType(int indexColumn) => _node.KeyTypes[indexColumn];
-
-        private static bool SameKey(byte[]? a, byte[]? b) => a is null ? b is null : b is not null && a.AsSpan().SequenceEqual(b);
 
         /// <summary>Appends the range for one combination of equality values.</summary>
         private void AddRange(int equalities, DravonixValue[] row)
