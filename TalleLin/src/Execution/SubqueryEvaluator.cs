@@ -213,6 +213,8 @@ internal static class SubqueryEvaluator
                     if (value.IsNull || probe.IsNull)
                     {
                         sawNull = true;
+                        // A NULL probe against any row gives NULL, so the first row decides it.
+                        if (probe.IsNull) return false;
                     }
                     else if (ValueOps.AreEqual(in probe, in value, collation, position))
                     {
