@@ -101,11 +101,14 @@ public sealed partial class ViewDesignerViewModel : ObservableObject
         // Trailing semicolons are stripped and one is added back, so "SELECT 1;;" becomes "...
         // AS\nSELECT 1;". This builds the same statements that Save executes, but as a single
         // script.
-        var create = "CREATE VIEW " + (_existing == null ? string.Empty : ValueText.Identifier(_existing.Schema) + ".")
-                   + ValueText.Identifier(ViewName.Trim()) + " AS\n"
-                   + Sql.Trim().TrimEnd(';');
+        var create = CreateSql();
         return _existing == null ? create + ";" : "DROP VIEW " + _existing.QualifiedName + ";\n" + create + ";";
     }
+
+    /// <summary>The CREATE VIEW statement, in the edited view's own database when there is one.</summary>
+    private string CreateSql()
+        => "CREATE VIEW " + (_existing == null ? string.Empty : ValueText.Identifier(_existing.Schema) + ".")
+           + ValueText.Identifier(ViewName.Trim()) + " AS\n" + Sql.Trim().TrimEnd(';');
 
     public ViewDesign Design { get; }
     public IReadOnlyList<DesignSource> Sources { get; }
@@ -514,8 +517,7 @@ public sealed partial class ViewDesignerViewModel : ObservableObject
             // statements succeed.
             using var transaction = _database.Connection.BeginTransaction();
             if (_existing != null) Run("DROP VIEW " + _existing.QualifiedName, transaction);
-            Run("CREATE VIEW " + (_existing == null ? string.Empty : ValueText.Identifier(_existing.Schema) + ".")
-                + ValueText.Identifier(name) + " AS\n" + Sql.Trim().TrimEnd(';'), transaction);
+            Run(CreateSql(), transaction);
             transaction.Commit();
         }
         catch (TalleLinException e)
