@@ -38,7 +38,7 @@ public sealed class TalleLinCommand : DbCommand
     /// </summary>
     private CancellationTokenSource? _running;
     /// <summary>
-    /// Joins the caller's token with the timer when the caller's token can be cancelled.
+    /// Joins the caller's token with the timer, when there is one; Cancel acts on it.
     /// </summary>
     private CancellationTokenSource? _linked;
 
@@ -276,19 +276,11 @@ public sealed class TalleLinCommand : DbCommand
             }
             // Example: CommandTimeout 30 arms the timer for 30 seconds from this call.
             _timeoutSource.CancelAfter(TimeSpan.FromSeconds(_timeout));
-            _running = _timeoutSource;
-            // When the caller's token cannot be cancelled, the timer's own token is enough and no
-            // linked source is created.
-            if (cancellationToken.CanBeCanceled)
-            {
-                _linked?.Dispose();
-                _linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _timeoutSource.Token);
-                token = _linked.Token;
-            }
-            else
-            {
-                token = _timeoutSource.Token;
-            }
+            // Cancel acts on the linked source, so a cancel is not taken for the timer firing.
+            _linked?.Dispose();
+            _linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _timeoutSource.Token);
+            _running = _linked;
+            token = _linked.Token;
         }
         else
         {

@@ -95,7 +95,7 @@ public class CommandTests
         var started = DateTime.UtcNow;
         _ = Task.Delay(200).ContinueWith(_ => cancelled.Cancel());
         var error = Record.Exception(() => cancelled.ExecuteScalar());
-        Assert.True(error is TalleLinException or OperationCanceledException);
+        Assert.IsAssignableFrom<OperationCanceledException>(error);
         Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(10));
     }
 }
