@@ -151,14 +151,26 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
                     throw SqlErrors.At(position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlDropLastColumn, table.Name);
                 }
 
-                // Every table constraint, index WHERE clause, indexed column and indexed
-                // expression is checked for the column. The drop fails on the first use, because
-                // the rebuilt definition would refer to a missing column.
+                // Every table constraint, other column's CHECK, generated expression and foreign
+                // key to this table, index WHERE clause, indexed column and indexed expression is
+                // checked for the column. The drop fails on the first use, because the rebuilt
+                // definition would refer to a missing column.
                 foreach (TableConstraint constraint in constraints)
                 {
-                    if (Uses(constraint, action.Column!))
+                    if (Uses(constraint, action.Column!) || ReferencesColumn(constraint.Reference, table.Name, action.Column!))
                     {
                         throw SqlErrors.At(position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlColumnInConstraint, action.Column!, constraint.Name ?? constraint.Kind.ToString());
+                    }
+                }
+
+                for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
+                {
+                    foreach (ColumnConstraint constraint in columnIndex == ordinal ? [] : columns[columnIndex].Constraints)
+                    {
+                        if ((constraint.Kind != ColumnConstraintKind.Default && constraint.Expression is not null && ExpressionUses(constraint.Expression, action.Column!)) || ReferencesColumn(constraint.Reference, table.Name, action.Column!))
+                        {
+                            throw SqlErrors.At(position, SqlErrorCode.InvalidDefinition, EngineMessages.SqlColumnInConstraint, action.Column!, constraint.Name ?? constraint.Kind.ToString());
+                        }
                     }
                 }
 
@@ -450,6 +462,13 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
         return constraint.Expression is not null && ExpressionUses(constraint.Expression, column);
     }
+
+    /// <summary>
+    /// A foreign key to this same table that lists the column among the columns it refers to.
+    /// </summary>
+    private static bool ReferencesColumn(ForeignKeyClause? reference, string table, string column)
+        => reference is not null && reference.Table.Equals(table, StringComparison.OrdinalIgnoreCase)
+            && reference.Columns.Any(name => name.Equals(column, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Works on tokens from the expression's formatted SQL text rather than on the tree, so every

@@ -18,7 +18,11 @@ public class DdlTests
         Assert.Equal("x|10;Y|20", db.Rows("SELECT * FROM c"));
         db.Connection.Run("CREATE TEMP TABLE tmp (v INTEGER); INSERT INTO tmp VALUES (7)");
         Assert.Equal("7", db.Rows("SELECT v FROM temp.tmp"));
-        db.Connection.Run("DROP TABLE c; DROP TABLE IF EXISTS c");
+        db.Connection.Run("CREATE TABLE g (p INTEGER UNIQUE, q INTEGER CHECK (q > p), r INTEGER REFERENCES g(p))");
+        Assert.Contains("Check", Assert.Throws<SqlException>(() => db.Connection.Run("ALTER TABLE g DROP COLUMN p")).Message);
+        db.Connection.Run("ALTER TABLE g DROP COLUMN q");
+        Assert.Contains("References", Assert.Throws<SqlException>(() => db.Connection.Run("ALTER TABLE g DROP COLUMN p")).Message);
+        db.Connection.Run("DROP TABLE g; DROP TABLE c; DROP TABLE IF EXISTS c");
         Assert.Throws<SqlException>(() => db.Connection.Run("DROP TABLE c"));
         db.Reopen();
         Assert.Equal("t", db.Rows("SELECT name FROM dravonix_schema"));
