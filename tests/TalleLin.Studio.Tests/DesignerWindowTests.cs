@@ -154,6 +154,12 @@ public sealed class DesignerWindowTests : StudioTest
         Assert.Contains("LEFT JOIN orders", designer.Sql);
         Assert.True(designer.Distinct);
         Assert.Contains("WHERE customers.city = 'Lima'", designer.Sql);
+        designer.Sql = "SELECT orders.total FROM customers AS other CROSS JOIN customers JOIN orders ON customers.id = orders.customer_id";
+        designer.ApplySqlCommand.Execute(null);
+        Assert.Contains("JOIN orders ON customers.id = orders.customer_id", designer.Sql);
+        designer.Sql = "SELECT SUM(total) FROM orders GROUP BY customer_id";
+        designer.ApplySqlCommand.Execute(null);
+        Assert.Equal(Strings.DesignerSqlOnly, designer.Message);
         window.Close();
         await shown;
     }

@@ -303,13 +303,21 @@ public sealed class ViewDesign
     {
         error = null;
         // Grows the set of linked tables in passes: each pass adds every unlinked table that has
-        // at least one join to a linked table, and stops when all are linked or a pass adds
-        // nothing.
+        // at least one join to a linked table, and stops when all are linked. After a pass that
+        // adds nothing, the first box that no condition reaches is appended as CROSS JOIN, in
+        // Tables order, and the passes go on from it, so the boxes linked to it keep their
+        // conditions.
         var linked = new List<DesignTable> { root };
         var builder = new StringBuilder("FROM ").Append(Source(root));
         var progress = true;
-        while (linked.Count < Tables.Count && progress)
+        while (linked.Count < Tables.Count)
         {
+            if (!progress)
+            {
+                var unreached = Tables.First(table => !linked.Contains(table));
+                builder.Append("\nCROSS JOIN ").Append(Source(unreached));
+                linked.Add(unreached);
+            }
             progress = false;
             foreach (var table in Tables)
             {
@@ -357,14 +365,6 @@ public sealed class ViewDesign
                 progress = true;
             }
         }
-        // Boxes that no chain of conditions reaches from the root are appended as CROSS JOIN, in
-        // Tables order.
-        foreach (var table in Tables)
-            if (!linked.Contains(table))
-            {
-                builder.Append("\nCROSS JOIN ").Append(Source(table));
-                linked.Add(table);
-            }
         return builder.ToString();
     }
 
@@ -711,11 +711,15 @@ public sealed class ViewDesign
                 Conditions(false, "GROUP", "ORDER", "LIMIT", ";");
             if (Accept("GROUP"))
             {
-                // Grouping columns are only checked and skipped; ToSql derives GROUP BY from the
-                // outputs.
+                // Grouping columns are only checked; ToSql derives GROUP BY from the shown plain
+                // outputs, so a grouping column that is not one of them cannot be kept.
                 Expect("BY");
                 do
-                    ColumnRef();
+                {
+                    var grouping = Column(ColumnRef());
+                    if (!_design.Outputs.Any(output => ReferenceEquals(output.Column, grouping) && output.Output && output.Aggregate.Length == 0))
+                        Fail();
+                }
                 while (Accept(","));
             }
             if (Accept("HAVING"))
