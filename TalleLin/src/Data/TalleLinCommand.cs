@@ -34,11 +34,8 @@ public sealed class TalleLinCommand : DbCommand
     /// </summary>
     private CancellationTokenSource? _timeoutSource;
     /// <summary>
-    /// The source Cancel acts on; Start sets it and Finished clears it.
-    /// </summary>
-    private CancellationTokenSource? _running;
-    /// <summary>
-    /// Joins the caller's token with the timer, when there is one; Cancel acts on it.
+    /// Joins the caller's token with the timer, when there is one. It is the source Cancel acts
+    /// on; Start sets it and Finished clears it.
     /// </summary>
     private CancellationTokenSource? _linked;
 
@@ -115,9 +112,9 @@ public sealed class TalleLinCommand : DbCommand
     }
 
     /// <summary>
-    /// Once Finished has cleared _running, this does nothing.
+    /// Once Finished has cleared _linked, this does nothing.
     /// </summary>
-    public override void Cancel() => _running?.Cancel();
+    public override void Cancel() => _linked?.Cancel();
 
     public override int ExecuteNonQuery()
     {
@@ -228,7 +225,6 @@ public sealed class TalleLinCommand : DbCommand
     /// <summary>Stops execution-limit tracking when the reader reaches a terminal state.</summary>
     internal void Finished()
     {
-        _running = null;
         _linked?.Dispose();
         _linked = null;
         // Moves the timer out to never, so it cannot fire after the reader ends and TryReset can
@@ -264,7 +260,7 @@ public sealed class TalleLinCommand : DbCommand
         {
             throw ExceptionTranslator.Translate(exception);
         }
-        var token = cancellationToken;
+        var timer = CancellationToken.None;
         if (_timeout > 0)
         {
             // TryReset fails once the source has been cancelled, for example after a previous
@@ -276,21 +272,13 @@ public sealed class TalleLinCommand : DbCommand
             }
             // Example: CommandTimeout 30 arms the timer for 30 seconds from this call.
             _timeoutSource.CancelAfter(TimeSpan.FromSeconds(_timeout));
-            // Cancel acts on the linked source, so a cancel is not taken for the timer firing.
-            _linked?.Dispose();
-            _linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _timeoutSource.Token);
-            _running = _linked;
-            token = _linked.Token;
+            timer = _timeoutSource.Token;
         }
-        else
-        {
-            // With no time limit Cancel still needs a source of its own to act on.
-            _linked?.Dispose();
-            _linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            _running = _linked;
-            token = _linked.Token;
-        }
-        return (connection, script, token);
+        // Cancel acts on a linked source of its own, also with no time limit, so a cancel is not
+        // taken for the timer firing.
+        _linked?.Dispose();
+        _linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timer);
+        return (connection, script, _linked.Token);
     }
 
     private TalleLinConnection CheckConnection()

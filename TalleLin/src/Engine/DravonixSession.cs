@@ -165,7 +165,13 @@ internal sealed partial class DravonixSession : IStatementDatabases, ISchemaReso
 
                 for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
                 {
-                    foreach (ColumnConstraint constraint in columnIndex == ordinal ? [] : columns[columnIndex].Constraints)
+                    // The dropped column's own constraints go with it.
+                    if (columnIndex == ordinal)
+                    {
+                        continue;
+                    }
+
+                    foreach (ColumnConstraint constraint in columns[columnIndex].Constraints)
                     {
                         if ((constraint.Kind != ColumnConstraintKind.Default && constraint.Expression is not null && ExpressionUses(constraint.Expression, action.Column!)) || ReferencesColumn(constraint.Reference, table.Name, action.Column!))
                         {
